@@ -1,0 +1,158 @@
+// Plain stand-in for Unity's rendering types (textures, fonts, materials, renderers, cameras), written from Hearthfolk's calls.
+// Nothing is drawn: each keeps what is set on it.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public enum TextureFormat { ARGB32, RGBA32, RGB24 }
+    public enum RenderTextureFormat { ARGB32, Default }
+    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum TextureWrapMode { Repeat, Clamp }
+    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
+
+    public class Texture : Object
+    {
+        public virtual int width { get; set; }
+        public virtual int height { get; set; }
+        public FilterMode filterMode { get; set; }
+        public TextureWrapMode wrapMode { get; set; }
+    }
+
+    public sealed class Texture2D : Texture
+    {
+        private static Texture2D s_white;
+        private readonly Color[] _pixels;
+        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, false) { }
+        public Texture2D(int width, int height, TextureFormat format, bool mipChain)
+        {
+            this.width = width; this.height = height; _pixels = new Color[Math.Max(0, width * height)];
+        }
+        public static Texture2D whiteTexture => s_white ??= Filled(Color.white);
+        private static Texture2D Filled(Color c) { var t = new Texture2D(4, 4); for (int i = 0; i < 16; i++) t._pixels[i] = c; return t; }
+        public void SetPixel(int x, int y, Color c) => _pixels[y * width + x] = c;
+        public Color GetPixel(int x, int y) => _pixels[y * width + x];
+        public void SetPixels(Color[] colors) => Array.Copy(colors, _pixels, Math.Min(colors.Length, _pixels.Length));
+        public Color[] GetPixels() => (Color[])_pixels.Clone();
+        public void LoadRawTextureData(byte[] data)
+        {
+            for (int i = 0; i < _pixels.Length && i * 4 + 3 < data.Length; i++)
+                _pixels[i] = new Color32(data[i * 4], data[i * 4 + 1], data[i * 4 + 2], data[i * 4 + 3]);
+        }
+        public void Apply() { }
+        public void Apply(bool updateMipmaps) { }
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
+    }
+
+    public sealed class RenderTexture : Texture
+    {
+        public RenderTexture(int width, int height, int depth, RenderTextureFormat format) { this.width = width; this.height = height; }
+        public int antiAliasing { get; set; } = 1;
+        public bool Create() => true;
+        public void Release() { }
+        public bool IsCreated() => true;
+    }
+
+    public sealed class Sprite : Object
+    {
+        public Texture2D texture { get; private set; }
+        public Rect rect { get; private set; }
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture, rect = rect, name = texture?.name ?? "" };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => Create(texture, rect, pivot);
+    }
+
+    public sealed class Font : Object
+    {
+        public string[] fontNames { get; private set; } = new string[0];
+        public static string[] GetOSInstalledFontNames() => new string[0];
+        public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new Font { name = fontname, fontNames = new[] { fontname } };
+        public static Font CreateDynamicFontFromOSFont(string[] fontnames, int size) => new Font { name = string.Join(",", fontnames), fontNames = fontnames };
+    }
+
+    public sealed class Shader : Object
+    {
+        public static Shader Find(string name) => new Shader { name = name };
+    }
+
+    public class Material : Object
+    {
+        private readonly Dictionary<string, object> _properties = new Dictionary<string, object>();
+        public Material(Shader shader) { this.shader = shader; }
+        public Material(Material source) { shader = source.shader; color = source.color; renderQueue = source.renderQueue; foreach (var p in source._properties) _properties[p.Key] = p.Value; }
+        public Shader shader { get; set; }
+        public Color color { get; set; } = Color.white;
+        public int renderQueue { get; set; }
+        public Texture mainTexture { get; set; }
+        public void SetColor(string name, Color c) => _properties[name] = c;
+        public Color GetColor(string name) => _properties.TryGetValue(name, out var v) ? (Color)v : Color.white;
+        public void SetFloat(string name, float f) => _properties[name] = f;
+        public float GetFloat(string name) => _properties.TryGetValue(name, out var v) ? (float)v : 0f;
+        public void SetInt(string name, int i) => _properties[name] = i;
+        public bool HasProperty(string name) => _properties.ContainsKey(name);
+        public void EnableKeyword(string k) { }
+        public void DisableKeyword(string k) { }
+    }
+
+    public class Renderer : Component
+    {
+        public bool enabled { get; set; } = true;
+        public Material material { get; set; }
+        public Material sharedMaterial { get => material; set => material = value; }
+        public Material[] materials { get; set; } = new Material[0];
+        public Material[] sharedMaterials { get => materials; set => materials = value; }
+        public Bounds bounds => new Bounds(transform.position, transform.lossyScale);
+        public bool shadowCastingMode { get; set; }
+        public bool receiveShadows { get; set; }
+    }
+
+    public sealed class MeshRenderer : Renderer { }
+    public class SkinnedMeshRenderer : Renderer { }
+    public sealed class Mesh : Object { }
+    public sealed class MeshFilter : Component { public Mesh mesh { get; set; } public Mesh sharedMesh { get; set; } }
+
+    public sealed class LineRenderer : Renderer
+    {
+        private Vector3[] _points = new Vector3[0];
+        public int positionCount { get => _points.Length; set => Array.Resize(ref _points, value); }
+        public bool useWorldSpace { get; set; } = true;
+        public bool loop { get; set; }
+        public float startWidth { get; set; }
+        public float endWidth { get; set; }
+        public float widthMultiplier { get; set; } = 1f;
+        public Color startColor { get; set; }
+        public Color endColor { get; set; }
+        public int numCapVertices { get; set; }
+        public int numCornerVertices { get; set; }
+        public void SetPosition(int index, Vector3 p) => _points[index] = p;
+        public Vector3 GetPosition(int index) => _points[index];
+        public void SetPositions(Vector3[] points) { _points = (Vector3[])points.Clone(); }
+    }
+
+    public sealed class Camera : Behaviour
+    {
+        public static Camera main => Host.AllObjects.SelectCamera();
+        public RenderTexture targetTexture { get; set; }
+        public CameraClearFlags clearFlags { get; set; }
+        public Color backgroundColor { get; set; }
+        public float fieldOfView { get; set; } = 60f;
+        public float nearClipPlane { get; set; } = 0.3f;
+        public float farClipPlane { get; set; } = 1000f;
+        public bool allowHDR { get; set; }
+        public bool allowMSAA { get; set; }
+        public int cullingMask { get; set; } = ~0;
+        public int renderCount { get; private set; }
+        /// <summary>Counts the render; nothing is drawn.</summary>
+        public void Render() => renderCount++;
+        public Vector3 WorldToScreenPoint(Vector3 p) => new Vector3(Screen.width / 2f, Screen.height / 2f, Vector3.Distance(p, transform.position));
+    }
+
+    internal static class CameraQuery
+    {
+        internal static Camera SelectCamera(this IEnumerable<GameObject> objects)
+        {
+            foreach (var go in objects)
+                if (go.activeInHierarchy && go.CompareTag("MainCamera") && go.GetComponent<Camera>() is Camera c && c.enabled) return c;
+            return null;
+        }
+    }
+}
