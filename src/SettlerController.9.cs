@@ -282,10 +282,6 @@ sealed partial class SettlerController:MonoBehaviour,Interactable,Hoverable{
         internal AppearanceColor(string name,float r,float g,float b) { this.Name=name;this.Value=new Vector3(r,g,b); }
     }
 
-    private sealed class GuardPatrolEntry {
-        internal Vector3 Position;internal string Prefab;internal long Creator;
-    }
-
     private sealed class SocialGroup {
         internal int Id;internal float StartedAt,EndsAt,NextLineAt;internal int Turn;
         internal readonly List<SettlerController> Members=new List<SettlerController>();
