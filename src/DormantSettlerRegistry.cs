@@ -97,7 +97,7 @@ namespace Hearthfolk
             foreach (ZDO zdo in Cached.Where(zdo =>
                 BelongsTo(zdo, hearth) &&
                 zdo.GetInt("hf_role", 0) == (int)SettlerRole.Follower &&
-                zdo.GetInt("hf_follower_mode", 0) == (int)FollowerMode.FollowPlayer &&
+                zdo.GetInt("hf_follower_mode", 0) == (int)FollowerMode.Following &&
                 zdo.GetLong("hf_follower_target", 0L) != 0L))
             {
                 long playerId = zdo.GetLong("hf_follower_target", 0L);

@@ -150,7 +150,7 @@ namespace Hearthfolk
         }
 
         // Walk the whole body, so attention and hauling progress on different axes.
-        internal void GoTo(Vector3 point, float stopDistance, bool run)
+        internal void GoTo(Vector3 point, float stopDistance = 1.2f, bool run = false)
         {
             this._facing = null;
             StandUpToMove();
@@ -164,7 +164,7 @@ namespace Hearthfolk
             ReleaseMealSeat();
         }
 
-        internal void Approach(GameObject target, float stopDistance, bool run)
+        internal void Approach(GameObject target, float stopDistance, bool run = false)
         {
             if (target == null) { Hold(); return; }
             Vector3 from = transform.position + Vector3.up * 1.05f;
@@ -181,7 +181,7 @@ namespace Hearthfolk
             _ai.MoveTo(_approachPoint, stopDistance, AllowCivilRun(run));
         }
 
-        internal void ApproachStorage(GameObject storage, bool run)
+        internal void ApproachStorage(GameObject storage, bool run = false)
         {
             if (storage == null) { Hold(); return; }
             if (TryFindStoragePost(storage, out Vector3 post))

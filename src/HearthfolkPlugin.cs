@@ -43,7 +43,7 @@ namespace Hearthfolk
         private void OnDestroy()
         {
             // Removes only this plugin's patches, those registered under its Harmony ID.
-            if (_harmony != null) _harmony.UnpatchSelf();
+            if (_harmony != null) _harmony.UnpatchAll(_harmony.Id);
         }
     }
 }

@@ -78,7 +78,7 @@ namespace Hearthfolk
                 return;
             }
 
-            GameObject converted = SettlerConversion.Convert(settler);
+            Humanoid converted = SettlerConversion.Convert(settler);
             if (converted == null)
             {
                 // The clone is destroyed when conversion fails, so a half-built settler is never

@@ -20,6 +20,10 @@ namespace Hearthfolk
 
         private sealed partial class CachedWeapon
         {
+            internal string sharedName;
+            internal string prefabName;
+            internal int quality;
+
             internal bool Matches(ItemDrop.ItemData item)
             {
                 // With no prefab name recorded, any stack sharing the item name matches; otherwise

@@ -19,8 +19,8 @@ namespace Hearthfolk
                 // Crouch-use toggles the follower: if it is following this player it is told to
                 // wait, otherwise it is told to follow, which also takes it from another player.
                 FollowerCommand command = FollowerTargetId == p.GetPlayerID() && CurrentFollowerMode == FollowerMode.Following
-                    ? FollowerCommand.Wait
-                    : FollowerCommand.Follow;
+                    ? FollowerCommand.WaitHere
+                    : FollowerCommand.FollowMe;
                 RequestFollowerCommand(p, command);
                 return true;
             }
@@ -63,7 +63,7 @@ namespace Hearthfolk
         /// Out-of-range stored values clamp into the enum. An invalid resident reports Returning.
         /// </summary>
         internal FollowerMode CurrentFollowerMode => Valid
-            ? (FollowerMode)Mathf.Clamp(_nview.GetZDO().GetInt("hf_follower_mode", 0), 0, (int)FollowerMode.Returning)
+            ? (FollowerMode)Mathf.Clamp(_nview.GetZDO().GetInt("hf_follower_mode", 0), 0, (int)FollowerMode.Waiting)
             : FollowerMode.Returning;
 
         internal WeaponMode CurrentWeaponMode
@@ -142,7 +142,7 @@ namespace Hearthfolk
         }
 
         internal FollowerCombatMode CurrentFollowerCombatMode => Valid
-            ? (FollowerCombatMode)Mathf.Clamp(_nview.GetZDO().GetInt("hf_follower_combat_mode", 0), 0, (int)FollowerCombatMode.Offensive)
+            ? (FollowerCombatMode)Mathf.Clamp(_nview.GetZDO().GetInt("hf_follower_combat_mode", 0), 0, (int)FollowerCombatMode.Passive)
             : FollowerCombatMode.Defensive;
         internal Vector3 FollowerWaitPosition => Valid ? _nview.GetZDO().GetVec3("hf_follower_wait_position", Position) : Position;
         internal Player FollowedPlayer => FollowerTargetId != 0L ? Player.GetPlayer(FollowerTargetId) : null;

@@ -154,7 +154,7 @@ namespace Hearthfolk
                     SetStatus("$hf_status_storage_unreachable");
                     return true;
                 }
-                ApproachStorage(storage.gameObject, publishIntention: true);
+                ApproachStorage(storage.gameObject, run: true);
                 if (_ai.PathBlocked)
                 {
                     _storageUnreachableUntil = Time.time + 6f;

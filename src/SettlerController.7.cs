@@ -136,7 +136,7 @@ namespace Hearthfolk
                     // happiness gained on waking.
                     if (SettlementAlertActive || IsGuardOnShift)
                     {
-                        CompleteSleep(day, wakeHappiness: false);
+                        CompleteSleep(day, morning: false);
                         return false;
                     }
                 }
@@ -146,7 +146,7 @@ namespace Hearthfolk
 
             // At daybreak, sleepers finish their night and gain wake happiness before breakfast is
             // considered.
-            if (requiresSleep) CompleteSleep(day, wakeHappiness: true);
+            if (requiresSleep) CompleteSleep(day, morning: true);
             else StopSleep();
 
             if (NeedsMeal(MealKind.Breakfast, day))

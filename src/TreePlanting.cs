@@ -114,7 +114,7 @@ namespace Hearthfolk
         /// the inventory.
         /// </summary>
         internal static IEnumerable<TreePlanting> CarriedOptions(Inventory inventory,
-            TreePlanting preferred)
+            TreePlanting preferred = null)
         {
             if (inventory == null) yield break;
             foreach (var planting in Options(preferred))

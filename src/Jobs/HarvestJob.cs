@@ -198,7 +198,7 @@ internal abstract class HarvestJob : ISettlerJob
         {
             s.Hold();
             // A failed pickup is blacklisted so the same drop is not retried forever.
-            if (!s.TryPickup(_dropTarget, addToInventory: false))
+            if (!s.TryPickup(_dropTarget, farmCargo: false))
             {
                 Diagnostics.Log(
                     $"Hearthfolk[{LogTag}]: pickup failed, blacklisting " +

@@ -238,8 +238,8 @@ internal sealed class LumberjackJob : ISettlerJob
         Vector3 aim = _target.ClosestPoint(s.Position);
         float dist = s.DistanceTo(aim);
         bool inRange = dist <= 3.5f;
-        s.GoTo(ApproachAim(inRange, aim), sprintBeyond: 2.3f,
-               far: !inRange);
+        s.GoTo(ApproachAim(inRange, aim), stopDistance: 2.3f,
+               run: !inRange);
         if (!inRange)
         {
             if (s.Ai.PathBlocked)
@@ -595,10 +595,10 @@ internal sealed class LumberjackJob : ISettlerJob
                              && (local == null
                                  || s.DistanceTo(drawer.Position)
                                  < s.DistanceTo(local.transform.position));
-            if (useDrawer ? !ItemDrawerBridge.CanReach(s, drawer!)
+            if (useDrawer ? !ItemDrawerBridge.CanReach(s, drawer!, 2.75f)
                 : !s.CanReachStorage(local!.gameObject))
             {
-                if (useDrawer) s.Approach(drawer!.GameObject, 1.2f, sprintBeyond: true);
+                if (useDrawer) s.Approach(drawer!.GameObject, 1.2f, run: true);
                 else s.ApproachStorage(local!.gameObject);
                 if (s.Ai.PathBlocked)
                 {

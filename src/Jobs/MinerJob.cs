@@ -151,8 +151,8 @@ internal sealed class MinerJob : ISettlerJob
         float dist = s.DistanceTo(aim);
         bool inRange = dist <= 3.5f;
 
-        s.GoTo(ApproachAim(inRange, aim), sprintBeyond: 2.3f,
-               far: !inRange);
+        s.GoTo(ApproachAim(inRange, aim), stopDistance: 2.3f,
+               run: !inRange);
         if (!inRange)
         {
             if (s.Ai.PathBlocked)
@@ -190,7 +190,7 @@ internal sealed class MinerJob : ISettlerJob
             }
 
             _healthBeforeSwing = _target.ReadHealth();
-            s.FaceAndSwing(aim, isChopping: false);
+            s.FaceAndSwing(aim, allowTerrainHit: false);
             s.SpendDurability(pick);
             _swingPending = true;
             Diagnostics.Log($"Hearthfolk[mine]: swing {(_target.IsVein ? "VEIN" : "boulder")} dist={dist:0.0} hp={_healthBeforeSwing:0.0}");

@@ -9,3 +9,7 @@ public struct Vector2i { public int x, y; public Vector2i(int x, int y) { this.x
 public interface Hoverable { string GetHoverText(); string GetHoverName(); }
 
 public interface Interactable { bool Interact(Humanoid user, bool hold, bool alt); bool UseItem(Humanoid user, ItemDrop.ItemData item); }
+
+public enum GlobalKeys { NoBuildCost }
+
+public interface IMonoUpdater { }

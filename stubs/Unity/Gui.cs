@@ -20,6 +20,8 @@ namespace UnityEngine
         private static readonly HashSet<KeyCode> Held = new HashSet<KeyCode>();
         private static readonly HashSet<KeyCode> Pressed = new HashSet<KeyCode>();
         private static readonly HashSet<KeyCode> PressedThisFrame = new HashSet<KeyCode>();
+        private static readonly HashSet<KeyCode> Released = new HashSet<KeyCode>();
+        private static readonly HashSet<KeyCode> ReleasedThisFrame = new HashSet<KeyCode>();
         private static readonly List<string> Clicks = new List<string>();
         private static readonly List<string> ClicksThisFrame = new List<string>();
         private static readonly Queue<string> Texts = new Queue<string>();
@@ -27,13 +29,14 @@ namespace UnityEngine
         public static Vector3 mousePosition { get; set; }
         public static bool GetKey(KeyCode key) => Held.Contains(key) || PressedThisFrame.Contains(key);
         public static bool GetKeyDown(KeyCode key) => PressedThisFrame.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => false;
-        public static bool GetMouseButton(int button) => false;
-        public static bool GetMouseButtonDown(int button) => false;
-        public static bool GetMouseButtonUp(int button) => false;
+        public static bool GetKeyUp(KeyCode key) => ReleasedThisFrame.Contains(key);
+        // Mouse buttons are the keys Mouse0, Mouse1, Mouse2.
+        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
+        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
+        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
 
         internal static void Hold(KeyCode key) => Held.Add(key);
-        internal static void Release(KeyCode key) => Held.Remove(key);
+        internal static void Release(KeyCode key) { if (Held.Remove(key)) Released.Add(key); }
         internal static void Press(KeyCode key) => Pressed.Add(key);
         internal static void QueueClick(string text) => Clicks.Add(text);
         internal static void QueueText(string text) => Texts.Enqueue(text);
@@ -43,6 +46,9 @@ namespace UnityEngine
             PressedThisFrame.Clear();
             PressedThisFrame.UnionWith(Pressed);
             Pressed.Clear();
+            ReleasedThisFrame.Clear();
+            ReleasedThisFrame.UnionWith(Released);
+            Released.Clear();
         }
 
         internal static void BeginGui()
@@ -56,6 +62,7 @@ namespace UnityEngine
         {
             ClicksThisFrame.Clear();
             PressedThisFrame.Clear();
+            ReleasedThisFrame.Clear();
         }
 
         internal static bool TakeClick(string text)
@@ -71,7 +78,8 @@ namespace UnityEngine
 
         internal static void Clear()
         {
-            Held.Clear(); Pressed.Clear(); PressedThisFrame.Clear(); Clicks.Clear(); ClicksThisFrame.Clear(); Texts.Clear();
+            Held.Clear(); Pressed.Clear(); PressedThisFrame.Clear(); Released.Clear(); ReleasedThisFrame.Clear();
+            Clicks.Clear(); ClicksThisFrame.Clear(); Texts.Clear();
         }
     }
 
@@ -96,15 +104,19 @@ namespace UnityEngine
 
     public sealed class Event
     {
+        private EventType _type = EventType.Repaint, _rawType = EventType.Repaint;
         public static Event current { get; } = new Event();
-        public EventType type { get; set; } = EventType.Repaint;
+        public EventType type { get => _type; set => _type = _rawType = value; }
+        /// <summary>The type as set, even after Use.</summary>
+        public EventType rawType => _rawType;
+        public Vector2 delta { get; set; }
         public Vector2 mousePosition { get; set; }
         public KeyCode keyCode { get; set; }
         public int button { get; set; }
         public bool alt => Input.GetKey(KeyCode.LeftAlt) || Input.GetKey(KeyCode.RightAlt);
         public bool control => Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl);
         public bool shift => Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift);
-        public void Use() => type = EventType.Used;
+        public void Use() => _type = EventType.Used;
     }
 
     public sealed class RectOffset

@@ -317,6 +317,7 @@ namespace UnityEngine
 
         /// <summary>Holds a key down until Release.</summary>
         public static void Hold(KeyCode key) => Input.Hold(key);
+        /// <summary>Lets a held key go: GetKeyUp (GetMouseButtonUp for Mouse0..2) answers true in the next frame.</summary>
         public static void Release(KeyCode key) => Input.Release(key);
         /// <summary>Presses a key for the next frame: GetKeyDown answers true once.</summary>
         public static void Press(KeyCode key) => Input.Press(key);

@@ -1,5 +1,6 @@
-// Plain stand-in for Unity's math types (vectors, rotations, colours, rects), written from Hearthfolk's calls.
+// Plain stand-in for Unity's math types (vectors, rotations, colours, rects, curves), written from Hearthfolk's calls.
 using System;
+using System.Linq;
 
 namespace UnityEngine
 {
@@ -12,6 +13,7 @@ namespace UnityEngine
         public float magnitude => (float)Math.Sqrt(x * x + y * y);
         public float sqrMagnitude => x * x + y * y;
         public Vector2 normalized { get { float m = magnitude; return m > 1e-5f ? new Vector2(x / m, y / m) : zero; } }
+        public void Normalize() { this = normalized; }
         public static Vector2 Lerp(Vector2 a, Vector2 b, float t) { t = Mathf.Clamp01(t); return a + (b - a) * t; }
         public static Vector2 ClampMagnitude(Vector2 v, float max) => v.sqrMagnitude > max * max ? v.normalized * max : v;
         public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
@@ -28,6 +30,13 @@ namespace UnityEngine
         public override bool Equals(object o) => o is Vector2 v && v == this;
         public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2);
         public override string ToString() => $"({x:F2}, {y:F2})";
+    }
+
+    public struct Vector2Int
+    {
+        public int x, y;
+        public Vector2Int(int x, int y) { this.x = x; this.y = y; }
+        public override string ToString() => $"({x}, {y})";
     }
 
     public struct Vector3
@@ -272,6 +281,32 @@ namespace UnityEngine
         public bool Contains(Vector3 p) => p.x >= min.x && p.x <= max.x && p.y >= min.y && p.y <= max.y && p.z >= min.z && p.z <= max.z;
         public Vector3 ClosestPoint(Vector3 p) => Vector3.Max(min, Vector3.Min(max, p));
         public float SqrDistance(Vector3 p) => (ClosestPoint(p) - p).sqrMagnitude;
+    }
+
+    public struct Keyframe
+    {
+        public float time, value;
+        public Keyframe(float time, float value) { this.time = time; this.value = value; }
+    }
+
+    /// <summary>Keys joined by straight lines, held flat before the first and after the last.</summary>
+    public class AnimationCurve
+    {
+        public Keyframe[] keys;
+        public AnimationCurve(params Keyframe[] keys) { this.keys = keys ?? new Keyframe[0]; }
+        public float Evaluate(float time)
+        {
+            if (keys.Length == 0) return 0f;
+            var sorted = keys.OrderBy(k => k.time).ToArray();
+            if (time <= sorted[0].time) return sorted[0].value;
+            for (int i = 1; i < sorted.Length; i++)
+                if (time <= sorted[i].time)
+                {
+                    var a = sorted[i - 1]; var b = sorted[i];
+                    return b.time > a.time ? Mathf.Lerp(a.value, b.value, (time - a.time) / (b.time - a.time)) : b.value;
+                }
+            return sorted[sorted.Length - 1].value;
+        }
     }
 
     public static class Mathf

@@ -1,4 +1,4 @@
-// Plain stand-in for Unity's object model (Object, GameObject, Component, Transform, MonoBehaviour), written from Hearthfolk's calls.
+// Plain stand-in for Unity's object model (Object, GameObject, Component, Transform, RectTransform, MonoBehaviour), written from Hearthfolk's calls.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -18,7 +18,7 @@ namespace UnityEngine
 
     public enum FindObjectsSortMode { None, InstanceID }
     public enum FindObjectsInactive { Exclude, Include }
-    public enum HideFlags { None = 0, HideAndDontSave = 61 }
+    public enum HideFlags { None = 0, DontSave = 52, HideAndDontSave = 61 }
     public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
 
     public class Object
@@ -137,6 +137,12 @@ namespace UnityEngine
             }
             return default;
         }
+        public Component GetComponentInParent(Type type)
+        {
+            for (var t = _transform; t != null; t = t.parent)
+                if (t.gameObject.activeInHierarchy && t.gameObject.GetComponent(type) is Component c) return c;
+            return null;
+        }
         public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
         public T[] GetComponentsInParent<T>(bool includeInactive)
         {
@@ -181,6 +187,7 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>(bool includeInactive) => m_gameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => m_gameObject.GetComponentInParent<T>();
         public T GetComponentInParent<T>(bool includeInactive) => m_gameObject.GetComponentInParent<T>(includeInactive);
+        public Component GetComponentInParent(Type type) => m_gameObject.GetComponentInParent(type);
         public T[] GetComponentsInParent<T>() => m_gameObject.GetComponentsInParent<T>();
         public T[] GetComponentsInParent<T>(bool includeInactive) => m_gameObject.GetComponentsInParent<T>(includeInactive);
     }
@@ -272,6 +279,7 @@ namespace UnityEngine
             return new Vector3(Div(local.x, s.x), Div(local.y, s.y), Div(local.z, s.z));
         }
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
+        public Vector3 TransformVector(Vector3 v) => rotation * Vector3.Scale(lossyScale, v);
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
         public void LookAt(Vector3 target) { var d = target - position; if (d.sqrMagnitude > 1e-9f) rotation = Quaternion.LookRotation(d); }
@@ -290,6 +298,24 @@ namespace UnityEngine
             return t;
         }
         public bool IsChildOf(Transform p) { for (var t = this; t != null; t = t._parent) if (t == p) return true; return false; }
+    }
+
+    /// <summary>A UI rectangle of sizeDelta around its pivot, placed by its game object's transform.</summary>
+    public sealed class RectTransform : Component
+    {
+        public Vector2 sizeDelta { get; set; }
+        public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
+        public Rect rect => new Rect(-pivot.x * sizeDelta.x, -pivot.y * sizeDelta.y, sizeDelta.x, sizeDelta.y);
+
+        /// <summary>Bottom-left, top-left, top-right, bottom-right, in world space.</summary>
+        public void GetWorldCorners(Vector3[] corners)
+        {
+            var r = rect;
+            corners[0] = transform.TransformPoint(new Vector3(r.xMin, r.yMin, 0f));
+            corners[1] = transform.TransformPoint(new Vector3(r.xMin, r.yMax, 0f));
+            corners[2] = transform.TransformPoint(new Vector3(r.xMax, r.yMax, 0f));
+            corners[3] = transform.TransformPoint(new Vector3(r.xMax, r.yMin, 0f));
+        }
     }
 
     public static class Time

@@ -55,6 +55,7 @@ namespace UnityEngine
     public sealed class Rigidbody : Component
     {
         public Vector3 velocity { get; set; }
+        public Vector3 linearVelocity { get => velocity; set => velocity = value; }
         public Vector3 angularVelocity { get; set; }
         public bool isKinematic { get; set; }
         public bool useGravity { get; set; } = true;
@@ -121,6 +122,8 @@ namespace UnityEngine
     {
         public Mesh sharedMesh;
         public bool convex;
+        public override Bounds bounds => sharedMesh != null && sharedMesh.vertices.Length > 0
+            ? LocalBox(sharedMesh.bounds.center, sharedMesh.bounds.size) : base.bounds;
     }
 
     public struct Ray

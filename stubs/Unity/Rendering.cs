@@ -1,4 +1,4 @@
-// Plain stand-in for Unity's rendering types (textures, fonts, materials, renderers, cameras), written from Hearthfolk's calls.
+// Plain stand-in for Unity's rendering types (textures, fonts, materials, meshes, renderers, lights, animators, cameras), written from Hearthfolk's calls.
 // Nothing is drawn: each keeps what is set on it.
 using System;
 using System.Collections.Generic;
@@ -10,6 +10,11 @@ namespace UnityEngine
     public enum FilterMode { Point, Bilinear, Trilinear }
     public enum TextureWrapMode { Repeat, Clamp }
     public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
+    public enum LineAlignment { View, TransformZ }
+    public enum LineTextureMode { Stretch, Tile, DistributePerSegment, RepeatPerSegment }
+    public enum LightType { Spot, Directional, Point }
+    public enum LightShadows { None, Hard, Soft }
+    public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
 
     public class Texture : Object
     {
@@ -57,6 +62,7 @@ namespace UnityEngine
     {
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
+        public Rect textureRect => rect;
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture, rect = rect, name = texture?.name ?? "" };
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => Create(texture, rect, pivot);
     }
@@ -88,6 +94,7 @@ namespace UnityEngine
         public void SetFloat(string name, float f) => _properties[name] = f;
         public float GetFloat(string name) => _properties.TryGetValue(name, out var v) ? (float)v : 0f;
         public void SetInt(string name, int i) => _properties[name] = i;
+        public void SetTexture(string name, Texture t) => _properties[name] = t;
         public bool HasProperty(string name) => _properties.ContainsKey(name);
         public void EnableKeyword(string k) { }
         public void DisableKeyword(string k) { }
@@ -101,13 +108,28 @@ namespace UnityEngine
         public Material[] materials { get; set; } = new Material[0];
         public Material[] sharedMaterials { get => materials; set => materials = value; }
         public Bounds bounds => new Bounds(transform.position, transform.lossyScale);
-        public bool shadowCastingMode { get; set; }
+        public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
         public bool receiveShadows { get; set; }
     }
 
     public sealed class MeshRenderer : Renderer { }
     public class SkinnedMeshRenderer : Renderer { }
-    public sealed class Mesh : Object { }
+    public sealed class Mesh : Object
+    {
+        public Vector3[] vertices { get; set; } = new Vector3[0];
+        public Vector3[] normals { get; set; } = new Vector3[0];
+        public Vector2[] uv { get; set; } = new Vector2[0];
+        public int[] triangles { get; set; } = new int[0];
+        public Bounds bounds { get; set; }
+        public void RecalculateBounds()
+        {
+            if (vertices.Length == 0) { bounds = default; return; }
+            var b = new Bounds(vertices[0], Vector3.zero);
+            foreach (var v in vertices) b.Encapsulate(v);
+            bounds = b;
+        }
+        public void RecalculateTangents() { }
+    }
     public sealed class MeshFilter : Component { public Mesh mesh { get; set; } public Mesh sharedMesh { get; set; } }
 
     public sealed class LineRenderer : Renderer
@@ -123,6 +145,8 @@ namespace UnityEngine
         public Color endColor { get; set; }
         public int numCapVertices { get; set; }
         public int numCornerVertices { get; set; }
+        public LineAlignment alignment { get; set; }
+        public LineTextureMode textureMode { get; set; }
         public void SetPosition(int index, Vector3 p) => _points[index] = p;
         public Vector3 GetPosition(int index) => _points[index];
         public void SetPositions(Vector3[] points) { _points = (Vector3[])points.Clone(); }
@@ -146,6 +170,20 @@ namespace UnityEngine
         public Vector3 WorldToScreenPoint(Vector3 p) => new Vector3(Screen.width / 2f, Screen.height / 2f, Vector3.Distance(p, transform.position));
     }
 
+    public sealed class Light : Behaviour
+    {
+        public LightType type { get; set; } = LightType.Point;
+        public Color color { get; set; } = Color.white;
+        public float intensity { get; set; } = 1f;
+        public float range { get; set; } = 10f;
+        public LightShadows shadows { get; set; }
+    }
+
+    public sealed class Animator : Behaviour
+    {
+        public AnimatorCullingMode cullingMode { get; set; }
+    }
+
     internal static class CameraQuery
     {
         internal static Camera SelectCamera(this IEnumerable<GameObject> objects)
@@ -155,4 +193,9 @@ namespace UnityEngine
             return null;
         }
     }
+}
+
+namespace UnityEngine.Rendering
+{
+    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
 }

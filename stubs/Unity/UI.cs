@@ -1,5 +1,5 @@
 // Plain stand-in for Unity's UI namespace, written from Hearthfolk's calls.
 namespace UnityEngine.UI
 {
-    internal static class Namespace { }
+    public class Image : MonoBehaviour { }
 }
