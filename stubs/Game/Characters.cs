@@ -346,7 +346,12 @@ public class Player : Humanoid
         return best;
     }
 
-    public void SetPlayerID(long playerID, string name) { m_playerID = playerID; m_playerName = name ?? ""; }
+    public void SetPlayerID(long playerID, string name)
+    {
+        m_playerID = playerID;
+        m_playerName = name ?? "";
+        m_nview?.GetZDO()?.Set(ZDOVars.s_playerID, playerID);
+    }
     public long GetPlayerID() => m_playerID;
     public string GetPlayerName() => m_playerName;
     public override bool IsPlayer() => true;

@@ -21,13 +21,23 @@ public class Localization
     public LRUCache<string> m_cache = new LRUCache<string>();
     private string _language = "English";
 
+    private readonly Dictionary<string, string> m_gameWords = new Dictionary<string, string>();
+
     public string GetSelectedLanguage() => _language;
+
+    /// <summary>The game's own word, kept across a rebuilt word list.</summary>
+    public void AddGameWord(string key, string value)
+    {
+        m_gameWords[key] = value;
+        AddWord(key, value);
+    }
 
     /// <summary>The game's language menu: the word list is rebuilt and the change announced.</summary>
     public void SetLanguage(string language)
     {
         _language = language;
         m_translations.Clear();
+        foreach (var pair in m_gameWords) m_translations[pair.Key] = pair.Value;
         m_cache.EvictAll();
         OnLanguageChange?.Invoke();
     }
