@@ -42,6 +42,36 @@ public abstract class WorldTest : IDisposable
 
     protected static void Run(float seconds, float frame = 0.1f) => Host.RunSeconds(seconds, frame);
 
+    /// <summary>Puts items of the named prefab into an inventory, as a player hands them over.</summary>
+    protected static void Give(Inventory inventory, string prefab, int amount)
+    {
+        var item = ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.Clone();
+        item.m_stack = amount;
+        Assert.True(inventory.AddItem(item));
+    }
+
+    /// <summary>The player builds the Exiles' Hearth and uses it: the hearth panel opens.</summary>
+    private protected static ExilesHearth FoundSettlement(Vector3 position)
+    {
+        var hearth = Build("piece_hf_exiles_hearth", position).GetComponent<ExilesHearth>();
+        Host.RunFrames(1, 0.1f);
+        Assert.True(hearth.Interact(Player, false, false));
+        Host.RunFrames(1, 0.1f);
+        return hearth;
+    }
+
+    protected static string Text(string key, params object[] args) => string.Format(Localization.instance.Localize(key), args);
+
+    /// <summary>Clicks Recruit on the open hearth panel, paying the coins it asks for.</summary>
+    private protected static SettlerController Recruit(ExilesHearth hearth)
+    {
+        var before = new HashSet<SettlerController>(UnityEngine.Object.FindObjectsByType<SettlerController>(FindObjectsSortMode.None));
+        Give(Player.GetInventory(), "Coins", hearth.RecruitCost);
+        Host.Click(Text("$hf_panel_recruit", hearth.RecruitCost));
+        Host.RunFrames(2, 0.1f);
+        return UnityEngine.Object.FindObjectsByType<SettlerController>(FindObjectsSortMode.None).Single(s => !before.Contains(s));
+    }
+
     public void Dispose()
     {
         Jotunn.Logger.Logged -= Record;
