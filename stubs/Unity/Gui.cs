@@ -22,8 +22,8 @@ namespace UnityEngine
         private static readonly HashSet<KeyCode> PressedThisFrame = new HashSet<KeyCode>();
         private static readonly HashSet<KeyCode> Released = new HashSet<KeyCode>();
         private static readonly HashSet<KeyCode> ReleasedThisFrame = new HashSet<KeyCode>();
-        private static readonly List<string> Clicks = new List<string>();
-        private static readonly List<string> ClicksThisFrame = new List<string>();
+        private static readonly List<Func<string, bool>> Clicks = new List<Func<string, bool>>();
+        private static readonly List<Func<string, bool>> ClicksThisFrame = new List<Func<string, bool>>();
         private static readonly Queue<string> Texts = new Queue<string>();
 
         public static Vector3 mousePosition { get; set; }
@@ -38,7 +38,7 @@ namespace UnityEngine
         internal static void Hold(KeyCode key) => Held.Add(key);
         internal static void Release(KeyCode key) { if (Held.Remove(key)) Released.Add(key); }
         internal static void Press(KeyCode key) => Pressed.Add(key);
-        internal static void QueueClick(string text) => Clicks.Add(text);
+        internal static void QueueClick(Func<string, bool> control) => Clicks.Add(control);
         internal static void QueueText(string text) => Texts.Enqueue(text);
 
         internal static void BeginFrame()
@@ -68,7 +68,7 @@ namespace UnityEngine
         internal static bool TakeClick(string text)
         {
             if (text == null || !GUI.enabled) return false;
-            int i = ClicksThisFrame.IndexOf(text);
+            int i = ClicksThisFrame.FindIndex(control => control(text));
             if (i < 0) return false;
             ClicksThisFrame.RemoveAt(i);
             return true;

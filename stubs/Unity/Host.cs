@@ -322,7 +322,9 @@ namespace UnityEngine
         /// <summary>Presses a key for the next frame: GetKeyDown answers true once.</summary>
         public static void Press(KeyCode key) => Input.Press(key);
         /// <summary>Queues a click on the GUI control whose text is this: during the next OnGUI it returns true once.</summary>
-        public static void Click(string text) => Input.QueueClick(text);
+        public static void Click(string text) => Input.QueueClick(control => control == text);
+        /// <summary>Queues a click on the first GUI control whose text matches, such as a card that starts with a name.</summary>
+        public static void ClickWhere(Func<string, bool> match) => Input.QueueClick(match);
         /// <summary>Queues a text that the next TextField returns.</summary>
         public static void TypeText(string text) => Input.QueueText(text);
 
