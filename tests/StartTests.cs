@@ -54,7 +54,7 @@ public class StartTests : WorldTest
         File.Copy(typeof(HearthfolkPlugin).Assembly.Location, copy);
         var assembly = new AssemblyLoadContext("no-lang", true).LoadFromAssemblyPath(copy);
         var localization = assembly.GetType("Hearthfolk.HearthfolkLocalization");
-        localization.GetMethod("Register", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
+        localization.GetMethod("LoadAll", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
 
         Assert.Contains(Log, line => line.Contains("using the copy embedded in the assembly"));
         Assert.Contains(Log, line => line.Contains("1 languages loaded"));
