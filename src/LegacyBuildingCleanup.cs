@@ -11,7 +11,7 @@ namespace Hearthfolk
         /// Only takes effect if set before Start runs, because removal is first attempted from
         /// Start.
         /// </summary>
-        internal bool RefundOnRemoval;
+        [SerializeField] internal bool RefundOnRemoval;
 
         private static readonly string[] WorkerKeys =
         {
