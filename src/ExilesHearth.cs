@@ -1232,13 +1232,14 @@ namespace Hearthfolk
         }
 
         /// <summary>
-        /// The chest must be within the work radius of the nearest matching hearth, using a 20 m
-        /// minimum. For example, a work radius of 10 still allows 20 m.
+        /// The chest must be within the work radius of the nearest hearth the requester may manage,
+        /// using a 20 m minimum. For example, a work radius of 10 still allows 20 m.
         /// </summary>
         private static ExilesHearth IntakeHearthWithinRange(Container container, long ownerId)
         {
             if (container == null) return null;
-            ExilesHearth hearth = NearestTo(container.transform.position, ownerId);
+            ExilesHearth hearth = Instances.Where(h => h != null && h._nview != null && h._nview.IsValid() && h.CanManage(ownerId))
+                .OrderBy(h => Vector3.Distance(h.transform.position, container.transform.position)).FirstOrDefault();
             float radius = Mathf.Max(20f,
                 HfConfig.WorkRadius != null ? HfConfig.WorkRadius.Value : 30f);
             return hearth != null && Vector3.Distance(hearth.transform.position, container.transform.position) <= radius

@@ -75,6 +75,9 @@ public abstract class WorldTest : IDisposable
     public void Dispose()
     {
         Jotunn.Logger.Logged -= Record;
+        // Escape closes whatever panel the test left open, as a player leaving would.
+        Host.Press(KeyCode.Escape);
+        Host.RunFrames(1, 0.1f);
         foreach (var go in Host.AllObjects.Where(g => g.transform.parent == null && !_before.Contains(g)).ToList())
             UnityEngine.Object.Destroy(go);
         Host.RunFrames(1, 0.1f);
