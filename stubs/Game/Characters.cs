@@ -637,6 +637,13 @@ public class Attack
         m_attackDrawPercentage = attackDrawPercentage;
         m_ammoItem = character != null ? character.m_ammoItem : null;
         if (!string.IsNullOrEmpty(m_attackAnimation)) (zanim as ZSyncAnimation)?.SetTrigger(m_attackAnimation);
+        // A shooting attack releases its projectile (the ammo's, if it has one) from the spawn point along the aim.
+        var projectile = m_ammoItem?.m_shared.m_attack?.m_attackProjectile ?? m_attackProjectile;
+        if (projectile != null)
+        {
+            GetProjectileSpawnPoint(out var spawnPoint, out var aimDir);
+            UnityEngine.Object.Instantiate(projectile, spawnPoint, Quaternion.LookRotation(aimDir));
+        }
         return true;
     }
 

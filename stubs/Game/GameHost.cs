@@ -17,6 +17,7 @@ public static class GameHost
         { "item_coins", "Coins" }, { "item_wood", "Wood" }, { "item_stone", "Stone" }, { "item_finewood", "Fine wood" },
         { "item_hammer", "Hammer" }, { "item_cultivator", "Cultivator" }, { "item_coal", "Coal" }, { "item_resin", "Resin" },
         { "item_leatherscraps", "Leather scraps" }, { "item_deerhide", "Deer hide" },
+        { "item_meat_cooked", "Cooked meat" }, { "item_raspberries", "Raspberries" },
     };
 
     /// <summary>Brings up the game's singletons and fills ZNetScene and ObjectDB, as the game does before a world loads.</summary>
@@ -35,7 +36,6 @@ public static class GameHost
         Main.AddComponent<Minimap>();
         Main.AddComponent<MessageHud>();
         Main.AddComponent<Chat>();
-        Main.AddComponent<InventoryGui>();
         var prefabs = new GameObject("_GamePrefabs");
         prefabs.SetActive(false);
         s_prefabs = prefabs.transform;
@@ -44,8 +44,32 @@ public static class GameHost
                      ("LeatherScraps", "$item_leatherscraps"), ("DeerHide", "$item_deerhide"), ("FineWood", "$item_finewood") })
             Item(name, token, ItemType.Material, 50);
         Item("Coins", "$item_coins", ItemType.Material, 999);
+        Item("CookedMeat", "$item_meat_cooked", ItemType.Consumable, 20, s => { s.m_food = 30f; s.m_foodStamina = 10f; });
+        Item("Raspberry", "$item_raspberries", ItemType.Consumable, 50, s => { s.m_food = 7f; s.m_foodStamina = 20f; });
         Item("Hammer", "$item_hammer", ItemType.Tool, 1, s => s.m_buildPieces = Child(s_prefabs.gameObject, "_HammerPieceTable").AddComponent<PieceTable>());
         Item("Cultivator", "$item_cultivator", ItemType.Tool, 1, s => s.m_buildPieces = Child(s_prefabs.gameObject, "_CultivatorPieceTable").AddComponent<PieceTable>());
+        Item("RawMeat", "$item_meat_raw", ItemType.Material, 50);
+        // An arrow carries the projectile the bow releases; the bow is drawn before it shoots.
+        var arrow = Prefab("bow_projectile", "Default");
+        arrow.AddComponent<Projectile>().m_gravity = 5f;
+        Item("ArrowWood", "$item_arrow_wood", ItemType.Ammo, 100, s => { s.m_ammoType = "$ammo_arrows"; s.m_attack.m_attackProjectile = arrow; s.m_attack.m_projectileVel = 30f; });
+        Item("Bow", "$item_bow", ItemType.Bow, 1, s => { s.m_ammoType = "$ammo_arrows"; s.m_attack.m_bowDraw = true; s.m_aiAttackRange = 20f; s.m_damages.m_pierce = 22f; });
+        // A sword, a shield and a leather chest piece.
+        Item("SwordBronze", "$item_sword_bronze", ItemType.OneHandedWeapon, 1, s => { s.m_damages.m_slash = 35f; s.m_useDurability = true; });
+        Item("ShieldWood", "$item_shield_wood", ItemType.Shield, 1);
+        Item("ArmorLeatherChest", "$item_chest_leather", ItemType.Chest, 1, s => s.m_armor = 10f);
+        // A forest creature that goes for players and their settlers.
+        var greydwarf = Prefab("Greydwarf", "character");
+        greydwarf.AddComponent<Rigidbody>();
+        greydwarf.AddComponent<CapsuleCollider>().center = Vector3.up;
+        var greydwarfBody = greydwarf.AddComponent<Humanoid>();
+        greydwarfBody.m_name = "$enemy_greydwarf";
+        greydwarfBody.m_faction = Character.Faction.ForestMonsters;
+        greydwarfBody.m_health = 40f;
+        greydwarf.AddComponent<MonsterAI>();
+        // The hair and beard styles a character's look is chosen from.
+        foreach (var name in new[] { "HairNone", "Hair1", "Hair2", "Hair3", "BeardNone", "Beard1", "Beard2" })
+            Item(name, "$customization_" + name.ToLowerInvariant(), ItemType.Customization, 1);
 
         var player = Prefab("Player", "character");
         player.AddComponent<Rigidbody>();
@@ -71,6 +95,11 @@ public static class GameHost
         for (int i = 1; i <= 9; i++) Piece("piece_banner0" + i, new Vector3(1f, 2f, 0.1f));
         var bed = Piece("bed", new Vector3(1f, 0.5f, 2f));
         bed.AddComponent<Bed>().m_spawnPoint = Child(bed, "spawnpoint").transform;
+        Piece("wood_door", new Vector3(1.6f, 2.2f, 0.2f)).AddComponent<Door>();
+        var chair = Piece("piece_chair", new Vector3(0.6f, 0.5f, 0.6f));
+        var seat = Child(chair, "attachpoint");
+        seat.transform.localPosition = new Vector3(0f, 0.5f, 0f);
+        chair.AddComponent<Chair>().m_attachPoint = seat.transform;
         var chest = Piece("piece_chest_wood", new Vector3(1.2f, 0.8f, 0.8f)).AddComponent<Container>();
         chest.m_name = "$piece_chestwood";
         chest.m_width = 5;
@@ -82,16 +111,74 @@ public static class GameHost
         grave.m_width = 8;
         grave.m_height = 4;
         tombstone.AddComponent<TombStone>();
+
+        // Axes, and the beech and birch trees: a tree falls into its stub, its log and its drops; a log and a stub
+        // break into wood; the Cultivator plants the beech sapling from beech seeds.
+        Item("AxeStone", "$item_axe_stone", ItemType.OneHandedWeapon, 1, s => Axe(s, 20f, 0));
+        Item("AxeBronze", "$item_axe_bronze", ItemType.OneHandedWeapon, 1, s => Axe(s, 40f, 2));
+        Item("BeechSeeds", "$item_beech_seeds", ItemType.Material, 100);
+        var wood = ObjectDB.instance.GetItemPrefab("Wood");
+        var beechStub = Solid(Prefab("Beech_Stub", "static_solid"), new Vector3(0.8f, 1f, 0.8f)).AddComponent<Destructible>();
+        beechStub.m_health = 40f;
+        beechStub.m_dropWhenDestroyed.AddRange(new[] { wood, wood });
+        var beechLog = Solid(Prefab("beech_log", "static_solid"), new Vector3(0.8f, 0.8f, 6f)).AddComponent<TreeLog>();
+        beechLog.m_health = 60f;
+        beechLog.m_dropWhenDestroyed.AddRange(new[] { wood, wood, wood, wood });
+        var beech = Solid(Prefab("Beech1", "static_solid"), new Vector3(0.8f, 8f, 0.8f)).AddComponent<TreeBase>();
+        beech.m_health = 60f;
+        beech.m_logPrefab = beechLog.gameObject;
+        beech.m_stubPrefab = beechStub.gameObject;
+        beech.m_dropWhenDestroyed.Add(ObjectDB.instance.GetItemPrefab("BeechSeeds"));
+        var birch = Solid(Prefab("Birch1", "static_solid"), new Vector3(0.8f, 9f, 0.8f)).AddComponent<TreeBase>();
+        birch.m_health = 80f;
+        birch.m_minToolTier = 2;
+        birch.m_dropWhenDestroyed.Add(ObjectDB.instance.GetItemPrefab("FineWood"));
+        var sapling = Solid(Prefab("Beech_Sapling", "piece_nonsolid"), new Vector3(0.3f, 0.5f, 0.3f));
+        sapling.AddComponent<Piece>().m_resources = new[] { new Piece.Requirement { m_resItem = ObjectDB.instance.GetItemPrefab("BeechSeeds").GetComponent<ItemDrop>(), m_amount = 1 } };
+        var plant = sapling.AddComponent<Plant>();
+        plant.m_grownPrefabs = new[] { beech.gameObject };
+        plant.m_growTime = 3000f;
+        plant.m_growRadius = 2f;
+        plant.m_needCultivatedGround = true;
+        ObjectDB.instance.GetItemPrefab("Cultivator").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces.Add(sapling);
+
+        // Carrots: the Cultivator plants a carrot sapling from carrot seeds; it grows into a pickable carrot.
+        Item("CarrotSeeds", "$item_carrotseeds", ItemType.Material, 100);
+        Item("Carrot", "$item_carrot", ItemType.Consumable, 50);
+        var carrot = Solid(Prefab("Pickable_Carrot", "piece_nonsolid"), new Vector3(0.3f, 0.5f, 0.3f)).AddComponent<Pickable>();
+        carrot.m_itemPrefab = ObjectDB.instance.GetItemPrefab("Carrot");
+        var carrotSapling = Solid(Prefab("sapling_carrot", "piece_nonsolid"), new Vector3(0.3f, 0.3f, 0.3f));
+        carrotSapling.AddComponent<Piece>().m_resources = new[] { new Piece.Requirement { m_resItem = ObjectDB.instance.GetItemPrefab("CarrotSeeds").GetComponent<ItemDrop>(), m_amount = 1 } };
+        var carrotPlant = carrotSapling.AddComponent<Plant>();
+        carrotPlant.m_grownPrefabs = new[] { carrot.gameObject };
+        carrotPlant.m_growTime = 3000f;
+        carrotPlant.m_growRadius = 0.5f;
+        carrotPlant.m_needCultivatedGround = true;
+        ObjectDB.instance.GetItemPrefab("Cultivator").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces.Add(carrotSapling);
     }
 
     /// <summary>Brings the local player into the world, as the game does when a character joins.</summary>
     public static Player SpawnLocalPlayer(Vector3 position, long playerID, string name)
     {
+        // The game's scene comes up with the character, after the plug-ins have loaded: its inventory screen too.
+        if (InventoryGui.instance == null) InventoryScreen();
         var go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), position, Quaternion.identity);
         var player = go.GetComponent<Player>();
         player.SetPlayerID(playerID, name);
         Player.m_localPlayer = player;
         return player;
+    }
+
+    /// <summary>The inventory screen: its container panel (in screen pixels) and the container's grid.</summary>
+    private static void InventoryScreen()
+    {
+        var screen = new GameObject("InventoryGui");
+        var panel = Child(screen, "Container").AddComponent<RectTransform>();
+        panel.sizeDelta = new Vector2(570f, 300f);
+        panel.transform.position = new Vector3(660f, 380f, 0f);
+        var gui = screen.AddComponent<InventoryGui>();
+        gui.m_container = panel;
+        gui.m_containerGrid = Child(panel.gameObject, "ContainerGrid").AddComponent<InventoryGrid>();
     }
 
     /// <summary>The player builds a piece: the prefab is placed and the builder named its creator.</summary>
@@ -129,6 +216,23 @@ public static class GameHost
         look.AddComponent<MeshRenderer>().sharedMaterials = new[] { new Material(Shader.Find("Custom/Piece")) { name = name + "_mat" } };
         go.AddComponent<WearNTear>().m_new = look;
         return go;
+    }
+
+    private static GameObject Solid(GameObject go, Vector3 size)
+    {
+        var box = go.AddComponent<BoxCollider>();
+        box.center = new Vector3(0f, size.y / 2f, 0f);
+        box.size = size;
+        return go;
+    }
+
+    private static void Axe(SharedData shared, float chop, int tier)
+    {
+        shared.m_damages.m_chop = chop;
+        shared.m_damages.m_slash = chop / 2f;
+        shared.m_toolTier = tier;
+        shared.m_useDurability = true;
+        shared.m_useDurabilityDrain = 1f;
     }
 
     private static void Item(string name, string token, ItemType type, int maxStack, Action<SharedData> setup = null)
