@@ -457,13 +457,13 @@ namespace Hearthfolk
                     // treesSeen counts every active tree, including those outside the work area,
                     // for the diagnostic line only.
                     treesSeen++;
-                    if (!WorkArea.Contains(treeBase.transform.position, anchors))
+                    if (!WorkArea.Contains(treeBase.transform.position, anchors) ||
+                        !MaterialFilters.Allowed(Flags, MaterialFilters.TreeFlag(treeBase.gameObject)))
                     {
                         continue;
                     }
                     inArea++;
-                    if (treeBase.m_minToolTier > axeTier || IsBlacklisted(treeBase.gameObject.GetInstanceID()) ||
-                        !MaterialFilters.Allowed(Flags, MaterialFilters.TreeFlag(treeBase.gameObject)))
+                    if (treeBase.m_minToolTier > axeTier || IsBlacklisted(treeBase.gameObject.GetInstanceID()))
                     {
                         continue;
                     }

@@ -46,7 +46,7 @@ public static class GameHost
         Item("Coins", "$item_coins", ItemType.Material, 999);
         Item("CookedMeat", "$item_meat_cooked", ItemType.Consumable, 20, s => { s.m_food = 30f; s.m_foodStamina = 10f; });
         Item("Raspberry", "$item_raspberries", ItemType.Consumable, 50, s => { s.m_food = 7f; s.m_foodStamina = 20f; });
-        Item("Hammer", "$item_hammer", ItemType.Tool, 1, s => s.m_buildPieces = Child(s_prefabs.gameObject, "_HammerPieceTable").AddComponent<PieceTable>());
+        Item("Hammer", "$item_hammer", ItemType.Tool, 1, s => { s.m_buildPieces = Child(s_prefabs.gameObject, "_HammerPieceTable").AddComponent<PieceTable>(); s.m_useDurability = true; });
         Item("Cultivator", "$item_cultivator", ItemType.Tool, 1, s => s.m_buildPieces = Child(s_prefabs.gameObject, "_CultivatorPieceTable").AddComponent<PieceTable>());
         Item("RawMeat", "$item_meat_raw", ItemType.Material, 50);
         // An arrow carries the projectile the bow releases; the bow is drawn before it shoots.
@@ -84,12 +84,25 @@ public static class GameHost
 
         var firePit = Piece("fire_pit", new Vector3(2f, 0.5f, 2f));
         var fireplace = firePit.AddComponent<Fireplace>();
+        fireplace.m_fuelItem = ObjectDB.instance.GetItemPrefab("Wood").GetComponent<ItemDrop>();
         fireplace.m_enabledObject = Child(firePit, "_enabled");
         fireplace.m_enabledObjectLow = Child(firePit, "_enabled_low");
         fireplace.m_enabledObjectHigh = Child(firePit, "_enabled_high");
         Child(firePit, "fire_aoe").AddComponent<Aoe>();
         Child(firePit, "Point light").AddComponent<Light>();
         Piece("piece_workbench", new Vector3(2f, 1f, 1f)).AddComponent<CraftingStation>().m_name = "$piece_workbench";
+        // A smelter burns coal and turns copper ore into copper.
+        Item("CopperOre", "$item_copperore", ItemType.Material, 50);
+        Item("Copper", "$item_copper", ItemType.Material, 50);
+        var smelter = Piece("smelter", new Vector3(2f, 3f, 2f)).AddComponent<Smelter>();
+        smelter.m_fuelItem = ObjectDB.instance.GetItemPrefab("Coal").GetComponent<ItemDrop>();
+        smelter.m_maxFuel = 20;
+        smelter.m_maxOre = 10;
+        smelter.m_conversion.Add(new Smelter.ItemConversion
+        {
+            m_from = ObjectDB.instance.GetItemPrefab("CopperOre").GetComponent<ItemDrop>(),
+            m_to = ObjectDB.instance.GetItemPrefab("Copper").GetComponent<ItemDrop>(),
+        });
         Piece("piece_stonecutter", new Vector3(2f, 1f, 1f)).AddComponent<CraftingStation>().m_name = "$piece_stonecutter";
         foreach (var name in new[] { "wood_pole2", "wood_pole", "wood_beam" }) Piece(name, new Vector3(0.2f, 2f, 0.2f));
         for (int i = 1; i <= 9; i++) Piece("piece_banner0" + i, new Vector3(1f, 2f, 0.1f));
@@ -111,11 +124,25 @@ public static class GameHost
         grave.m_width = 8;
         grave.m_height = 4;
         tombstone.AddComponent<TombStone>();
+        // A player who dies leaves this grave.
+        player.GetComponent<Player>().m_tombstone = tombstone;
+        // A cooking station with two slots: raw meat cooks into cooked meat while it has wood burning.
+        var cooking = Piece("piece_cookingstation", new Vector3(2f, 1f, 0.6f));
+        var cookingStation = cooking.AddComponent<CookingStation>();
+        cookingStation.m_slots = new[] { Child(cooking, "slot0").transform, Child(cooking, "slot1").transform };
+        cookingStation.m_conversion.Add(new CookingStation.ItemConversion
+        {
+            m_from = ObjectDB.instance.GetItemPrefab("RawMeat").GetComponent<ItemDrop>(),
+            m_to = ObjectDB.instance.GetItemPrefab("CookedMeat").GetComponent<ItemDrop>(), m_cookTime = 25f,
+        });
+        cookingStation.m_useFuel = true;
+        cookingStation.m_requireFire = false;
+        cookingStation.m_fuelItem = ObjectDB.instance.GetItemPrefab("Wood").GetComponent<ItemDrop>();
+        cookingStation.m_maxFuel = 10;
 
         // Axes, and the beech and birch trees: a tree falls into its stub, its log and its drops; a log and a stub
         // break into wood; the Cultivator plants the beech sapling from beech seeds.
         Item("AxeStone", "$item_axe_stone", ItemType.OneHandedWeapon, 1, s => Axe(s, 20f, 0));
-        Item("AxeBronze", "$item_axe_bronze", ItemType.OneHandedWeapon, 1, s => Axe(s, 40f, 2));
         Item("BeechSeeds", "$item_beech_seeds", ItemType.Material, 100);
         var wood = ObjectDB.instance.GetItemPrefab("Wood");
         var beechStub = Solid(Prefab("Beech_Stub", "static_solid"), new Vector3(0.8f, 1f, 0.8f)).AddComponent<Destructible>();
@@ -180,6 +207,9 @@ public static class GameHost
         gui.m_container = panel;
         gui.m_containerGrid = Child(panel.gameObject, "ContainerGrid").AddComponent<InventoryGrid>();
     }
+
+    /// <summary>The object's area unloads, as when players go away: the object goes and its ZDO stays with its values.</summary>
+    public static void Unload(GameObject go) => go.GetComponent<ZNetView>().Unload();
 
     /// <summary>The player builds a piece: the prefab is placed and the builder named its creator.</summary>
     public static GameObject Build(string prefab, Vector3 position, Player builder)

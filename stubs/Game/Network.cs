@@ -217,6 +217,18 @@ public class ZNetView : MonoBehaviour
         if (IsValid()) m_zdo.SetOwner(ZDOMan.GetSessionID());
     }
 
+    // Unloading keeps the ZDO where the object was; the object goes at the end of the frame.
+    internal void Unload()
+    {
+        if (m_zdo != null)
+        {
+            m_zdo.SetPosition(transform.position);
+            m_zdo.m_view = null;
+            m_zdo = null;
+        }
+        UnityEngine.Object.Destroy(gameObject);
+    }
+
     // The ZDO goes at once; the object at the end of the frame.
     public void Destroy()
     {
