@@ -121,7 +121,7 @@ namespace Hearthfolk.Jobs
             {
                 s.Hold();
                 // A drop that can't be picked up is blacklisted so it isn't chosen again forever.
-                if (!s.TryPickup(_dropTarget))
+                if (!s.TryPickup(_dropTarget, true))
                     s.BlacklistDrop(_dropTarget);
                 _dropTarget = null;
                 s.ForceDropScan();
