@@ -29,6 +29,7 @@ public abstract class WorldTest : IDisposable
             Host.RunFrames(3, 0.1f);
         }
         Player.transform.position = Vector3.zero;
+        Player.GetInventory().RemoveAll();
         Host.Errors.Clear();
         Jotunn.Logger.Logged += Record;
         _before = new HashSet<GameObject>(Host.AllObjects);
