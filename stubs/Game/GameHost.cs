@@ -47,7 +47,7 @@ public static class GameHost
         Item("CookedMeat", "$item_meat_cooked", ItemType.Consumable, 20, s => { s.m_food = 30f; s.m_foodStamina = 10f; });
         Item("Raspberry", "$item_raspberries", ItemType.Consumable, 50, s => { s.m_food = 7f; s.m_foodStamina = 20f; });
         Item("Hammer", "$item_hammer", ItemType.Tool, 1, s => { s.m_buildPieces = Child(s_prefabs.gameObject, "_HammerPieceTable").AddComponent<PieceTable>(); s.m_useDurability = true; });
-        Item("Cultivator", "$item_cultivator", ItemType.Tool, 1, s => s.m_buildPieces = Child(s_prefabs.gameObject, "_CultivatorPieceTable").AddComponent<PieceTable>());
+        Item("Cultivator", "$item_cultivator", ItemType.Tool, 1, s => { s.m_buildPieces = Child(s_prefabs.gameObject, "_CultivatorPieceTable").AddComponent<PieceTable>(); s.m_useDurability = true; });
         Item("RawMeat", "$item_meat_raw", ItemType.Material, 50);
         // An arrow carries the projectile the bow releases; the bow is drawn before it shoots.
         var arrow = Prefab("bow_projectile", "Default");
@@ -182,6 +182,24 @@ public static class GameHost
         carrotPlant.m_growRadius = 0.5f;
         carrotPlant.m_needCultivatedGround = true;
         ObjectDB.instance.GetItemPrefab("Cultivator").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces.Add(carrotSapling);
+        // A seed carrot, planted from a carrot, grows into a pickable that gives carrot seeds; turnips grow from turnip seeds.
+        Crop("sapling_seedcarrot", "Pickable_SeedCarrot", "Carrot", "CarrotSeeds");
+        Item("TurnipSeeds", "$item_turnipseeds", ItemType.Material, 100);
+        Item("Turnip", "$item_turnip", ItemType.Consumable, 50);
+        Crop("sapling_turnip", "Pickable_Turnip", "TurnipSeeds", "Turnip");
+
+        // A pickaxe; a copper deposit and a silver vein break area by area into ore and stone, a plain rock breaks
+        // whole into stone.
+        Item("PickaxeAntler", "$item_pickaxe_antler", ItemType.TwoHandedWeapon, 1, s => Pickaxe(s, 20f, 0));
+        Item("SilverOre", "$item_silverore", ItemType.Material, 50);
+        var stone = ObjectDB.instance.GetItemPrefab("Stone");
+        Deposit("rock4_copper", 0, ObjectDB.instance.GetItemPrefab("CopperOre"), stone);
+        Deposit("silvervein", 2, ObjectDB.instance.GetItemPrefab("SilverOre"), stone);
+        var rock = Solid(Prefab("Rock_destructible", "static_solid"), new Vector3(1.2f, 1f, 1.2f)).AddComponent<Destructible>();
+        rock.m_health = 50f;
+        rock.m_damages.m_slash = HitData.DamageModifier.Immune;
+        rock.m_damages.m_chop = HitData.DamageModifier.Immune;
+        rock.m_dropWhenDestroyed.AddRange(new[] { stone, stone });
     }
 
     /// <summary>Brings the local player into the world, as the game does when a character joins.</summary>
@@ -263,6 +281,43 @@ public static class GameHost
         shared.m_toolTier = tier;
         shared.m_useDurability = true;
         shared.m_useDurabilityDrain = 1f;
+    }
+
+    private static void Pickaxe(SharedData shared, float pickaxe, int tier)
+    {
+        shared.m_damages.m_pickaxe = pickaxe;
+        shared.m_toolTier = tier;
+        shared.m_useDurability = true;
+        shared.m_useDurabilityDrain = 1f;
+    }
+
+    /// <summary>A rock of three hit areas side by side, each a child with its own collider.</summary>
+    private static void Deposit(string name, int minToolTier, params GameObject[] drops)
+    {
+        var rock = Prefab(name, "static_solid").AddComponent<MineRock5>();
+        rock.m_minToolTier = minToolTier;
+        rock.m_dropWhenDestroyed.AddRange(drops);
+        for (int i = 0; i < 3; i++)
+        {
+            var area = Child(rock.gameObject, "area" + i);
+            area.transform.localPosition = new Vector3(i - 1f, 0f, 0f);
+            rock.m_hitAreas.Add(new MineRock5.HitArea { m_collider = Solid(area, Vector3.one).GetComponent<BoxCollider>(), m_health = 30f });
+        }
+    }
+
+    /// <summary>A crop on the Cultivator's table: the sapling, planted from the seed item, grows into a pickable that gives the product.</summary>
+    private static void Crop(string sapling, string pickable, string seed, string product)
+    {
+        var ripe = Solid(Prefab(pickable, "piece_nonsolid"), new Vector3(0.3f, 0.5f, 0.3f)).AddComponent<Pickable>();
+        ripe.m_itemPrefab = ObjectDB.instance.GetItemPrefab(product);
+        var young = Solid(Prefab(sapling, "piece_nonsolid"), new Vector3(0.3f, 0.3f, 0.3f));
+        young.AddComponent<Piece>().m_resources = new[] { new Piece.Requirement { m_resItem = ObjectDB.instance.GetItemPrefab(seed).GetComponent<ItemDrop>(), m_amount = 1 } };
+        var plant = young.AddComponent<Plant>();
+        plant.m_grownPrefabs = new[] { ripe.gameObject };
+        plant.m_growTime = 3000f;
+        plant.m_growRadius = 0.5f;
+        plant.m_needCultivatedGround = true;
+        ObjectDB.instance.GetItemPrefab("Cultivator").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces.Add(young);
     }
 
     private static void Item(string name, string token, ItemType type, int maxStack, Action<SharedData> setup = null)
