@@ -67,6 +67,9 @@ public static class GameHost
         greydwarfBody.m_faction = Character.Faction.ForestMonsters;
         greydwarfBody.m_health = 40f;
         greydwarf.AddComponent<MonsterAI>();
+        // Game animals that leave meat and hide where they die.
+        Animal("Boar", "$enemy_boar", 10f, "RawMeat", "LeatherScraps");
+        Animal("Deer", "$enemy_deer", 10f, "RawMeat", "DeerHide");
         // The hair and beard styles a character's look is chosen from.
         foreach (var name in new[] { "HairNone", "Hair1", "Hair2", "Hair3", "BeardNone", "Beard1", "Beard2" })
             Item(name, "$customization_" + name.ToLowerInvariant(), ItemType.Customization, 1);
@@ -105,6 +108,7 @@ public static class GameHost
         });
         Piece("piece_stonecutter", new Vector3(2f, 1f, 1f)).AddComponent<CraftingStation>().m_name = "$piece_stonecutter";
         foreach (var name in new[] { "wood_pole2", "wood_pole", "wood_beam" }) Piece(name, new Vector3(0.2f, 2f, 0.2f));
+        Piece("woodwall", new Vector3(2f, 2f, 0.25f));
         for (int i = 1; i <= 9; i++) Piece("piece_banner0" + i, new Vector3(1f, 2f, 0.1f));
         var bed = Piece("bed", new Vector3(1f, 0.5f, 2f));
         bed.AddComponent<Bed>().m_spawnPoint = Child(bed, "spawnpoint").transform;
@@ -187,6 +191,10 @@ public static class GameHost
         Item("TurnipSeeds", "$item_turnipseeds", ItemType.Material, 100);
         Item("Turnip", "$item_turnip", ItemType.Consumable, 50);
         Crop("sapling_turnip", "Pickable_Turnip", "TurnipSeeds", "Turnip");
+        // Wild pickables: a mushroom and a raspberry bush, which grow again after a while.
+        Item("Mushroom", "$item_mushroomcommon", ItemType.Consumable, 50, s => { s.m_food = 15f; s.m_foodStamina = 15f; });
+        Wild("Pickable_Mushroom", "Mushroom", 240f);
+        Wild("RaspberryBush", "Raspberry", 300f);
 
         // A pickaxe; a copper deposit and a silver vein break area by area into ore and stone, a plain rock breaks
         // whole into stone.
@@ -318,6 +326,29 @@ public static class GameHost
         plant.m_growRadius = 0.5f;
         plant.m_needCultivatedGround = true;
         ObjectDB.instance.GetItemPrefab("Cultivator").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces.Add(young);
+    }
+
+    /// <summary>A creature of the animals' faction with a body of the given health; it leaves the drops where it dies.</summary>
+    private static void Animal(string name, string token, float health, params string[] drops)
+    {
+        var go = Prefab(name, "character");
+        go.AddComponent<Rigidbody>();
+        go.AddComponent<CapsuleCollider>().center = new Vector3(0f, 0.5f, 0f);
+        go.GetComponent<CapsuleCollider>().height = 1f;
+        var body = go.AddComponent<Character>();
+        body.m_name = token;
+        body.m_faction = Character.Faction.AnimalsVeg;
+        body.m_health = health;
+        foreach (var drop in drops) body.m_dropWhenDestroyed.Add(ObjectDB.instance.GetItemPrefab(drop));
+        go.AddComponent<MonsterAI>();
+    }
+
+    /// <summary>A pickable that grows in the wild and gives the item; picked, it grows again after the minutes.</summary>
+    private static void Wild(string name, string item, float respawnMinutes)
+    {
+        var pickable = Solid(Prefab(name, "piece_nonsolid"), new Vector3(0.6f, 0.6f, 0.6f)).AddComponent<Pickable>();
+        pickable.m_itemPrefab = ObjectDB.instance.GetItemPrefab(item);
+        pickable.m_respawnTimeMinutes = respawnMinutes;
     }
 
     private static void Item(string name, string token, ItemType type, int maxStack, Action<SharedData> setup = null)
