@@ -17,6 +17,8 @@ public class Character : MonoBehaviour, Hoverable
     public float m_walkSpeed = 2f;
     public float m_runSpeed = 6f;
     public GameObject m_visual;
+    /// <summary>What the creature leaves where it dies.</summary>
+    public List<GameObject> m_dropWhenDestroyed = new List<GameObject>();
 
     public Action m_onDeath;
     public Action<float, Character> m_onDamaged;
@@ -140,6 +142,7 @@ public class Character : MonoBehaviour, Hoverable
         if (m_dead) return;
         m_dead = true;
         m_onDeath?.Invoke();
+        WorldObjects.Spawn(m_dropWhenDestroyed, transform.position);
         if (m_nview != null && m_nview.IsValid()) m_nview.Destroy();
         else Destroy(gameObject);
     }
@@ -635,17 +638,35 @@ public class Attack
         m_character = character;
         m_baseAI = character != null ? character.GetBaseAI() : null;
         m_attackDrawPercentage = attackDrawPercentage;
-        m_ammoItem = character != null ? character.m_ammoItem : null;
+        // Only a weapon that takes ammunition shoots what the character has in its ammo slot.
+        m_ammoItem = character != null && !string.IsNullOrEmpty(weapon?.m_shared.m_ammoType) ? character.m_ammoItem : null;
         if (!string.IsNullOrEmpty(m_attackAnimation)) (zanim as ZSyncAnimation)?.SetTrigger(m_attackAnimation);
-        // A shooting attack releases its projectile (the ammo's, if it has one) from the spawn point along the aim.
-        var projectile = m_ammoItem?.m_shared.m_attack?.m_attackProjectile ?? m_attackProjectile;
+        // A shooting attack releases its projectile (the ammo's, if it has one) from the spawn point along the aim,
+        // at the speed of its draw, with the weapon's and the ammo's damage; each shot spends one of the ammo.
+        var ammoAttack = m_ammoItem?.m_shared.m_attack;
+        var projectile = ammoAttack?.m_attackProjectile ?? m_attackProjectile;
         if (projectile != null)
         {
             GetProjectileSpawnPoint(out var spawnPoint, out var aimDir);
-            UnityEngine.Object.Instantiate(projectile, spawnPoint, Quaternion.LookRotation(aimDir));
+            var shot = UnityEngine.Object.Instantiate(projectile, spawnPoint, Quaternion.LookRotation(aimDir));
+            float max = m_projectileVel, min = m_projectileVelMin;
+            if (ammoAttack?.m_attackProjectile != null) { max += ammoAttack.m_projectileVel; min += ammoAttack.m_projectileVelMin; }
+            float speed = m_bowDraw ? Mathf.Lerp(min, max, attackDrawPercentage) : max;
+            var hit = new HitData { m_damage = weapon.m_shared.m_damages };
+            if (m_ammoItem != null) hit.m_damage = Sum(hit.m_damage, m_ammoItem.m_shared.m_damages);
+            hit.SetAttacker(character);
+            shot.GetComponent<Projectile>()?.Setup(character, aimDir * speed, hit);
+            if (m_ammoItem != null) character.GetInventory().RemoveItem(m_ammoItem, 1);
         }
         return true;
     }
+
+    private static HitData.DamageTypes Sum(HitData.DamageTypes a, HitData.DamageTypes b) => new HitData.DamageTypes
+    {
+        m_damage = a.m_damage + b.m_damage, m_blunt = a.m_blunt + b.m_blunt, m_slash = a.m_slash + b.m_slash, m_pierce = a.m_pierce + b.m_pierce,
+        m_chop = a.m_chop + b.m_chop, m_pickaxe = a.m_pickaxe + b.m_pickaxe, m_fire = a.m_fire + b.m_fire, m_frost = a.m_frost + b.m_frost,
+        m_lightning = a.m_lightning + b.m_lightning, m_poison = a.m_poison + b.m_poison, m_spirit = a.m_spirit + b.m_spirit,
+    };
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void GetProjectileSpawnPoint(out Vector3 spawnPoint, out Vector3 aimDir)
@@ -698,9 +719,54 @@ public class HitData
     }
 }
 
+/// <summary>A shot in flight: it falls by its gravity and hits the first character or solid thing on its way (not its
+/// shooter), a character taking the shot's damage; it goes on a hit, at the ground, or after 10 s.</summary>
 public class Projectile : MonoBehaviour
 {
     public float m_gravity;
+
+    private Character m_owner;
+    private Vector3 m_vel;
+    private HitData m_hitData;
+    private float m_age;
+
+    internal void Setup(Character owner, Vector3 velocity, HitData hitData)
+    {
+        m_owner = owner;
+        m_vel = velocity;
+        m_hitData = hitData;
+    }
+
+    private void Update()
+    {
+        if (m_hitData == null) return;
+        float dt = Time.deltaTime;
+        m_age += dt;
+        Vector3 from = transform.position;
+        m_vel += Vector3.down * m_gravity * dt;
+        Vector3 step = m_vel * dt;
+        foreach (var hit in Physics.RaycastAll(from, step, step.magnitude).OrderBy(h => h.distance))
+        {
+            if (hit.collider == null || hit.collider.isTrigger || hit.collider.GetComponentInParent<ItemDrop>() != null ||
+                hit.collider.GetComponentInParent<Projectile>() != null) continue;
+            var character = hit.collider.GetComponentInParent<Character>();
+            if (character != null && character == m_owner) continue;
+            if (character != null) character.Damage(m_hitData);
+            Gone();
+            return;
+        }
+        transform.position = from + step;
+        if (m_vel.sqrMagnitude > 0.001f) transform.rotation = Quaternion.LookRotation(m_vel);
+        if (transform.position.y <= ZoneSystem.GroundHeight || m_age >= 10f) Gone();
+    }
+
+    private void Gone()
+    {
+        m_hitData = null;
+        var view = GetComponent<ZNetView>();
+        if (view != null && view.IsValid()) view.Destroy();
+        else Destroy(gameObject);
+    }
 }
 
 public class PlayerController : MonoBehaviour { }

@@ -389,6 +389,9 @@ public class WearNTear : MonoBehaviour
         return true;
     }
 
+    /// <summary>A hit on the piece, as a creature's attack lands on it: its total damage is applied.</summary>
+    public void Damage(HitData hit) { if (hit != null) ApplyDamage(hit.GetTotalDamage(), hit); }
+
     /// <summary>Takes the damage off the health in the ZDO; at zero the piece breaks, dropping its contents and resources.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)] private bool ApplyDamage(float damage, HitData hitData)
     {
