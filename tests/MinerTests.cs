@@ -1,0 +1,141 @@
+using System.Collections.Generic;
+using System.Linq;
+using Hearthfolk;
+using UnityEngine;
+using Xunit;
+
+public class MinerTests : WorldTest
+{
+    private static ZDO Zdo(Component c) => c.GetComponent<ZNetView>().GetZDO();
+    private static string Status(SettlerController s) => Zdo(s).GetString("hf_status");
+
+    /// <summary>As the Lumberjack's: a settlement at x; the recruit made Miner on its card, the chest marked as miner
+    /// intake on its panel; breakfast given up for want of food.</summary>
+    private static (SettlerController settler, Container chest, Vector3 home) Miner(float x)
+    {
+        var env = EnvMan.instance;
+        float now = (float)(ZNet.instance.GetTimeSeconds() % env.m_dayLengthSec);
+        Host.RunFrames(1, (0.27f * env.m_dayLengthSec - now + env.m_dayLengthSec) % env.m_dayLengthSec + 0.1f);
+        var at = new Vector3(x, 0f, 0f);
+        Player.transform.position = at;
+        var hearth = FoundSettlement(at + new Vector3(0f, 0f, 5f));
+        Build("bed", at + new Vector3(-4f, 0f, 5f));
+        var chest = Build("piece_chest_wood", at + new Vector3(3f, 0f, 3f)).GetComponent<Container>();
+        var settler = Recruit(hearth);
+        Host.ClickWhere(t => t.StartsWith(settler.PanelName));
+        Host.RunFrames(1, 0.1f);
+        Host.Click(Text("$hf_role_miner"));
+        Host.Hold(KeyCode.LeftControl);
+        Assert.True(chest.Interact(Player, false, false));
+        Host.Release(KeyCode.LeftControl);
+        Host.RunFrames(1, 0.1f);
+        Host.Click("— " + Text("$hf_role_miner"));
+        Host.RunFrames(1, 0.1f);
+        Assert.Equal((int)SettlerRole.Miner, Zdo(settler).GetInt("hf_role"));
+        Assert.Equal((int)IntakeRoles.Miner, Zdo(chest).GetInt("hf_intake_roles"));
+        Assert.True(RunUntil(() => Status(settler) == "$hf_status_no_food", 1f));
+        Run(31f);
+        return (settler, chest, hearth.transform.position);
+    }
+
+    private static GameObject Place(string prefab, Vector3 at) =>
+        Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, Quaternion.identity);
+
+    private static int Count(Container chest, string name) => chest.GetInventory().CountItems(name);
+
+    private static bool RunUntil(System.Func<bool> done, float seconds, SettlerController s = null, HashSet<string> seen = null)
+    {
+        for (float t = 0f; t < seconds; t += 0.1f)
+        {
+            if (done()) return true;
+            Host.RunFrames(1, 0.1f);
+            if (s != null) seen?.Add(Status(s));
+        }
+        return done();
+    }
+
+    [Fact]
+    public void MiningBreaksTheDepositThenTheRockAndHaulsOreAndStone()
+    {
+        var (settler, chest, home) = Miner(1300f);
+        Run(3f);
+        Assert.Equal("$hf_status_need_pick", Status(settler));
+        Give(settler.Inv, "PickaxeAntler", 1);
+        var pick = settler.Inv.GetAllItems().Single();
+        // The rock lies nearer, but a deposit goes first.
+        var rock = Place("Rock_destructible", home + new Vector3(-5f, 0f, -8f));
+        var deposit = Place("rock4_copper", home + new Vector3(10f, 0f, -12f));
+        for (int i = 0; i < 3; i++) Place("Stone", home + new Vector3(4f + i * 0.3f, 0.2f, -6f));
+        var resin = Place("Resin", home + new Vector3(5f, 0.2f, -6f));
+        var seen = new HashSet<string>();
+
+        Assert.True(RunUntil(() => !deposit, 60f, settler, seen));
+        Assert.True(rock);
+        Assert.True(RunUntil(() => Count(chest, "$item_stone") == 8, 60f, settler, seen));
+        // Each of the deposit's three areas left copper ore and stone, the rock two stone.
+        Assert.Equal(3, Count(chest, "$item_copperore"));
+        Assert.False(rock);
+        Assert.True(resin);
+        Assert.Contains("$hf_status_mining", seen);
+        Assert.DoesNotContain("$hf_status_need_better_pick", seen);
+        Assert.True(settler.Inv.NrOfItems() == 1 && pick.m_equipped);
+        Assert.InRange(pick.m_durability, 80f, 95f);
+        Run(3f);
+        Assert.Equal("$hf_status_no_rock", Status(settler));
+        Assert.Empty(Host.Errors);
+    }
+
+    [Fact]
+    public void RocksFollowTierFiltersAndBannersAndOnlyOreIsTaken()
+    {
+        var (settler, chest, home) = Miner(1400f);
+        Give(settler.Inv, "PickaxeAntler", 1);
+        var pick = settler.Inv.GetAllItems().Single();
+
+        // A silver vein wants a better pick than the antler one: it says so and does not swing.
+        var vein = Place("silvervein", home + new Vector3(6f, 0f, -8f));
+        Run(5f);
+        Assert.Equal("$hf_status_need_better_pick", Status(settler));
+        Assert.Equal(100f, pick.m_durability);
+        Assert.Equal(90f, vein.GetComponent<MineRock5>().m_hitAreas.Sum(a => a.m_health));
+        Object.Destroy(vein);
+
+        // Copper switched off on the card: a copper deposit and copper ore are left; silver ore and stone are taken,
+        // wood is no ore.
+        Host.Click("✓ " + Text("$hf_f_copper"));
+        Host.RunFrames(1, 0.1f);
+        var deposit = Place("rock4_copper", home + new Vector3(-6f, 0f, -8f));
+        var drops = new[] { "CopperOre", "SilverOre", "Stone", "Wood" }
+            .Select((name, i) => Place(name, home + new Vector3(4f + 3f * i, 0.2f, -10f))).ToArray();
+        Assert.True(RunUntil(() => Count(chest, "$item_silverore") == 1 && Count(chest, "$item_stone") == 1, 40f));
+        Assert.True(drops[0] && drops[3] && deposit);
+        Assert.Equal(0, Count(chest, "$item_copperore"));
+        Assert.True(RunUntil(() => Status(settler) == "$hf_status_no_rock", 10f));
+
+        // A rock beyond the work radius is left until a miner banner stands beside it.
+        var far = home + new Vector3(0f, 0f, -60f);
+        var rock = Place("Rock_destructible", far);
+        Run(5f);
+        Assert.True(rock);
+        Build("piece_hf_miner_banner", far + new Vector3(3f, 0f, 0f));
+        Assert.True(RunUntil(() => !rock, 60f));
+        Assert.True(RunUntil(() => Count(chest, "$item_stone") == 3, 60f));
+        Assert.True(deposit);
+        Assert.Empty(Host.Errors);
+    }
+
+    [Fact]
+    public void ABrokenPickIsMendedAtTheWorkbench()
+    {
+        var (settler, chest, home) = Miner(1500f);
+        Build("piece_workbench", home + new Vector3(-6f, 0f, -6f));
+        Give(settler.Inv, "PickaxeAntler", 1);
+        var pick = settler.Inv.GetAllItems().Single();
+        pick.m_durability = 0f;
+        var seen = new HashSet<string>();
+        Assert.True(RunUntil(() => pick.m_durability == pick.GetMaxDurability(), 30f, settler, seen));
+        Assert.Contains("$hf_status_repair", seen);
+        Assert.InRange(Vector3.Distance(settler.transform.position, home + new Vector3(-6f, 0f, -6f)), 0f, 3f);
+        Assert.Empty(Host.Errors);
+    }
+}
