@@ -118,7 +118,8 @@ public class GuardTests : WorldTest
         Assert.InRange(Inv(archer).CountItems("$item_arrow_wood"), 1, 29);
 
         // While it lasts they hold near their post instead of walking the route; after it they patrol again.
-        Run(4f);
+        // (An archer short of arrows may first fetch more from the chest nearby.)
+        for (int i = 0; i < 80 && !guards.All(g => Status(g) == Guarding); i++) Host.RunFrames(1, 0.1f);
         Assert.All(guards, g => Assert.Equal(Guarding, Status(g)));
         Assert.All(guards, g => Assert.InRange(FromHome(g.transform.position), 0f, 12f));
         Zdo(hearth).Set("hf_defense_threat_until", DateTime.UtcNow.AddSeconds(-1).Ticks); // the 12 s have passed
