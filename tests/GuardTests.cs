@@ -11,6 +11,8 @@ public class GuardTests : WorldTest
     private static readonly Vector3 Base = new Vector3(2000f, 0f, 2000f);
     private const string Patrolling = "$hf_status_patrolling", Guarding = "$hf_status_guarding";
 
+    // Off shift a guard lives as an idle resident, who may sit down for company.
+    private static readonly string[] Idle = { "$hf_status_idle", "$hf_status_socializing" };
     private static ZDO Zdo(Component c) => c.GetComponent<ZNetView>().GetZDO();
     private static string Status(SettlerController s) => Zdo(s).GetString("hf_status");
     private static Inventory Inv(SettlerController s) => s.GetComponent<Humanoid>().GetInventory();
@@ -128,7 +130,7 @@ public class GuardTests : WorldTest
 
         // At 12:00 the shift ends: they go home as idle residents.
         RunTo(12.2f);
-        Assert.All(guards, g => Assert.Equal("$hf_status_idle", Status(g)));
+        Assert.All(guards, g => Assert.Contains(Status(g), Idle));
         Assert.All(guards, g => Assert.InRange(FromHome(g.transform.position), 0f, 4f));
 
         // The hearth's alert calls them back on duty, holding their post, until it is cleared.
@@ -140,7 +142,7 @@ public class GuardTests : WorldTest
         Assert.All(guards, g => Assert.Equal(Guarding, Status(g)));
         Press(L("$hf_panel_alert_disable"));
         Run(2f);
-        Assert.All(guards, g => Assert.Equal("$hf_status_idle", Status(g)));
+        Assert.All(guards, g => Assert.Contains(Status(g), Idle));
         Assert.Empty(Host.Errors);
     }
 

@@ -9,6 +9,8 @@ using UnityEngine;
 public class ZNet : MonoBehaviour
 {
     public static ZNet instance;
+    /// <summary>This peer's session id: one fixed peer, so runs repeat.</summary>
+    private const long PeerID = 1000003L;
 
     public struct PlayerInfo
     {
@@ -18,7 +20,7 @@ public class ZNet : MonoBehaviour
     private void Awake()
     {
         instance = this;
-        ZDOMan.instance = new ZDOMan(new System.Random().Next(1, int.MaxValue));
+        ZDOMan.instance = new ZDOMan(PeerID);
     }
 
     private void OnDestroy()
