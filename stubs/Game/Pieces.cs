@@ -647,7 +647,9 @@ public class Plant : MonoBehaviour
         var ground = Heightmap.FindHeightmap(p);
         if (m_biome != Heightmap.Biome.None && ground != null && (ground.GetBiome(p) & m_biome) == 0) { m_status = Status.WrongBiome; return; }
         if (m_needCultivatedGround && (ground == null || !ground.IsCultivated(p))) { m_status = Status.NotCultivated; return; }
-        if (Physics.RaycastAll(p + Vector3.up * 0.5f, Vector3.up, 30f).Any(h => h.collider.GetComponentInParent<Plant>() != this)) { m_status = Status.NoSun; return; }
+        // A roof is the world or a piece overhead; a character standing by is none.
+        int roof = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain");
+        if (Physics.RaycastAll(p + Vector3.up * 0.5f, Vector3.up, 30f, roof).Any(h => h.collider.GetComponentInParent<Plant>() != this)) { m_status = Status.NoSun; return; }
         foreach (var c in Physics.OverlapSphere(p, m_growRadius))
         {
             var other = c.GetComponentInParent<Plant>();
