@@ -72,9 +72,9 @@ internal sealed class ForagerJob : HarvestJob
         var position = _target.transform.position;
         if (s.DistanceTo3D(position) > PickReach)
         {
-            // The 2.3 stopping radius is just outside PickReach 2.2, and running only happens
-            // beyond 8 m.
-            s.GoTo(position, 2.3f, run: s.DistanceTo(position) > 8f);
+            // The 2.0 stopping radius is just inside PickReach 2.2, so arriving counts as in reach,
+            // and running only happens beyond 8 m.
+            s.GoTo(position, 2f, run: s.DistanceTo(position) > 8f);
             if (s.Ai.PathBlocked)
             {
                 Diagnostics.Log(

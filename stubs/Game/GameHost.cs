@@ -333,8 +333,9 @@ public static class GameHost
     {
         var go = Prefab(name, "character");
         go.AddComponent<Rigidbody>();
-        go.AddComponent<CapsuleCollider>().center = new Vector3(0f, 0.5f, 0f);
-        go.GetComponent<CapsuleCollider>().height = 1f;
+        var capsule = go.AddComponent<CapsuleCollider>();
+        capsule.center = new Vector3(0f, 0.5f, 0f);
+        capsule.height = 1f;
         var body = go.AddComponent<Character>();
         body.m_name = token;
         body.m_faction = Character.Faction.AnimalsVeg;
