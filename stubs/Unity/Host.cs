@@ -29,7 +29,27 @@ namespace UnityEngine
         /// <summary>Runs at the start of each frame, after Time has advanced: the host's own systems tick here.</summary>
         public static event Action FrameStarted;
 
-        internal static void Register(GameObject go) => Objects.Add(go);
+        /// <summary>Bumps whenever an object or component comes, goes, or turns active or inactive.</summary>
+        internal static int Version;
+        private static int s_activeVersion = -1;
+        private static readonly List<Component> ActiveComponents = new List<Component>();
+
+        internal static void Register(GameObject go)
+        {
+            Objects.Add(go);
+            Version++;
+        }
+
+        /// <summary>The components of active objects, gathered again only after a change.</summary>
+        internal static List<Component> Active()
+        {
+            if (s_activeVersion == Version) return ActiveComponents;
+            s_activeVersion = Version;
+            ActiveComponents.Clear();
+            foreach (var g in Objects)
+                if (!g.m_destroyed && g.activeInHierarchy) ActiveComponents.AddRange(g.m_components);
+            return ActiveComponents;
+        }
 
         private static State StateOf(Component c) => States.GetValue(c, _ => new State());
 
@@ -73,6 +93,7 @@ namespace UnityEngine
 
         internal static void ActivationChanged(GameObject go, bool nowActive)
         {
+            Version++;
             foreach (var c in go.m_components.ToList())
             {
                 if (c.m_destroyed) continue;
@@ -98,6 +119,7 @@ namespace UnityEngine
         {
             if (o is null || o.m_destroyed) return;
             PendingDestroy.Remove(o);
+            Version++;
             if (o is GameObject go)
             {
                 foreach (Transform child in go.transform) DestroyNow(child.gameObject);
@@ -128,6 +150,7 @@ namespace UnityEngine
         {
             var live = Objects.Where(g => !g.m_destroyed && (includeInactive || g.activeInHierarchy));
             if (typeof(T) == typeof(GameObject)) return live.Cast<T>().ToArray();
+            if (!includeInactive) return Active().Where(c => !c.m_destroyed).OfType<T>().ToArray();
             return live.SelectMany(g => g.m_components).Where(c => !c.m_destroyed).OfType<T>().ToArray();
         }
 
@@ -273,8 +296,7 @@ namespace UnityEngine
         // ---- The frame loop ----
 
         private static List<MonoBehaviour> Running() =>
-            Objects.Where(g => !g.m_destroyed && g.activeInHierarchy).SelectMany(g => g.m_components)
-                .OfType<MonoBehaviour>().Where(b => !b.m_destroyed && b.enabled && StateOf(b).Awoken).ToList();
+            Active().OfType<MonoBehaviour>().Where(b => !b.m_destroyed && b.enabled && StateOf(b).Awoken).ToList();
 
         private static void SendAll(List<MonoBehaviour> running, string message)
         {

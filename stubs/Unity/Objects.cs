@@ -96,6 +96,7 @@ namespace UnityEngine
         {
             c.m_gameObject = this;
             m_components.Add(c);
+            Host.Version++;
         }
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));

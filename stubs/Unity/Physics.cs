@@ -140,9 +140,8 @@ namespace UnityEngine
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
 
         private static IEnumerable<Collider> Live(int mask, QueryTriggerInteraction triggers) =>
-            Host.AllObjects.Where(g => g.activeInHierarchy && (mask & (1 << g.layer)) != 0)
-                .SelectMany(g => g.GetComponents<Collider>())
-                .Where(c => c.enabled && (!c.isTrigger || triggers == QueryTriggerInteraction.Collide));
+            Host.Active().OfType<Collider>().Where(c => !c.m_destroyed && (mask & (1 << c.gameObject.layer)) != 0
+                && c.enabled && (!c.isTrigger || triggers == QueryTriggerInteraction.Collide));
 
         public static Collider[] OverlapSphere(Vector3 p, float radius) => OverlapSphere(p, radius, AllLayers);
         public static Collider[] OverlapSphere(Vector3 p, float radius, int mask, QueryTriggerInteraction triggers = QueryTriggerInteraction.UseGlobal) =>
