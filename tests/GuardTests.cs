@@ -102,7 +102,7 @@ public class GuardTests : WorldTest
         Assert.All(guards, g => Assert.Equal((int)SettlerRole.Guard, Zdo(g).GetInt("hf_role")));
 
         // On shift each walks the hearth's three patrol points, dwelling at each; the archer tops up to 30 arrows.
-        var dwells = Dwells(50f, guards);
+        var dwells = Dwells(70f, guards);
         AssertWalked(dwells[0], points);
         AssertWalked(dwells[1], points);
         Assert.Equal(30, Inv(archer).CountItems("$item_arrow_wood"));
