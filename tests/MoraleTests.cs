@@ -69,6 +69,7 @@ public class MoraleTests : WorldTest
     {
         var chance = HfConfig.SocialChancePercent.Value;
         HfConfig.SocialChancePercent.Value = 100;
+        HfConfig.EnableSocialRest.Value = true;
         try
         {
             var home = new Vector3(900f, 0f, -900f);
@@ -134,6 +135,7 @@ public class MoraleTests : WorldTest
         finally
         {
             HfConfig.SocialChancePercent.Value = chance;
+            HfConfig.EnableSocialRest.Value = false;
         }
     }
 

@@ -27,6 +27,8 @@ public abstract class WorldTest : IDisposable
             PrefabManager.RaiseVanillaPrefabsAvailable();
             GameHost.SpawnLocalPlayer(Vector3.zero, 1L, "Exile");
             Host.RunFrames(3, 0.1f);
+            // Residents keep company at random; the jobs are tested without it, and the morale test turns it on.
+            HfConfig.EnableSocialRest.Value = false;
         }
         Player.transform.position = Vector3.zero;
         Player.GetInventory().RemoveAll();
