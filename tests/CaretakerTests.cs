@@ -6,9 +6,6 @@ using Xunit;
 
 public class CaretakerTests : WorldTest
 {
-    private static ZDO Zdo(Component c) => c.GetComponent<ZNetView>().GetZDO();
-    private static string Status(SettlerController s) => Zdo(s).GetString("hf_status");
-    private static int Count(Container chest, string name) => chest.GetInventory().CountItems(name);
     private static float Fuel(Component c) => Zdo(c).GetFloat("fuel", 0f);
     private static float Health(GameObject piece) => Zdo(piece.transform).GetFloat("health", 100f);
     private static Container Chest(Vector3 at) => Build("piece_chest_wood", at).GetComponent<Container>();

@@ -7,7 +7,6 @@ public class ChestTests : WorldTest
 {
     private static readonly Vector3 Base = new Vector3(1800f, 0f, 1800f);
 
-    private static ZDO Zdo(Component c) => c.GetComponent<ZNetView>().GetZDO();
     private static string L(string key) => Localization.instance.Localize(key);
     private static Container Chest(Vector3 at) => Build("piece_chest_wood", at).GetComponent<Container>();
     private static ExilesHearth Hearth(Vector3 at) => Build("piece_hf_exiles_hearth", at).GetComponent<ExilesHearth>();

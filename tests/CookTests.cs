@@ -6,10 +6,6 @@ using Xunit;
 
 public class CookTests : WorldTest
 {
-    private static ZDO Zdo(Component c) => c.GetComponent<ZNetView>().GetZDO();
-    private static string Status(SettlerController s) => Zdo(s).GetString("hf_status");
-    private static int Count(Container chest, string name) => chest.GetInventory().CountItems(name);
-
     /// <summary>Early morning: a settlement at x with a chest marked for all roles on its panel (Ctrl+Use), and the
     /// given number of recruits made Cook on their cards; breakfast, with no food about, is given up first.</summary>
     private static (SettlerController[] cooks, Container chest, Vector3 home) Cooks(float x, int count)

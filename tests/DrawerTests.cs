@@ -9,7 +9,6 @@ public class DrawerTests : WorldTest
 {
     private static readonly Vector3 Base = new Vector3(2400f, 0f, 600f);
 
-    private static ZDO Zdo(Component c) => c.GetComponent<ZNetView>().GetZDO();
     private static Inventory Inv(Component c) => c.GetComponent<Humanoid>().GetInventory();
     private static ItemDrawerBridge.Target Find(SettlerController s, DrawerComponent d) =>
         ItemDrawerBridge.FindTargets(s).SingleOrDefault(t => t.GameObject == d.gameObject);

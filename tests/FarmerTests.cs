@@ -6,39 +6,6 @@ using Xunit;
 
 public class FarmerTests : WorldTest
 {
-    private static ZDO Zdo(Component c) => c.GetComponent<ZNetView>().GetZDO();
-    private static string Status(SettlerController s) => Zdo(s).GetString("hf_status");
-    private static int Count(Container chest, string name) => chest.GetInventory().CountItems(name);
-
-    /// <summary>Early morning: a settlement at x with bed and chest; the recruit made Farmer on its card, the chest
-    /// marked as farmer intake on its panel (Ctrl+Use); breakfast, with no food about, is given up first.</summary>
-    private static (SettlerController settler, Container chest, Vector3 home) Farmer(float x)
-    {
-        var env = EnvMan.instance;
-        float now = (float)(ZNet.instance.GetTimeSeconds() % env.m_dayLengthSec);
-        Host.RunFrames(1, (0.27f * env.m_dayLengthSec - now + env.m_dayLengthSec) % env.m_dayLengthSec + 0.1f);
-        var at = new Vector3(x, 0f, 0f);
-        Player.transform.position = at;
-        var hearth = FoundSettlement(at + new Vector3(0f, 0f, 5f));
-        Build("bed", at + new Vector3(-4f, 0f, 5f));
-        var chest = Build("piece_chest_wood", at + new Vector3(3f, 0f, 3f)).GetComponent<Container>();
-        var settler = Recruit(hearth);
-        Host.ClickWhere(t => t.StartsWith(settler.PanelName));
-        Host.RunFrames(1, 0.1f);
-        Host.Click(Text("$hf_role_farmer"));
-        Host.Hold(KeyCode.LeftControl);
-        Assert.True(chest.Interact(Player, false, false));
-        Host.Release(KeyCode.LeftControl);
-        Host.RunFrames(1, 0.1f);
-        Host.Click("— " + Text("$hf_role_farmer"));
-        Host.RunFrames(1, 0.1f);
-        Assert.Equal((int)SettlerRole.Farmer, Zdo(settler).GetInt("hf_role"));
-        Assert.Equal((int)IntakeRoles.Farmer, Zdo(chest).GetInt("hf_intake_roles"));
-        Assert.True(RunUntil(() => Status(settler) == "$hf_status_no_food", 1f));
-        Run(31f);
-        return (settler, chest, hearth.transform.position);
-    }
-
     /// <summary>The player builds a farm marker and presses Use on it the given number of times.</summary>
     private static FarmMarker Field(Vector3 at, int uses)
     {
@@ -87,7 +54,7 @@ public class FarmerTests : WorldTest
     [Fact]
     public void FarmerHarvestsHaulsAndPlantsTwoFields() => OnFarmland(() =>
     {
-        var (settler, chest, home) = Farmer(1100f);
+        var (settler, chest, home) = Worker(1100f, SettlerRole.Farmer);
         Run(2f);
         Assert.Equal("$hf_status_farmer_need_cultivator", Status(settler));
         Give(settler.Inv, "Cultivator", 1);
@@ -136,7 +103,7 @@ public class FarmerTests : WorldTest
     [Fact]
     public void CropPermissionsAndStockTargetsDecideWhatIsPlanted() => OnFarmland(() =>
     {
-        var (settler, chest, home) = Farmer(1200f);
+        var (settler, chest, home) = Worker(1200f, SettlerRole.Farmer);
         var zdo = Zdo(settler);
         Give(settler.Inv, "Cultivator", 1);
         var carrots = Field(home + new Vector3(-10f, 0f, -12f), 2);
@@ -180,7 +147,7 @@ public class FarmerTests : WorldTest
     [Fact]
     public void UseCyclesTheCropAndACombinedPairAlternates() => OnFarmland(() =>
     {
-        var (settler, chest, home) = Farmer(1300f);
+        var (settler, chest, home) = Worker(1300f, SettlerRole.Farmer);
         Give(settler.Inv, "Cultivator", 1);
         var field = Field(home + new Vector3(0f, 0f, -14f), 0);
         var shown = new List<string>();

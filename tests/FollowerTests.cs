@@ -5,8 +5,6 @@ using Xunit;
 
 public class FollowerTests : WorldTest
 {
-    private static ZDO Zdo(Component c) => c.GetComponent<ZNetView>().GetZDO();
-    private static string Status(SettlerController s) => Zdo(s).GetString("hf_status");
     private static void Press(string text) { Host.Click(text); Host.RunFrames(1, 0.1f); }
     private static float To(SettlerController s, Component c) => Vector3.Distance(s.transform.position, c.transform.position);
 

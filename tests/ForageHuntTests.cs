@@ -5,9 +5,6 @@ using Xunit;
 
 public class ForageHuntTests : WorldTest
 {
-    private static ZDO Zdo(Component c) => c.GetComponent<ZNetView>().GetZDO();
-    private static string Status(SettlerController s) => Zdo(s).GetString("hf_status");
-    private static int Count(Container chest, string name) => chest.GetInventory().CountItems(name);
     private static GameObject Place(string prefab, Vector3 at) => Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, Quaternion.identity);
     private static Character Creature(string prefab, Vector3 at) => Place(prefab, at).GetComponent<Character>();
     private static Pickable Plant(string prefab, Vector3 at) => Place(prefab, at).GetComponent<Pickable>();

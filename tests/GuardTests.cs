@@ -13,8 +13,6 @@ public class GuardTests : WorldTest
 
     // Off shift a guard lives as an idle resident, who may sit down for company.
     private static readonly string[] Idle = { "$hf_status_idle", "$hf_status_socializing" };
-    private static ZDO Zdo(Component c) => c.GetComponent<ZNetView>().GetZDO();
-    private static string Status(SettlerController s) => Zdo(s).GetString("hf_status");
     private static Inventory Inv(SettlerController s) => s.GetComponent<Humanoid>().GetInventory();
     private static float FromHome(Vector3 p) => Utils.DistanceXZ(p, Base);
     private static string L(string key) => Localization.instance.Localize(key);

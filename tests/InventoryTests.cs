@@ -5,7 +5,6 @@ using Xunit;
 
 public class InventoryTests : WorldTest
 {
-    private static ZDO Zdo(Component c) => c.GetComponent<ZNetView>().GetZDO();
     private static string L(string key, params string[] words) => Localization.instance.Localize(key, words);
     private static ItemDrop.ItemData Item(Inventory inventory, string token) => inventory.GetAllItems().First(i => i.m_shared.m_name == token);
     private static InventoryGui Gui => InventoryGui.instance;

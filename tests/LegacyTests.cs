@@ -8,8 +8,6 @@ public class LegacyTests : WorldTest
     private static readonly string[] Retired =
         { "piece_hf_settler_shelter", "piece_hf_settler_lodge", "piece_hf_sawmill", "piece_hf_mine", "piece_hf_barracks" };
 
-    private static ZDO Zdo(Component c) => c.GetComponent<ZNetView>().GetZDO();
-
     /// <summary>The retired piece as an old world holds it: its registered prefab, loaded where it stood.</summary>
     private static GameObject Load(string prefab, Vector3 at) =>
         Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, Quaternion.identity);

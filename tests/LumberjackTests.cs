@@ -6,43 +6,8 @@ using Xunit;
 
 public class LumberjackTests : WorldTest
 {
-    private static ZDO Zdo(Component c) => c.GetComponent<ZNetView>().GetZDO();
-    private static string Status(SettlerController s) => Zdo(s).GetString("hf_status");
-
-    /// <summary>Early morning: a settlement at x with bed and chest; the recruit made Lumberjack on its card, the chest
-    /// marked as lumberjack intake on its panel (Ctrl+Use).</summary>
-    private static (SettlerController settler, Container chest, Vector3 home) Lumberjack(float x)
-    {
-        var env = EnvMan.instance;
-        float now = (float)(ZNet.instance.GetTimeSeconds() % env.m_dayLengthSec);
-        Host.RunFrames(1, (0.27f * env.m_dayLengthSec - now + env.m_dayLengthSec) % env.m_dayLengthSec + 0.1f);
-        var at = new Vector3(x, 0f, 0f);
-        Player.transform.position = at;
-        var hearth = FoundSettlement(at + new Vector3(0f, 0f, 5f));
-        Build("bed", at + new Vector3(-4f, 0f, 5f));
-        var chest = Build("piece_chest_wood", at + new Vector3(3f, 0f, 3f)).GetComponent<Container>();
-        var settler = Recruit(hearth);
-        Host.ClickWhere(t => t.StartsWith(settler.PanelName));
-        Host.RunFrames(1, 0.1f);
-        Host.Click(Text("$hf_role_lumberjack"));
-        Host.Hold(KeyCode.LeftControl);
-        Assert.True(chest.Interact(Player, false, false));
-        Host.Release(KeyCode.LeftControl);
-        Host.RunFrames(1, 0.1f);
-        Host.Click("— " + Text("$hf_role_lumberjack"));
-        Host.RunFrames(1, 0.1f);
-        Assert.Equal((int)SettlerRole.Lumberjack, Zdo(settler).GetInt("hf_role"));
-        Assert.Equal((int)IntakeRoles.Lumberjack, Zdo(chest).GetInt("hf_intake_roles"));
-        // Breakfast first: with no food in the settlement it is given up after 30 s.
-        Assert.True(RunUntil(() => Status(settler) == "$hf_status_no_food", 1f));
-        Run(31f);
-        return (settler, chest, hearth.transform.position);
-    }
-
     private static GameObject Place(string prefab, Vector3 at) =>
         Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, Quaternion.identity);
-
-    private static int Count(Container chest, string name) => chest.GetInventory().CountItems(name);
 
     /// <summary>Runs frames until done, for at most the given seconds, adding each status seen.</summary>
     private static bool RunUntil(System.Func<bool> done, float seconds, SettlerController s = null, HashSet<string> seen = null)
@@ -59,7 +24,7 @@ public class LumberjackTests : WorldTest
     [Fact]
     public void CuttingFellsEverythingAndHaulsTheWood()
     {
-        var (settler, chest, home) = Lumberjack(300f);
+        var (settler, chest, home) = Worker(300f, SettlerRole.Lumberjack);
         Give(settler.Inv, "AxeStone", 1);
         var axe = settler.Inv.GetAllItems().Single();
         var tree = Place("Beech1", home + new Vector3(10f, 0f, -10f));
@@ -86,7 +51,7 @@ public class LumberjackTests : WorldTest
     [Fact]
     public void PlantingFetchesSeedsAndPlantsSaplingsAwayFromTheHearth()
     {
-        var (settler, chest, home) = Lumberjack(400f);
+        var (settler, chest, home) = Worker(400f, SettlerRole.Lumberjack);
         Host.Click(Text("$hf_lumber_mode_plant"));
         Host.RunFrames(1, 0.1f);
         Assert.Equal((int)LumberjackWorkMode.PlantSeeds, Zdo(settler).GetInt("hf_lumberjack_mode"));
@@ -127,7 +92,7 @@ public class LumberjackTests : WorldTest
     [Fact]
     public void TargetsGoLogsStumpsTreesAndRefusalsFollowTierFilterAndDamage()
     {
-        var (settler, chest, home) = Lumberjack(500f);
+        var (settler, chest, home) = Worker(500f, SettlerRole.Lumberjack);
         Give(settler.Inv, "AxeStone", 1);
         var axe = settler.Inv.GetAllItems().Single();
         // The tree stands nearest, the log farthest: the order is by kind, not by distance.
@@ -182,7 +147,7 @@ public class LumberjackTests : WorldTest
         var threshold = HfConfig.DepositThreshold.Value;
         try
         {
-            var (settler, chest, home) = Lumberjack(600f);
+            var (settler, chest, home) = Worker(600f, SettlerRole.Lumberjack);
             Build("piece_workbench", home + new Vector3(-6f, 0f, -6f));
             Run(3f);
             Assert.Equal("$hf_status_need_axe", Status(settler));

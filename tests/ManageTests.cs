@@ -5,7 +5,6 @@ using Xunit;
 
 public class ManageTests : WorldTest
 {
-    private static ZDO Zdo(Component c) => c.GetComponent<ZNetView>().GetZDO();
     private static string L(string key) => Localization.instance.Localize(key);
     private static void Press(string text) { Host.Click(text); Host.RunFrames(1, 0.1f); }
     private static void PressWhere(System.Func<string, bool> match) { Host.ClickWhere(match); Host.RunFrames(1, 0.1f); }

@@ -6,42 +6,8 @@ using Xunit;
 
 public class MinerTests : WorldTest
 {
-    private static ZDO Zdo(Component c) => c.GetComponent<ZNetView>().GetZDO();
-    private static string Status(SettlerController s) => Zdo(s).GetString("hf_status");
-
-    /// <summary>As the Lumberjack's: a settlement at x; the recruit made Miner on its card, the chest marked as miner
-    /// intake on its panel; breakfast given up for want of food.</summary>
-    private static (SettlerController settler, Container chest, Vector3 home) Miner(float x)
-    {
-        var env = EnvMan.instance;
-        float now = (float)(ZNet.instance.GetTimeSeconds() % env.m_dayLengthSec);
-        Host.RunFrames(1, (0.27f * env.m_dayLengthSec - now + env.m_dayLengthSec) % env.m_dayLengthSec + 0.1f);
-        var at = new Vector3(x, 0f, 0f);
-        Player.transform.position = at;
-        var hearth = FoundSettlement(at + new Vector3(0f, 0f, 5f));
-        Build("bed", at + new Vector3(-4f, 0f, 5f));
-        var chest = Build("piece_chest_wood", at + new Vector3(3f, 0f, 3f)).GetComponent<Container>();
-        var settler = Recruit(hearth);
-        Host.ClickWhere(t => t.StartsWith(settler.PanelName));
-        Host.RunFrames(1, 0.1f);
-        Host.Click(Text("$hf_role_miner"));
-        Host.Hold(KeyCode.LeftControl);
-        Assert.True(chest.Interact(Player, false, false));
-        Host.Release(KeyCode.LeftControl);
-        Host.RunFrames(1, 0.1f);
-        Host.Click("— " + Text("$hf_role_miner"));
-        Host.RunFrames(1, 0.1f);
-        Assert.Equal((int)SettlerRole.Miner, Zdo(settler).GetInt("hf_role"));
-        Assert.Equal((int)IntakeRoles.Miner, Zdo(chest).GetInt("hf_intake_roles"));
-        Assert.True(RunUntil(() => Status(settler) == "$hf_status_no_food", 1f));
-        Run(31f);
-        return (settler, chest, hearth.transform.position);
-    }
-
     private static GameObject Place(string prefab, Vector3 at) =>
         Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, Quaternion.identity);
-
-    private static int Count(Container chest, string name) => chest.GetInventory().CountItems(name);
 
     private static bool RunUntil(System.Func<bool> done, float seconds, SettlerController s = null, HashSet<string> seen = null)
     {
@@ -57,7 +23,7 @@ public class MinerTests : WorldTest
     [Fact]
     public void MiningBreaksTheDepositThenTheRockAndHaulsOreAndStone()
     {
-        var (settler, chest, home) = Miner(1300f);
+        var (settler, chest, home) = Worker(1300f, SettlerRole.Miner);
         Run(3f);
         Assert.Equal("$hf_status_need_pick", Status(settler));
         Give(settler.Inv, "PickaxeAntler", 1);
@@ -88,7 +54,7 @@ public class MinerTests : WorldTest
     [Fact]
     public void RocksFollowTierFiltersAndBannersAndOnlyOreIsTaken()
     {
-        var (settler, chest, home) = Miner(1400f);
+        var (settler, chest, home) = Worker(1400f, SettlerRole.Miner);
         Give(settler.Inv, "PickaxeAntler", 1);
         var pick = settler.Inv.GetAllItems().Single();
 
@@ -127,7 +93,7 @@ public class MinerTests : WorldTest
     [Fact]
     public void ABrokenPickIsMendedAtTheWorkbench()
     {
-        var (settler, chest, home) = Miner(1500f);
+        var (settler, chest, home) = Worker(1500f, SettlerRole.Miner);
         Build("piece_workbench", home + new Vector3(-6f, 0f, -6f));
         Give(settler.Inv, "PickaxeAntler", 1);
         var pick = settler.Inv.GetAllItems().Single();

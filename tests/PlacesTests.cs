@@ -8,7 +8,6 @@ public class PlacesTests : WorldTest
 {
     private static readonly Vector3 Base = new Vector3(900f, 0f, -900f);
 
-    private static ZDO Zdo(Component c) => c.GetComponent<ZNetView>().GetZDO();
     private static ZDO Zdo(GameObject g) => g.GetComponent<ZNetView>().GetZDO();
     private static string L(string key) => Localization.instance.Localize(key);
     private static string Name(SettlerController s) => Zdo(s).GetString("hf_name");

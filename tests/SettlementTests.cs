@@ -6,8 +6,6 @@ using Xunit;
 
 public class SettlementTests : WorldTest
 {
-    private static ZDO Zdo(Component c) => c.GetComponent<ZNetView>().GetZDO();
-
     [Fact]
     public void FoundingASettlementAndRecruiting()
     {

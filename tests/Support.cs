@@ -27,6 +27,13 @@ public abstract class WorldTest : IDisposable
             PrefabManager.RaiseVanillaPrefabsAvailable();
             GameHost.SpawnLocalPlayer(Vector3.zero, 1L, "Exile");
             Host.RunFrames(3, 0.1f);
+            // The path planner gives each search a few milliseconds of real time: its code is compiled once here, before
+            // any test, so a first search does not run out of time on the compiler's account.
+            for (int i = 0; i < 3; i++)
+            {
+                Host.RunFrames(1, 0.1f);
+                CivilPathPlanner.TryBuildPath(Vector3.zero, new Vector3(20f, 0f, 15f), Player.transform, "warm-up", out _);
+            }
             // Residents keep company at random; the jobs are tested without it, and the morale test turns it on.
             HfConfig.EnableSocialRest.Value = false;
         }
@@ -63,7 +70,42 @@ public abstract class WorldTest : IDisposable
         return hearth;
     }
 
+    protected static ZDO Zdo(Component c) => c.GetComponent<ZNetView>().GetZDO();
+    private protected static string Status(SettlerController s) => Zdo(s).GetString("hf_status");
+    protected static int Count(Container chest, string name) => chest.GetInventory().CountItems(name);
+
     protected static string Text(string key, params object[] args) => string.Format(Localization.instance.Localize(key), args);
+
+    /// <summary>Early morning: a settlement at x with bed and chest; the recruit given the role on its card, the chest
+    /// marked as that role's intake on its panel (Ctrl+Use); breakfast, with no food about, is given up first.</summary>
+    private protected static (SettlerController settler, Container chest, Vector3 home) Worker(float x, SettlerRole role)
+    {
+        var env = EnvMan.instance;
+        float now = (float)(ZNet.instance.GetTimeSeconds() % env.m_dayLengthSec);
+        Host.RunFrames(1, (0.27f * env.m_dayLengthSec - now + env.m_dayLengthSec) % env.m_dayLengthSec + 0.1f);
+        var at = new Vector3(x, 0f, 0f);
+        Player.transform.position = at;
+        var hearth = FoundSettlement(at + new Vector3(0f, 0f, 5f));
+        Build("bed", at + new Vector3(-4f, 0f, 5f));
+        var chest = Build("piece_chest_wood", at + new Vector3(3f, 0f, 3f)).GetComponent<Container>();
+        var settler = Recruit(hearth);
+        var label = Text("$hf_role_" + role.ToString().ToLowerInvariant());
+        Host.ClickWhere(t => t.StartsWith(settler.PanelName));
+        Host.RunFrames(1, 0.1f);
+        Host.Click(label);
+        Host.Hold(KeyCode.LeftControl);
+        Assert.True(chest.Interact(Player, false, false));
+        Host.Release(KeyCode.LeftControl);
+        Host.RunFrames(1, 0.1f);
+        Host.Click("— " + label);
+        Host.RunFrames(1, 0.1f);
+        Assert.Equal((int)role, Zdo(settler).GetInt("hf_role"));
+        Assert.Equal((int)Enum.Parse(typeof(IntakeRoles), role.ToString()), Zdo(chest).GetInt("hf_intake_roles"));
+        for (int i = 0; i < 10 && Status(settler) != "$hf_status_no_food"; i++) Host.RunFrames(1, 0.1f);
+        Assert.Equal("$hf_status_no_food", Status(settler));
+        Run(31f);
+        return (settler, chest, hearth.transform.position);
+    }
 
     /// <summary>Clicks Recruit on the open hearth panel, paying the coins it asks for.</summary>
     private protected static SettlerController Recruit(ExilesHearth hearth)
