@@ -5,7 +5,6 @@ using Xunit;
 
 public class ForageHuntTests : WorldTest
 {
-    private static GameObject Place(string prefab, Vector3 at) => Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, Quaternion.identity);
     private static Character Creature(string prefab, Vector3 at) => Place(prefab, at).GetComponent<Character>();
     private static Pickable Plant(string prefab, Vector3 at) => Place(prefab, at).GetComponent<Pickable>();
 

@@ -6,9 +6,6 @@ using Xunit;
 
 public class LumberjackTests : WorldTest
 {
-    private static GameObject Place(string prefab, Vector3 at) =>
-        Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, Quaternion.identity);
-
     /// <summary>Runs frames until done, for at most the given seconds, adding each status seen.</summary>
     private static bool RunUntil(System.Func<bool> done, float seconds, SettlerController s = null, HashSet<string> seen = null)
     {

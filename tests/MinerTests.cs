@@ -6,9 +6,6 @@ using Xunit;
 
 public class MinerTests : WorldTest
 {
-    private static GameObject Place(string prefab, Vector3 at) =>
-        Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, Quaternion.identity);
-
     private static bool RunUntil(System.Func<bool> done, float seconds, SettlerController s = null, HashSet<string> seen = null)
     {
         for (float t = 0f; t < seconds; t += 0.1f)

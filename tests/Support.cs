@@ -70,6 +70,10 @@ public abstract class WorldTest : IDisposable
         return hearth;
     }
 
+    /// <summary>An object of the game's world (a tree, a rock, a creature, a drop) stands here, as input.</summary>
+    protected static GameObject Place(string prefab, Vector3 at) =>
+        UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, Quaternion.identity);
+
     protected static ZDO Zdo(Component c) => c.GetComponent<ZNetView>().GetZDO();
     private protected static string Status(SettlerController s) => Zdo(s).GetString("hf_status");
     protected static int Count(Container chest, string name) => chest.GetInventory().CountItems(name);
