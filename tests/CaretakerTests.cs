@@ -71,17 +71,6 @@ public class CaretakerTests : WorldTest
         Assert.Equal((int)wanted, Zdo(s).GetInt("hf_caretaker_tasks", -1));
     }
 
-    private static bool RunUntil(System.Func<bool> done, float seconds, System.Action each = null)
-    {
-        for (float t = 0f; t < seconds; t += 0.1f)
-        {
-            if (done()) return true;
-            Host.RunFrames(1, 0.1f);
-            each?.Invoke();
-        }
-        return done();
-    }
-
     private class Works { public GameObject Pole; public Smelter Smelter; public Fireplace Fire; public Container Intake, Sorted, Stones; }
 
     /// <summary>Pole health, smelter coal and ore, fire wood, resin sorted, stone left in the intake chest.</summary>

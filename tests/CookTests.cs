@@ -41,18 +41,6 @@ public class CookTests : WorldTest
         return (cooks, chest, hearth.transform.position);
     }
 
-    /// <summary>Runs frames until done, for at most the given seconds.</summary>
-    private static bool RunUntil(System.Func<bool> done, float seconds, System.Action each = null)
-    {
-        for (float t = 0f; t < seconds; t += 0.1f)
-        {
-            if (done()) return true;
-            Host.RunFrames(1, 0.1f);
-            each?.Invoke();
-        }
-        return done();
-    }
-
     private static CookingStation Station(Vector3 at) => Build("piece_cookingstation", at).GetComponent<CookingStation>();
 
     private static string Slot(CookingStation station, int i)

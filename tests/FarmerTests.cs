@@ -22,18 +22,6 @@ public class FarmerTests : WorldTest
     private static int Planted(FarmMarker field, string prefab) =>
         Plants().Count(p => p.name == prefab + "(Clone)" && Utils.DistanceXZ(p.transform.position, field.transform.position) <= 8f);
 
-    /// <summary>Runs frames until done, for at most the given seconds.</summary>
-    private static bool RunUntil(System.Func<bool> done, float seconds, System.Action each = null)
-    {
-        for (float t = 0f; t < seconds; t += 0.1f)
-        {
-            if (done()) return true;
-            Host.RunFrames(1, 0.1f);
-            each?.Invoke();
-        }
-        return done();
-    }
-
     /// <summary>Cultivated ground and the seeds the player knows, for the test's length.</summary>
     private static void OnFarmland(System.Action test, params string[] known)
     {

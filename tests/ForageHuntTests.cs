@@ -45,17 +45,6 @@ public class ForageHuntTests : WorldTest
         Host.RunFrames(1, 0.1f);
     }
 
-    /// <summary>Runs frames until done, for at most the given seconds, adding each status seen.</summary>
-    private static bool RunUntil(System.Func<bool> done, float seconds, SettlerController s = null, HashSet<string> seen = null)
-    {
-        for (float t = 0f; t < seconds && !done(); t += 0.1f)
-        {
-            Host.RunFrames(1, 0.1f);
-            if (s != null) seen?.Add(Status(s));
-        }
-        return done();
-    }
-
     [Fact]
     public void ForagerPicksTheWildAndLeavesTheFieldAlone()
     {

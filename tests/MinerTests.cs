@@ -6,17 +6,6 @@ using Xunit;
 
 public class MinerTests : WorldTest
 {
-    private static bool RunUntil(System.Func<bool> done, float seconds, SettlerController s = null, HashSet<string> seen = null)
-    {
-        for (float t = 0f; t < seconds; t += 0.1f)
-        {
-            if (done()) return true;
-            Host.RunFrames(1, 0.1f);
-            if (s != null) seen?.Add(Status(s));
-        }
-        return done();
-    }
-
     [Fact]
     public void MiningBreaksTheDepositThenTheRockAndHaulsOreAndStone()
     {

@@ -70,6 +70,22 @@ public abstract class WorldTest : IDisposable
         return hearth;
     }
 
+    /// <summary>Runs 0.1 s frames until done, for at most the given seconds, calling each after every frame.</summary>
+    protected static bool RunUntil(Func<bool> done, float seconds, Action each = null)
+    {
+        for (float t = 0f; t < seconds; t += 0.1f)
+        {
+            if (done()) return true;
+            Host.RunFrames(1, 0.1f);
+            each?.Invoke();
+        }
+        return done();
+    }
+
+    /// <summary>The same, gathering every status the settler shows on the way.</summary>
+    private protected static bool RunUntil(Func<bool> done, float seconds, SettlerController s, HashSet<string> seen) =>
+        RunUntil(done, seconds, () => seen.Add(Status(s)));
+
     /// <summary>An object of the game's world (a tree, a rock, a creature, a drop) stands here, as input.</summary>
     protected static GameObject Place(string prefab, Vector3 at) =>
         UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, Quaternion.identity);
@@ -105,8 +121,7 @@ public abstract class WorldTest : IDisposable
         Host.RunFrames(1, 0.1f);
         Assert.Equal((int)role, Zdo(settler).GetInt("hf_role"));
         Assert.Equal((int)Enum.Parse(typeof(IntakeRoles), role.ToString()), Zdo(chest).GetInt("hf_intake_roles"));
-        for (int i = 0; i < 10 && Status(settler) != "$hf_status_no_food"; i++) Host.RunFrames(1, 0.1f);
-        Assert.Equal("$hf_status_no_food", Status(settler));
+        Assert.True(RunUntil(() => Status(settler) == "$hf_status_no_food", 1f));
         Run(31f);
         return (settler, chest, hearth.transform.position);
     }
