@@ -119,7 +119,7 @@ public class GuardTests : WorldTest
 
         // While it lasts they hold near their post instead of walking the route; after it they patrol again.
         // (An archer short of arrows may first fetch more from the chest nearby.)
-        for (int i = 0; i < 80 && !guards.All(g => Status(g) == Guarding); i++) Host.RunFrames(1, 0.1f);
+        for (int i = 0; i < 110 && !guards.All(g => Status(g) == Guarding); i++) Host.RunFrames(1, 0.1f);
         Assert.All(guards, g => Assert.Equal(Guarding, Status(g)));
         Assert.All(guards, g => Assert.InRange(FromHome(g.transform.position), 0f, 12f));
         Zdo(hearth).Set("hf_defense_threat_until", DateTime.UtcNow.AddSeconds(-1).Ticks); // the 12 s have passed

@@ -19,7 +19,7 @@ public class MoraleTests : WorldTest
     private static HitData Hit(float damage) => new HitData { m_damage = new HitData.DamageTypes { m_slash = damage } };
 
     /// <summary>Runs the world, in long frames, until the day reaches the given fraction.</summary>
-    private static void RunTo(float fraction, float frame = 2f) =>
+    private static void RunTo(float fraction, float frame = 1f) =>
         Run((fraction - EnvMan.instance.GetDayFraction() + 1f) % 1f * EnvMan.instance.m_dayLengthSec, frame);
 
     /// <summary>At midday the player founds a hearth at home and recruits; the panel is closed again.</summary>
