@@ -53,6 +53,15 @@ internal static class WorldObjects
         return Mathf.Max(0f, d.GetTotalDamage());
     }
 
+    /// <summary>Takes the damage off the health kept in the ZDO (or locally, without one) and gives what is left.</summary>
+    internal static float TakeHealth(ZNetView view, float maxHealth, ref float localHealth, float damage)
+    {
+        var zdo = Zdo(view);
+        float health = (zdo != null ? zdo.GetFloat(ZDOVars.s_health, maxHealth) : localHealth < 0f ? maxHealth : localHealth) - damage;
+        if (zdo != null) zdo.Set("health", health); else localHealth = health;
+        return health;
+    }
+
     private static bool Blocks(HitData.DamageModifier m) => m == HitData.DamageModifier.Immune || m == HitData.DamageModifier.Ignore;
 
     internal static long Now() => ZNet.instance != null ? ZNet.instance.GetTime().Ticks : TimeSpan.FromSeconds(Time.time).Ticks;
@@ -425,9 +434,7 @@ public class Destructible : MonoBehaviour
     {
         float damage = WorldObjects.Damage(hit, m_minToolTier, m_damages);
         if (damage <= 0f) return;
-        var zdo = WorldObjects.Zdo(m_nview);
-        float health = (zdo != null ? zdo.GetFloat(ZDOVars.s_health, m_health) : m_localHealth < 0f ? m_health : m_localHealth) - damage;
-        if (zdo != null) zdo.Set("health", health); else m_localHealth = health;
+        float health = WorldObjects.TakeHealth(m_nview, m_health, ref m_localHealth, damage);
         if (health > 0f) return;
         WorldObjects.Spawn(m_dropWhenDestroyed, transform.position);
         WorldObjects.Remove(this, m_nview);
@@ -706,9 +713,7 @@ public class TreeLog : MonoBehaviour
     {
         float damage = WorldObjects.Damage(hit, m_minToolTier);
         if (damage <= 0f) return;
-        var zdo = WorldObjects.Zdo(m_nview);
-        float health = (zdo != null ? zdo.GetFloat(ZDOVars.s_health, m_health) : m_localHealth < 0f ? m_health : m_localHealth) - damage;
-        if (zdo != null) zdo.Set("health", health); else m_localHealth = health;
+        float health = WorldObjects.TakeHealth(m_nview, m_health, ref m_localHealth, damage);
         if (health > 0f) return;
         WorldObjects.Spawn(m_dropWhenDestroyed, transform.position);
         WorldObjects.Remove(this, m_nview);
@@ -732,9 +737,7 @@ public class TreeBase : MonoBehaviour
     {
         float damage = WorldObjects.Damage(hit, m_minToolTier);
         if (damage <= 0f) return;
-        var zdo = WorldObjects.Zdo(m_nview);
-        float health = (zdo != null ? zdo.GetFloat(ZDOVars.s_health, m_health) : m_localHealth < 0f ? m_health : m_localHealth) - damage;
-        if (zdo != null) zdo.Set("health", health); else m_localHealth = health;
+        float health = WorldObjects.TakeHealth(m_nview, m_health, ref m_localHealth, damage);
         if (health > 0f) return;
         if (m_stubPrefab != null) Instantiate(m_stubPrefab, transform.position, transform.rotation);
         if (m_logPrefab != null) Instantiate(m_logPrefab, transform.position + Vector3.up, transform.rotation);
