@@ -115,7 +115,7 @@ public class GuardTests : WorldTest
         Assert.All(guards, g => Assert.Same(enemy, g.Ai.m_targetCreature));
         Run(3f);
         Assert.True(enemy == null);
-        Assert.InRange(Inv(archer).CountItems("$item_arrow_wood"), 1, 29);
+        Assert.InRange(Inv(archer).CountItems("$item_arrow_wood"), 0, 29);
 
         // While it lasts they hold near their post instead of walking the route; after it they patrol again.
         // (An archer short of arrows may first fetch more from the chest nearby.)

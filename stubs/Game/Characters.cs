@@ -750,7 +750,8 @@ public class Projectile : MonoBehaviour
             if (hit.collider == null || hit.collider.isTrigger || hit.collider.GetComponentInParent<ItemDrop>() != null ||
                 hit.collider.GetComponentInParent<Projectile>() != null) continue;
             var character = hit.collider.GetComponentInParent<Character>();
-            if (character != null && character == m_owner) continue;
+            // An arrow flies past its shooter and those of the shooter's own faction.
+            if (character != null && (character == m_owner || m_owner != null && character.m_faction == m_owner.m_faction)) continue;
             if (character != null) character.Damage(m_hitData);
             Gone();
             return;
