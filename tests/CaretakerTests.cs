@@ -28,9 +28,7 @@ public class CaretakerTests : WorldTest
     /// a Caretaker from the start, has its card open; breakfast, with no food about, is given up first.</summary>
     private static (SettlerController settler, Container intake, Vector3 home) Caretaker(float x)
     {
-        var env = EnvMan.instance;
-        float now = (float)(ZNet.instance.GetTimeSeconds() % env.m_dayLengthSec);
-        Host.RunFrames(1, (0.27f * env.m_dayLengthSec - now + env.m_dayLengthSec) % env.m_dayLengthSec + 0.1f);
+        RunToMorning();
         var at = new Vector3(x, 0f, 0f);
         Player.transform.position = at;
         var hearth = FoundSettlement(at + new Vector3(0f, 0f, 5f));
@@ -48,12 +46,7 @@ public class CaretakerTests : WorldTest
 
     private static void MarkIntake(Container chest)
     {
-        Host.Hold(KeyCode.LeftControl);
-        Assert.True(chest.Interact(Player, false, false));
-        Host.Release(KeyCode.LeftControl);
-        Host.RunFrames(1, 0.1f);
-        Host.Click(Text("$hf_chest_intake_all"));
-        Host.RunFrames(1, 0.1f);
+        MarkIntake(chest, Text("$hf_chest_intake_all"));
         Host.Press(KeyCode.Escape);
         Host.RunFrames(1, 0.1f);
     }

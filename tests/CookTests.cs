@@ -10,9 +10,7 @@ public class CookTests : WorldTest
     /// given number of recruits made Cook on their cards; breakfast, with no food about, is given up first.</summary>
     private static (SettlerController[] cooks, Container chest, Vector3 home) Cooks(float x, int count)
     {
-        var env = EnvMan.instance;
-        float now = (float)(ZNet.instance.GetTimeSeconds() % env.m_dayLengthSec);
-        Host.RunFrames(1, (0.27f * env.m_dayLengthSec - now + env.m_dayLengthSec) % env.m_dayLengthSec + 0.1f);
+        RunToMorning();
         var at = new Vector3(x, 0f, 0f);
         Player.transform.position = at;
         var hearth = FoundSettlement(at + new Vector3(0f, 0f, 5f));
@@ -28,12 +26,7 @@ public class CookTests : WorldTest
             Host.RunFrames(1, 0.1f);
             Assert.Equal((int)SettlerRole.Cook, Zdo(cooks[i]).GetInt("hf_role"));
         }
-        Host.Hold(KeyCode.LeftControl);
-        Assert.True(chest.Interact(Player, false, false));
-        Host.Release(KeyCode.LeftControl);
-        Host.RunFrames(1, 0.1f);
-        Host.Click(Text("$hf_chest_intake_all"));
-        Host.RunFrames(1, 0.1f);
+        MarkIntake(chest, Text("$hf_chest_intake_all"));
         Host.Press(KeyCode.Escape);
         Host.RunFrames(1, 0.1f);
         Assert.True(RunUntil(() => cooks.All(c => Status(c) == "$hf_status_no_food"), 2f));

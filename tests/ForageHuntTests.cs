@@ -8,34 +8,14 @@ public class ForageHuntTests : WorldTest
     private static Character Creature(string prefab, Vector3 at) => Place(prefab, at).GetComponent<Character>();
     private static Pickable Plant(string prefab, Vector3 at) => Place(prefab, at).GetComponent<Pickable>();
 
-    /// <summary>Early morning: a settlement at x with bed and chest; the recruit given the role on its card, the chest
-    /// marked as that role's intake on its panel (Ctrl+Use); breakfast, with no food about, is given up first.</summary>
-    private static (SettlerController settler, Container chest, Vector3 home) Worker(float x, SettlerRole role)
+    /// <summary>As the shared Worker, with the resident's card open again for its filters.</summary>
+    private static new (SettlerController settler, Container chest, Vector3 home) Worker(float x, SettlerRole role)
     {
-        long day = EnvMan.instance.m_dayLengthSec;
-        Host.RunFrames(1, (0.27f * day - (float)(ZNet.instance.GetTimeSeconds() % day) + day) % day + 0.1f);
-        var at = Player.transform.position = new Vector3(x, 0f, 0f);
-        var hearth = FoundSettlement(at + new Vector3(0f, 0f, 5f));
-        Build("bed", at + new Vector3(-4f, 0f, 5f));
-        var chest = Build("piece_chest_wood", at + new Vector3(3f, 0f, 3f)).GetComponent<Container>();
-        var settler = Recruit(hearth);
-        Host.ClickWhere(t => t.StartsWith(settler.PanelName));
+        var worker = WorldTest.Worker(x, role);
+        Run(1f);
+        Host.ClickWhere(t => t.StartsWith(worker.settler.PanelName));
         Host.RunFrames(1, 0.1f);
-        string label = SettlerController.RoleLabel(role);
-        Host.Click(label);
-        Host.Hold(KeyCode.LeftControl);
-        Assert.True(chest.Interact(Player, false, false));
-        Host.Release(KeyCode.LeftControl);
-        Host.RunFrames(1, 0.1f);
-        Host.Click("— " + label);
-        Host.RunFrames(1, 0.1f);
-        Assert.Equal((int)role, Zdo(settler).GetInt("hf_role"));
-        Assert.Equal((int)(role == SettlerRole.Forager ? IntakeRoles.Forager : IntakeRoles.Hunter), Zdo(chest).GetInt("hf_intake_roles"));
-        Run(32f);
-        // The card again, for the filters.
-        Host.ClickWhere(t => t.StartsWith(settler.PanelName));
-        Host.RunFrames(1, 0.1f);
-        return (settler, chest, hearth.transform.position);
+        return worker;
     }
 
     /// <summary>Switches a gather filter on the open card.</summary>

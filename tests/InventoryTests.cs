@@ -16,9 +16,7 @@ public class InventoryTests : WorldTest
     /// <summary>Runs on to morning, founds a settlement at x with a bed and recruits a resident; the panel is closed.</summary>
     private static (ExilesHearth hearth, SettlerController settler, Humanoid body) Resident(float x)
     {
-        var env = EnvMan.instance;
-        float now = (float)(ZNet.instance.GetTimeSeconds() % env.m_dayLengthSec);
-        Host.RunFrames(1, (0.27f * env.m_dayLengthSec - now + env.m_dayLengthSec) % env.m_dayLengthSec + 0.1f);
+        RunToMorning();
         Player.transform.position = new Vector3(x, 0f, -3f);
         Build("bed", new Vector3(x - 4f, 0f, 5f));
         var hearth = FoundSettlement(new Vector3(x, 0f, 0f));

@@ -96,13 +96,29 @@ public abstract class WorldTest : IDisposable
 
     protected static string Text(string key, params object[] args) => string.Format(Localization.instance.Localize(key), args);
 
+    /// <summary>Runs on to early morning of the stand-in's day, in one frame.</summary>
+    protected static void RunToMorning()
+    {
+        long day = EnvMan.instance.m_dayLengthSec;
+        Host.RunFrames(1, (0.27f * day - (float)(ZNet.instance.GetTimeSeconds() % day) + day) % day + 0.1f);
+    }
+
+    /// <summary>Ctrl+Use on the chest opens its panel; the intake control with this text is clicked.</summary>
+    protected static void MarkIntake(Container chest, string control)
+    {
+        Host.Hold(KeyCode.LeftControl);
+        Assert.True(chest.Interact(Player, false, false));
+        Host.Release(KeyCode.LeftControl);
+        Host.RunFrames(1, 0.1f);
+        Host.Click(control);
+        Host.RunFrames(1, 0.1f);
+    }
+
     /// <summary>Early morning: a settlement at x with bed and chest; the recruit given the role on its card, the chest
     /// marked as that role's intake on its panel (Ctrl+Use); breakfast, with no food about, is given up first.</summary>
     private protected static (SettlerController settler, Container chest, Vector3 home) Worker(float x, SettlerRole role)
     {
-        var env = EnvMan.instance;
-        float now = (float)(ZNet.instance.GetTimeSeconds() % env.m_dayLengthSec);
-        Host.RunFrames(1, (0.27f * env.m_dayLengthSec - now + env.m_dayLengthSec) % env.m_dayLengthSec + 0.1f);
+        RunToMorning();
         var at = new Vector3(x, 0f, 0f);
         Player.transform.position = at;
         var hearth = FoundSettlement(at + new Vector3(0f, 0f, 5f));
@@ -113,12 +129,7 @@ public abstract class WorldTest : IDisposable
         Host.ClickWhere(t => t.StartsWith(settler.PanelName));
         Host.RunFrames(1, 0.1f);
         Host.Click(label);
-        Host.Hold(KeyCode.LeftControl);
-        Assert.True(chest.Interact(Player, false, false));
-        Host.Release(KeyCode.LeftControl);
-        Host.RunFrames(1, 0.1f);
-        Host.Click("— " + label);
-        Host.RunFrames(1, 0.1f);
+        MarkIntake(chest, "— " + label);
         Assert.Equal((int)role, Zdo(settler).GetInt("hf_role"));
         Assert.Equal((int)Enum.Parse(typeof(IntakeRoles), role.ToString()), Zdo(chest).GetInt("hf_intake_roles"));
         Assert.True(RunUntil(() => Status(settler) == "$hf_status_no_food", 1f));
