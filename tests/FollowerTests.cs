@@ -147,16 +147,18 @@ public class FollowerTests : WorldTest
         Press(Text("$hf_follower_combat_passive"));
         Assert.Equal(FollowerCombatMode.Passive, s.CurrentFollowerCombatMode);
         var near = Greydwarf(Player.transform.position + new Vector3(3f, 0f, 0f));
+        near.m_health = 400f;
         Player.Damage(Hit(near));
         Run(2f);
         Assert.False(s.Ai.HasHostileTarget());
-        // Defensive: the hit turns it on the attacker at once; it closes in, sword drawn (the stand-in's blows land nowhere).
+        // Defensive: the hit turns it on the attacker at once; it closes in, sword drawn, and its blows land.
         Press(Text("$hf_follower_combat_defensive"));
         Player.Damage(Hit(near));
         Assert.Same(near, s.Ai.m_targetCreature);
         Run(3f);
         Assert.Equal("$hf_status_follower_defending", Status(s));
         Assert.InRange(To(s, near), 0f, 2.5f);
+        Assert.InRange(near.GetHealth(), 1f, 400f - 35f);
         Object.Destroy(near.gameObject);
         Player.SetHealth(Player.GetMaxHealth());
         // A creature 20 m off that goes for nobody: a defensive follower lets it be, an aggressive one goes for it.

@@ -127,9 +127,11 @@ public class InventoryTests : WorldTest
         Run(2.5f);
         Assert.Same(sword, body.GetCurrentWeapon());
         var enemy = Enemy(new Vector3(620f, 0f, 0f));
+        enemy.m_health = 400f;
         Run(4f);
         Assert.Same(enemy, body.GetBaseAI().GetTargetCreature());
         Assert.True(Vector3.Distance(body.transform.position, enemy.transform.position) < 3f);
+        Assert.InRange(enemy.GetHealth(), 1f, 400f - 35f);
         Assert.Same(sword, body.GetCurrentWeapon());
         Assert.Equal("$hf_status_guarding", Zdo(settler).GetString("hf_status"));
         float health = body.GetHealth();
@@ -235,6 +237,7 @@ public class InventoryTests : WorldTest
             Rpc(settler, "hf_SetRole", (int)SettlerRole.Follower);
             Rpc(settler, "hf_FollowerCommand", (int)FollowerCommand.FollowMe);
             var enemy = Enemy(body.transform.position + new Vector3(4f, 0f, 0f));
+            enemy.m_health = 400f;
             for (int i = 0; i < 50 && !body.IsBlocking(); i++) Host.RunFrames(1, 0.1f);
             float health = body.GetHealth();
             for (int i = 0; i < 3; i++) Blow(body, enemy, 10f);

@@ -27,7 +27,7 @@ public class LumberjackTests : WorldTest
         Assert.True(farResin);
         Assert.False(tree || log || stump);
         Assert.True(settler.Inv.NrOfItems() == 1 && axe.m_equipped);
-        Assert.InRange(axe.m_durability, 70f, 90f);
+        Assert.InRange(axe.m_durability, 85f, 95f);
         Run(3f);
         Assert.Equal("$hf_status_no_tree", Status(settler));
         Assert.Empty(Host.Errors);
@@ -95,9 +95,9 @@ public class LumberjackTests : WorldTest
         Assert.Equal(new[] { 0, 1, 2 }, felled);
         Assert.True(RunUntil(() => Status(settler) == "$hf_status_no_tree", 90f));
 
-        // A stump that takes no chop damage: three swings that do nothing, then it is let be for a while.
+        // A stump that takes no axe damage: three swings that do nothing, then it is let be for a while.
         var tough = Place("Beech_Stub", home + new Vector3(0f, 0f, -10f)).GetComponent<Destructible>();
-        tough.m_damages.m_chop = HitData.DamageModifier.Immune;
+        tough.m_damages.m_chop = tough.m_damages.m_slash = HitData.DamageModifier.Immune;
         var seen = new HashSet<string>();
         float before = axe.m_durability;
         Assert.True(RunUntil(() => seen.Contains("$hf_status_need_better_axe"), 30f, settler, seen));

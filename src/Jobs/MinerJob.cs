@@ -142,8 +142,8 @@ internal sealed class MinerJob : ISettlerJob
     }
 
     /// <summary>
-    /// Like chopping, an unregistered swing gets a manual follow-up; a check counts toward
-    /// abandonment only when the manual hit did no damage either.
+    /// Like chopping, an unregistered swing gets a manual follow-up, but here every failed check
+    /// counts toward abandonment regardless of whether the manual hit did damage.
     /// </summary>
     private void MineTick(SettlerController s, ItemDrop.ItemData? pick)
     {
@@ -173,8 +173,7 @@ internal sealed class MinerJob : ISettlerJob
                 if (_target.ReadHealth() >= _healthBeforeSwing - 0.01f)
                 {
                     s.ApplyManualPick(_target, pick, aim);
-                    _ineffectiveSwings = !_target.IsValid() || _target.ReadHealth() < _healthBeforeSwing - 0.01f
-                        ? 0 : _ineffectiveSwings + 1;
+                    _ineffectiveSwings++;
                     if (_ineffectiveSwings >= MaxIneffectiveSwings)
                     {
                         Diagnostics.Log("Hearthfolk[mine]: target takes no damage (tier/protection), blacklisting");

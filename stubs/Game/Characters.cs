@@ -542,6 +542,7 @@ public class MonsterAI : BaseAI
     public List<ItemDrop> m_consumeItems = new List<ItemDrop>();
 
     private bool m_eventCreature;
+    private float m_lastAttack = -1000f;
 
     public void SetEventCreature(bool eventCreature) => m_eventCreature = eventCreature;
     public bool IsEventCreature() => m_eventCreature;
@@ -564,7 +565,9 @@ public class MonsterAI : BaseAI
             if (!MoveTo(dt, m_lastKnownTargetPos, reach, true)) return true;
             Vector3 look = m_targetCreature.GetCenterPoint() - m_character.GetEyePoint();
             m_character.SetLookDir(look, 0f);
-            if (humanoid != null && !humanoid.InAttack()) humanoid.StartAttack(m_targetCreature, false);
+            // A creature attacks at most once every two seconds.
+            if (humanoid != null && !humanoid.InAttack() && Time.time - m_lastAttack >= 2f && humanoid.StartAttack(m_targetCreature, false))
+                m_lastAttack = Time.time;
             return true;
         }
         var follow = GetFollowTarget();
@@ -658,7 +661,51 @@ public class Attack
             shot.GetComponent<Projectile>()?.Setup(character, aimDir * speed, hit);
             if (m_ammoItem != null) character.GetInventory().RemoveItem(m_ammoItem, 1);
         }
+        else if (character != null && weapon != null) Strike(character, weapon);
         return true;
+    }
+
+    /// <summary>A melee swing lands on the nearest damageable object the character faces within its reach,
+    /// with the weapon's damage and tool tier, through that object's own Damage.</summary>
+    private static void Strike(Humanoid character, ItemDrop.ItemData weapon)
+    {
+        const float reach = 3.5f;
+        Vector3 from = character.transform.position, eye = character.GetEyePoint();
+        Collider best = null;
+        Action<HitData> damage = null;
+        Vector3 point = from;
+        float bestDistance = reach;
+        foreach (var c in Physics.OverlapSphere(from, reach))
+        {
+            if (c.isTrigger || c.transform.IsChildOf(character.transform)) continue;
+            Vector3 p = c.ClosestPoint(from);
+            float d = Vector3.Distance(from, p);
+            if (d > bestDistance || Vector3.Angle(character.GetLookDir(), p - eye) > 60f) continue;
+            var target = DamageOf(c, character);
+            if (target == null) continue;
+            best = c; damage = target; point = p; bestDistance = d;
+        }
+        if (best == null) return;
+        var hit = new HitData { m_damage = weapon.m_shared.m_damages, m_toolTier = (short)weapon.m_shared.m_toolTier, m_point = point, m_dir = (point - from).normalized, m_hitCollider = best };
+        hit.SetAttacker(character);
+        damage(hit);
+    }
+
+    /// <summary>What the collider's object takes a hit through; a blow passes over the attacker's own faction, as its arrows do.</summary>
+    private static Action<HitData> DamageOf(Collider c, Character attacker)
+    {
+        var character = c.GetComponentInParent<Character>();
+        if (character != null) return character.m_faction == attacker.m_faction ? null : character.Damage;
+        var rock = c.GetComponentInParent<MineRock5>();
+        if (rock != null) return rock.Damage;
+        var tree = c.GetComponentInParent<TreeBase>();
+        if (tree != null) return tree.Damage;
+        var log = c.GetComponentInParent<TreeLog>();
+        if (log != null) return log.Damage;
+        var destructible = c.GetComponentInParent<Destructible>();
+        if (destructible != null) return destructible.Damage;
+        var piece = c.GetComponentInParent<WearNTear>();
+        return piece != null ? (Action<HitData>)piece.Damage : null;
     }
 
     private static HitData.DamageTypes Sum(HitData.DamageTypes a, HitData.DamageTypes b) => new HitData.DamageTypes
