@@ -105,7 +105,7 @@ namespace Hearthfolk
 
         private void Update()
         {
-            if (_container == null)
+            if (ReferenceEquals(_container, null))
             {
                 return;
             }

@@ -230,7 +230,7 @@ namespace Hearthfolk
         /// </summary>
         private void Update()
         {
-            if (_hearth == null)
+            if (ReferenceEquals(_hearth, null))
             {
                 return;
             }

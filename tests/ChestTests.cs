@@ -1,5 +1,6 @@
 using System.Linq;
 using Hearthfolk;
+using Jotunn.Managers;
 using UnityEngine;
 using Xunit;
 
@@ -25,6 +26,24 @@ public class ChestTests : WorldTest
     {
         Host.Click(text);
         Host.RunFrames(1, 0.1f);
+    }
+
+    [Fact]
+    public void DestroyingTheHearthOrChestUnderAnOpenPanelReleasesTheInput()
+    {
+        Player.transform.position = Base + Vector3.back * 2f;
+        var hearth = FoundSettlement(Base);
+        Assert.True(GUIManager.IsInputBlocked);
+        Object.Destroy(hearth.gameObject);
+        Host.RunFrames(2, 0.1f);
+        Assert.False(GUIManager.IsInputBlocked);
+
+        var chest = Chest(Base + new Vector3(4f, 0f, 0f));
+        OpenPanel(chest);
+        Assert.True(GUIManager.IsInputBlocked);
+        Object.Destroy(chest.gameObject);
+        Host.RunFrames(2, 0.1f);
+        Assert.False(GUIManager.IsInputBlocked);
     }
 
     [Fact]
