@@ -58,12 +58,11 @@ public class ChestTests : WorldTest
         owner.m_knownMaterial.Add("$item_stone");
         Assert.EndsWith("\n" + L("$hf_chest_sort_hover"), chestA.GetHoverText());
 
-        // Sort rules: tick what the chest holds and a known material, save; "use auto" clears them again.
+        // Sort rules: tick what the chest holds and a known material, save.
         OpenPanel(chestA);
         Click(L("$hf_chest_sort_select_present"));
         Click("Stone");
         Click(L("$hf_chest_sort_save"));
-        Click(L("$hf_chest_sort_use_auto")); // the panel closed on Save: nothing answers this
         Assert.True(Zdo(chestA).GetBool("hf_sort_configured"));
         Assert.Equal("$item_stone|$item_wood", Zdo(chestA).GetString("hf_sort_items"));
         Assert.True(ChestSortRules.Accepts(chestA, "$item_stone"));
@@ -77,6 +76,7 @@ public class ChestTests : WorldTest
         Assert.Equal(homeA.PersistentId, Zdo(chestA).GetZDOID("hf_intake_hearth"));
         Assert.Equal(homeA.transform.position, Zdo(chestA).GetVec3("hf_intake_hearth_pos", Vector3.zero));
         Assert.Equal(1L, Zdo(chestA).GetLong("hf_intake_hearth_creator"));
+        // "Use auto" clears the sort rules again.
         Click(L("$hf_chest_sort_use_auto"));
         Assert.False(Zdo(chestA).GetBool("hf_sort_configured"));
         Assert.Equal("", Zdo(chestA).GetString("hf_sort_items"));

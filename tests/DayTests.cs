@@ -7,7 +7,6 @@ public class DayTests : WorldTest
 {
     private static readonly Vector3 Base = new Vector3(-700f, 0f, 700f);
 
-    private static ZDO Zdo(Component c) => Zdo(c.gameObject);
     private static ZDO Zdo(GameObject g) => g.GetComponent<ZNetView>().GetZDO();
     private static Humanoid Body(SettlerController s) => s.GetComponent<Humanoid>();
     private static int Food(Inventory inventory) => inventory.CountItems("$item_meat_cooked");

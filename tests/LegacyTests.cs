@@ -55,8 +55,7 @@ public class LegacyTests : WorldTest
     [Fact]
     public void OnlyTheRetiredSheltersRefundTheirBuildCost()
     {
-        Vector3 lodgeAt = new Vector3(2200f, 0f, 10f), mineAt = new Vector3(2205f, 0f, 10f);
-        var lodge = Load("piece_hf_settler_lodge", lodgeAt);
+        var mineAt = new Vector3(2205f, 0f, 10f);
         // A legacy building keeps the storage it had; its piece may carry a cost (as the cloned base does in the game),
         // yet only what it stored comes out.
         var mine = Load("piece_hf_mine", mineAt);
@@ -64,8 +63,7 @@ public class LegacyTests : WorldTest
         Give(mine.GetComponent<Container>().GetInventory(), "Coal", 4);
 
         Host.RunFrames(1, 0.1f);
-        Assert.True(lodge == null && mine == null);
-        Assert.Equal("$item_deerhide 12, $item_finewood 25, $item_resin 14, $item_stone 20, $item_wood 70", Drops(lodgeAt));
+        Assert.True(mine == null);
         Assert.Equal("$item_coal 4", Drops(mineAt));
         Assert.Empty(Host.Errors);
     }

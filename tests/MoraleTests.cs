@@ -7,7 +7,6 @@ using Xunit;
 
 public class MoraleTests : WorldTest
 {
-    private static ZDO Zdo(Component c) => Zdo(c.gameObject);
     private static ZDO Zdo(GameObject g) => g.GetComponent<ZNetView>().GetZDO();
     private static Humanoid Body(Component c) => c.GetComponent<Humanoid>();
     private static string Reasons(SettlerController s) => Zdo(s).GetString("hf_morale_reasons");
