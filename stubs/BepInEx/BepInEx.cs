@@ -35,6 +35,5 @@ namespace BepInEx
     public static class Paths
     {
         public static string ConfigPath => Path.Combine(Path.GetTempPath(), "BepInEx", "config");
-        public static string PluginPath => AppDomain.CurrentDomain.BaseDirectory;
     }
 }

@@ -51,7 +51,6 @@ namespace BepInEx.Configuration
         public ConfigDefinition Definition { get; }
         public ConfigDescription Description { get; }
         public object DefaultValue { get; }
-        public abstract object BoxedValue { get; set; }
     }
 
     public sealed class ConfigEntry<T> : ConfigEntryBase
@@ -74,7 +73,6 @@ namespace BepInEx.Configuration
                 SettingChanged?.Invoke(this, EventArgs.Empty);
             }
         }
-        public override object BoxedValue { get => Value; set => Value = (T)value; }
     }
 
     public sealed class ConfigFile
@@ -82,9 +80,6 @@ namespace BepInEx.Configuration
         private readonly Dictionary<ConfigDefinition, ConfigEntryBase> _entries = new Dictionary<ConfigDefinition, ConfigEntryBase>();
         public ConfigFile(string path, bool saveOnInit) { ConfigFilePath = path; }
         public string ConfigFilePath { get; }
-        public int Count => _entries.Count;
-        public IEnumerable<ConfigDefinition> Keys => _entries.Keys;
-        public ConfigEntryBase this[ConfigDefinition key] => _entries[key];
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
             Bind(section, key, defaultValue, new ConfigDescription(description));

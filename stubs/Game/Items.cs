@@ -59,7 +59,6 @@ public class ItemDrop : MonoBehaviour
             return copy;
         }
 
-        public string GetTooltip() => m_shared.m_name;
         public float GetArmor() => m_shared.m_armor;
         public HitData.DamageTypes GetDamage() => m_shared.m_damages;
         public float GetMaxDurability() => m_shared.m_maxDurability;

@@ -48,8 +48,6 @@ public class Localization
         m_cache.EvictAll();
     }
 
-    public bool TryTranslate(string word, out string translated) => m_translations.TryGetValue(word, out translated);
-
     public string Localize(string text, params string[] words)
     {
         var result = Localize(text);

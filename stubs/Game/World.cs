@@ -22,7 +22,6 @@ public class ZoneSystem : MonoBehaviour
     public float GetSolidHeight(Vector3 p) => GroundHeight;
     public bool IsZoneLoaded(Vector3 point) => true;
     public bool GetGlobalKey(GlobalKeys key) => m_globalKeys.Contains(key);
-    public void SetGlobalKey(GlobalKeys key) => m_globalKeys.Add(key);
 }
 
 public class Heightmap : MonoBehaviour
@@ -133,7 +132,6 @@ public class PrivateArea : MonoBehaviour
 [Serializable]
 public class RandomEvent
 {
-    public string m_name = "";
     public Vector3 m_pos;
     public float m_eventRange = 96f;
 }
@@ -145,13 +143,6 @@ public class RandEventSystem : MonoBehaviour
 
     private void Awake() => instance = this;
     private void OnDestroy() { if (instance == this) instance = null; }
-
-    /// <summary>The host's part starts (or, with null, ends) an event at a place.</summary>
-    public void SetRandomEvent(RandomEvent ev, Vector3 pos)
-    {
-        if (ev != null) ev.m_pos = pos;
-        m_activeEvent = ev;
-    }
 
     public RandomEvent GetCurrentRandomEvent() => m_activeEvent;
 }

@@ -15,7 +15,6 @@ namespace Jotunn
         public static void LogInfo(object data) => Write("Info", data);
         public static void LogWarning(object data) => Write("Warning", data);
         public static void LogError(object data) => Write("Error", data);
-        public static void LogDebug(object data) => Write("Debug", data);
         private static void Write(string level, object data)
         {
             Console.WriteLine($"[{level,-7}:Hearthfolk] {data}");

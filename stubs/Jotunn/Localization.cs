@@ -14,11 +14,6 @@ namespace Jotunn.Entities
             if (!_languages.TryGetValue(language, out var map)) _languages[language] = map = new Dictionary<string, string>();
             foreach (var pair in words) map[pair.Key] = pair.Value;
         }
-
-        public IEnumerable<string> GetLanguages() => _languages.Keys;
-
-        public IReadOnlyDictionary<string, string> GetTranslations(string language) =>
-            _languages.TryGetValue(language, out var map) ? map : new Dictionary<string, string>();
     }
 }
 

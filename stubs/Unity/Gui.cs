@@ -2,7 +2,6 @@
 // Drawing draws nothing; a click queued by the host's part makes the control with that text return true once.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 
 namespace UnityEngine
 {
@@ -31,8 +30,6 @@ namespace UnityEngine
         public static bool GetKeyDown(KeyCode key) => PressedThisFrame.Contains(key);
         public static bool GetKeyUp(KeyCode key) => ReleasedThisFrame.Contains(key);
         // Mouse buttons are the keys Mouse0, Mouse1, Mouse2.
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
 
         internal static void Hold(KeyCode key) => Held.Add(key);
@@ -75,12 +72,6 @@ namespace UnityEngine
         }
 
         internal static string TakeText(string current) => Texts.Count > 0 ? Texts.Dequeue() : current;
-
-        internal static void Clear()
-        {
-            Held.Clear(); Pressed.Clear(); PressedThisFrame.Clear(); Released.Clear(); ReleasedThisFrame.Clear();
-            Clicks.Clear(); ClicksThisFrame.Clear(); Texts.Clear();
-        }
     }
 
     public static class Screen
@@ -111,10 +102,7 @@ namespace UnityEngine
         public EventType rawType => _rawType;
         public Vector2 delta { get; set; }
         public Vector2 mousePosition { get; set; }
-        public KeyCode keyCode { get; set; }
         public int button { get; set; }
-        public bool alt => Input.GetKey(KeyCode.LeftAlt) || Input.GetKey(KeyCode.RightAlt);
-        public bool control => Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl);
         public bool shift => Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift);
         public void Use() => _type = EventType.Used;
     }
@@ -125,7 +113,6 @@ namespace UnityEngine
         public RectOffset() { }
         public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.top = top; this.bottom = bottom; }
         public int horizontal => left + right;
-        public int vertical => top + bottom;
     }
 
     public sealed class GUIStyleState
@@ -161,16 +148,6 @@ namespace UnityEngine
         private static GUIStyleState Copy(GUIStyleState s) => new GUIStyleState { background = s.background, textColor = s.textColor };
         private static RectOffset Copy(RectOffset r) => new RectOffset(r.left, r.right, r.top, r.bottom);
         public static GUIStyle none => new GUIStyle();
-        public float lineHeight => fontSize > 0 ? fontSize * 1.2f : 16f;
-        public Vector2 CalcSize(GUIContent content) => new Vector2((content?.text?.Length ?? 0) * Math.Max(fontSize, 10) * 0.6f + padding.horizontal, lineHeight + padding.vertical);
-        public float CalcHeight(GUIContent content, float width) => CalcSize(content).y;
-        public static implicit operator GUIStyle(string name) => GUI.skin.FindStyle(name) ?? new GUIStyle();
-    }
-
-    public sealed class GUISettings
-    {
-        public Color cursorColor = Color.white;
-        public Color selectionColor = Color.white;
     }
 
     public sealed class GUISkin : ScriptableObject
@@ -181,10 +158,6 @@ namespace UnityEngine
             horizontalSliderThumb = new GUIStyle(), verticalSlider = new GUIStyle(), verticalSliderThumb = new GUIStyle(),
             horizontalScrollbar = new GUIStyle(), verticalScrollbar = new GUIStyle(), verticalScrollbarThumb = new GUIStyle(),
             scrollView = new GUIStyle();
-        public GUIStyle[] customStyles = new GUIStyle[0];
-        public GUISettings settings = new GUISettings();
-        public GUIStyle FindStyle(string name) => customStyles.FirstOrDefault(s => s.name == name);
-        public GUIStyle GetStyle(string name) => FindStyle(name) ?? new GUIStyle();
     }
 
     public class ScriptableObject : Object
@@ -195,14 +168,9 @@ namespace UnityEngine
     public sealed class GUIContent
     {
         public string text;
-        public Texture image;
         public string tooltip;
         public GUIContent() { }
         public GUIContent(string text) { this.text = text; }
-        public GUIContent(string text, string tooltip) { this.text = text; this.tooltip = tooltip; }
-        public GUIContent(Texture image) { this.image = image; }
-        public GUIContent(string text, Texture image) { this.text = text; this.image = image; }
-        public GUIContent(GUIContent src) { text = src.text; image = src.image; tooltip = src.tooltip; }
         public static GUIContent none => new GUIContent("");
     }
 
@@ -213,10 +181,7 @@ namespace UnityEngine
 
     public static class GUIUtility
     {
-        public static int hotControl { get; set; }
-        public static int keyboardControl { get; set; }
         public static void RotateAroundPivot(float angle, Vector2 pivot) { }
-        public static void ScaleAroundPivot(Vector2 scale, Vector2 pivot) { }
     }
 
     public static class GUI
@@ -230,43 +195,20 @@ namespace UnityEngine
         public static Color backgroundColor { get; set; } = Color.white;
         public static Color contentColor { get; set; } = Color.white;
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
-        public static int depth { get; set; }
         public static string tooltip { get; set; } = "";
 
-        public static void Label(Rect r, string text) { }
         public static void Label(Rect r, string text, GUIStyle style) { }
-        public static void Label(Rect r, GUIContent content) { }
-        public static void Label(Rect r, GUIContent content, GUIStyle style) { }
         public static void Box(Rect r, string text) { }
-        public static void Box(Rect r, string text, GUIStyle style) { }
         public static void Box(Rect r, GUIContent content) { }
-        public static void Box(Rect r, GUIContent content, GUIStyle style) { }
         public static bool Button(Rect r, string text) => Input.TakeClick(text);
-        public static bool Button(Rect r, string text, GUIStyle style) => Input.TakeClick(text);
-        public static bool Button(Rect r, GUIContent content) => Input.TakeClick(content?.text);
         public static bool Button(Rect r, GUIContent content, GUIStyle style) => Input.TakeClick(content?.text);
-        public static bool Toggle(Rect r, bool value, string text) => Input.TakeClick(text) ? !value : value;
-        public static bool Toggle(Rect r, bool value, string text, GUIStyle style) => Toggle(r, value, text);
-        public static string TextField(Rect r, string text) => Input.TakeText(text);
-        public static string TextField(Rect r, string text, int maxLength) => Clip(Input.TakeText(text), maxLength);
         public static void DrawTexture(Rect r, Texture texture) { }
-        public static void DrawTexture(Rect r, Texture texture, ScaleMode mode) { }
         public static void DrawTexture(Rect r, Texture texture, ScaleMode mode, bool alphaBlend) { }
-        public static void DrawTextureWithTexCoords(Rect r, Texture texture, Rect uv) { }
         public static void DrawTextureWithTexCoords(Rect r, Texture texture, Rect uv, bool alphaBlend) { }
         public static void BeginGroup(Rect r) { }
-        public static void BeginGroup(Rect r, GUIStyle style) { }
         public static void EndGroup() { }
-        public static void DragWindow() { }
         public static void DragWindow(Rect r) { }
         public static void FocusControl(string name) { }
-        public static void SetNextControlName(string name) { }
-        public static void FocusWindow(int id) { }
-        public static void BringWindowToFront(int id) { }
-        public static Rect Window(int id, Rect r, WindowFunction func, string title) { func(id); return r; }
-        public static Rect Window(int id, Rect r, WindowFunction func, string title, GUIStyle style) { func(id); return r; }
-        public static Rect Window(int id, Rect r, WindowFunction func, GUIContent title) { func(id); return r; }
-        public static Rect ModalWindow(int id, Rect r, WindowFunction func, string title) { func(id); return r; }
         internal static string Clip(string s, int max) => s != null && max > 0 && s.Length > max ? s.Substring(0, max) : s;
     }
 
@@ -274,57 +216,31 @@ namespace UnityEngine
     {
         public static GUILayoutOption Width(float w) => new GUILayoutOption();
         public static GUILayoutOption Height(float h) => new GUILayoutOption();
-        public static GUILayoutOption MinWidth(float w) => new GUILayoutOption();
-        public static GUILayoutOption MaxWidth(float w) => new GUILayoutOption();
-        public static GUILayoutOption MinHeight(float h) => new GUILayoutOption();
-        public static GUILayoutOption MaxHeight(float h) => new GUILayoutOption();
         public static GUILayoutOption ExpandWidth(bool e) => new GUILayoutOption();
-        public static GUILayoutOption ExpandHeight(bool e) => new GUILayoutOption();
 
         public static void Label(string text, params GUILayoutOption[] options) { }
         public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) { }
-        public static void Label(GUIContent content, params GUILayoutOption[] options) { }
-        public static void Label(GUIContent content, GUIStyle style, params GUILayoutOption[] options) { }
-        public static void Label(Texture image, params GUILayoutOption[] options) { }
-        public static void Box(string text, params GUILayoutOption[] options) { }
-        public static void Box(string text, GUIStyle style, params GUILayoutOption[] options) { }
-        public static void Box(GUIContent content, GUIStyle style, params GUILayoutOption[] options) { }
         public static bool Button(string text, params GUILayoutOption[] options) => Input.TakeClick(text);
         public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) => Input.TakeClick(text);
-        public static bool Button(GUIContent content, params GUILayoutOption[] options) => Input.TakeClick(content?.text);
-        public static bool Button(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => Input.TakeClick(content?.text);
         public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => Input.TakeClick(text) ? !value : value;
-        public static bool Toggle(bool value, string text, GUIStyle style, params GUILayoutOption[] options) => Input.TakeClick(text) ? !value : value;
         public static string TextField(string text, params GUILayoutOption[] options) => Input.TakeText(text);
         public static string TextField(string text, int maxLength, params GUILayoutOption[] options) => GUI.Clip(Input.TakeText(text), maxLength);
-        public static string TextField(string text, GUIStyle style, params GUILayoutOption[] options) => Input.TakeText(text);
-        public static string TextField(string text, int maxLength, GUIStyle style, params GUILayoutOption[] options) => GUI.Clip(Input.TakeText(text), maxLength);
-        public static float HorizontalSlider(float value, float min, float max, params GUILayoutOption[] options) => value;
         public static void Space(float pixels) { }
         public static void FlexibleSpace() { }
         public static void BeginHorizontal(params GUILayoutOption[] options) { }
-        public static void BeginHorizontal(GUIStyle style, params GUILayoutOption[] options) { }
         public static void EndHorizontal() { }
         public static void BeginVertical(params GUILayoutOption[] options) { }
         public static void BeginVertical(GUIStyle style, params GUILayoutOption[] options) { }
-        public static void BeginVertical(string text, GUIStyle style, params GUILayoutOption[] options) { }
         public static void EndVertical() { }
-        public static void BeginArea(Rect r) { }
-        public static void EndArea() { }
         public static Vector2 BeginScrollView(Vector2 scroll, params GUILayoutOption[] options) => scroll;
         public static Vector2 BeginScrollView(Vector2 scroll, GUIStyle style, params GUILayoutOption[] options) => scroll;
-        public static Vector2 BeginScrollView(Vector2 scroll, bool alwaysH, bool alwaysV, params GUILayoutOption[] options) => scroll;
         public static void EndScrollView() { }
         public static Rect Window(int id, Rect r, GUI.WindowFunction func, string title, params GUILayoutOption[] options) { func(id); return r; }
-        public static Rect Window(int id, Rect r, GUI.WindowFunction func, string title, GUIStyle style, params GUILayoutOption[] options) { func(id); return r; }
-        public static Rect Window(int id, Rect r, GUI.WindowFunction func, GUIContent title, GUIStyle style, params GUILayoutOption[] options) { func(id); return r; }
     }
 
     public static class GUILayoutUtility
     {
         public static Rect GetLastRect() => new Rect(0f, 0f, 100f, 20f);
         public static Rect GetRect(float width, float height, params GUILayoutOption[] options) => new Rect(0f, 0f, width, height);
-        public static Rect GetRect(float width, float height, GUIStyle style, params GUILayoutOption[] options) => new Rect(0f, 0f, width, height);
-        public static Rect GetRect(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => new Rect(0f, 0f, 100f, 20f);
     }
 }

@@ -276,12 +276,6 @@ namespace UnityEngine
         internal static void AddInvoke(MonoBehaviour target, string method, float delay, float rate) =>
             Invokes.Add(new PendingInvoke { Target = target, Method = method, At = Time.time + delay, Rate = rate });
 
-        internal static void CancelInvoke(MonoBehaviour target, string method) =>
-            Invokes.RemoveAll(i => i.Target == target && (method == null || i.Method == method));
-
-        internal static bool IsInvoking(MonoBehaviour target, string method) =>
-            Invokes.Any(i => i.Target == target && i.Method == method);
-
         private static void RunInvokes()
         {
             foreach (var i in Invokes.Where(i => i.At <= Time.time).ToList())
@@ -349,16 +343,5 @@ namespace UnityEngine
         public static void ClickWhere(Func<string, bool> match) => Input.QueueClick(match);
         /// <summary>Queues a text that the next TextField returns.</summary>
         public static void TypeText(string text) => Input.QueueText(text);
-
-        /// <summary>Forgets every object and queue: a new, empty world.</summary>
-        public static void Reset()
-        {
-            foreach (var go in Objects.ToList()) if (go.transform.parent == null) DestroyNow(go);
-            Objects.Clear();
-            PendingDestroy.Clear();
-            Invokes.Clear();
-            Errors.Clear();
-            Input.Clear();
-        }
     }
 }

@@ -7,8 +7,6 @@ using System.Linq;
 namespace UnityEngine
 {
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    public enum RigidbodyConstraints { None = 0, FreezeRotation = 112, FreezeAll = 126 }
-    public enum ForceMode { Force, Impulse, VelocityChange, Acceleration }
 
     public struct LayerMask
     {
@@ -21,10 +19,7 @@ namespace UnityEngine
             "weapon", "blocker", "", "", "", ""
         };
         public int value;
-        public static implicit operator int(LayerMask m) => m.value;
-        public static implicit operator LayerMask(int v) => new LayerMask { value = v };
         public static int NameToLayer(string name) => Array.IndexOf(Names, name);
-        public static string LayerToName(int layer) => layer >= 0 && layer < Names.Length ? Names[layer] : "";
         public static int GetMask(params string[] names)
         {
             int mask = 0;
@@ -39,35 +34,20 @@ namespace UnityEngine
         public Vector3 normal;
         public float distance;
         public Collider collider;
-        public Transform transform => collider != null ? collider.transform : null;
-        public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
     }
 
     public class Collision
     {
         public Collider collider;
-        public GameObject gameObject => collider != null ? collider.gameObject : null;
-        public Transform transform => collider != null ? collider.transform : null;
-        public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
-        public Vector3 relativeVelocity;
     }
 
     public sealed class Rigidbody : Component
     {
         public Vector3 velocity { get; set; }
         public Vector3 linearVelocity { get => velocity; set => velocity = value; }
-        public Vector3 angularVelocity { get; set; }
         public bool isKinematic { get; set; }
         public bool useGravity { get; set; } = true;
-        public float mass { get; set; } = 1f;
-        public RigidbodyConstraints constraints { get; set; }
         public Vector3 position { get => transform.position; set => transform.position = value; }
-        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-        public void MovePosition(Vector3 p) => transform.position = p;
-        public void MoveRotation(Quaternion r) => transform.rotation = r;
-        public void AddForce(Vector3 f, ForceMode mode = ForceMode.Force) => velocity += f / Math.Max(mass, 0.001f);
-        public void WakeUp() { }
-        public void Sleep() { }
     }
 
     public class Collider : Component
@@ -114,7 +94,6 @@ namespace UnityEngine
         public Vector3 center;
         public float radius = 0.5f;
         public float height = 2f;
-        public int direction = 1;
         public override Bounds bounds => LocalBox(center, new Vector3(radius * 2f, Math.Max(height, radius * 2f), radius * 2f));
     }
 
@@ -130,14 +109,12 @@ namespace UnityEngine
     {
         public Vector3 origin, direction;
         public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; this.direction = direction.normalized; }
-        public Vector3 GetPoint(float d) => origin + direction * d;
     }
 
     public static class Physics
     {
         public const int DefaultRaycastLayers = ~(1 << 2);
         public const int AllLayers = ~0;
-        public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
 
         private static IEnumerable<Collider> Live(int mask, QueryTriggerInteraction triggers) =>
             Host.Active().OfType<Collider>().Where(c => !c.m_destroyed && (mask & (1 << c.gameObject.layer)) != 0
@@ -146,9 +123,6 @@ namespace UnityEngine
         public static Collider[] OverlapSphere(Vector3 p, float radius) => OverlapSphere(p, radius, AllLayers);
         public static Collider[] OverlapSphere(Vector3 p, float radius, int mask, QueryTriggerInteraction triggers = QueryTriggerInteraction.UseGlobal) =>
             Live(mask, triggers).Where(c => c.bounds.SqrDistance(p) <= radius * radius).ToArray();
-
-        public static int OverlapSphereNonAlloc(Vector3 p, float radius, Collider[] results, int mask = AllLayers, QueryTriggerInteraction triggers = QueryTriggerInteraction.UseGlobal) =>
-            Fill(OverlapSphere(p, radius, mask, triggers), results);
 
         public static int OverlapCapsuleNonAlloc(Vector3 a, Vector3 b, float radius, Collider[] results, int mask = AllLayers, QueryTriggerInteraction triggers = QueryTriggerInteraction.UseGlobal) =>
             Fill(Live(mask, triggers).Where(c => SegmentDistance(c.bounds, a, b) <= radius).ToArray(), results);
@@ -198,9 +172,6 @@ namespace UnityEngine
             return hits.ToArray();
         }
 
-        public static RaycastHit[] RaycastAll(Ray ray, float max = float.PositiveInfinity, int mask = DefaultRaycastLayers, QueryTriggerInteraction triggers = QueryTriggerInteraction.UseGlobal) =>
-            RaycastAll(ray.origin, ray.direction, max, mask, triggers);
-
         public static int RaycastNonAlloc(Vector3 origin, Vector3 dir, RaycastHit[] results, float max = float.PositiveInfinity, int mask = DefaultRaycastLayers, QueryTriggerInteraction triggers = QueryTriggerInteraction.UseGlobal) =>
             Fill(RaycastAll(origin, dir, max, mask, triggers).OrderBy(h => h.distance).ToArray(), results);
 
@@ -216,13 +187,5 @@ namespace UnityEngine
 
         public static bool Raycast(Ray ray, out RaycastHit hit, float max = float.PositiveInfinity, int mask = DefaultRaycastLayers, QueryTriggerInteraction triggers = QueryTriggerInteraction.UseGlobal) =>
             Raycast(ray.origin, ray.direction, out hit, max, mask, triggers);
-
-        public static bool Linecast(Vector3 a, Vector3 b, int mask = DefaultRaycastLayers, QueryTriggerInteraction triggers = QueryTriggerInteraction.UseGlobal) =>
-            Raycast(a, b - a, Vector3.Distance(a, b), mask, triggers);
-
-        public static bool CheckSphere(Vector3 p, float radius, int mask = DefaultRaycastLayers, QueryTriggerInteraction triggers = QueryTriggerInteraction.UseGlobal) =>
-            OverlapSphere(p, radius, mask, triggers).Length > 0;
-
-        public static void IgnoreCollision(Collider a, Collider b, bool ignore = true) { }
     }
 }

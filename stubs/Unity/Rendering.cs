@@ -36,16 +36,12 @@ namespace UnityEngine
         public static Texture2D whiteTexture => s_white ??= Filled(Color.white);
         private static Texture2D Filled(Color c) { var t = new Texture2D(4, 4); for (int i = 0; i < 16; i++) t._pixels[i] = c; return t; }
         public void SetPixel(int x, int y, Color c) => _pixels[y * width + x] = c;
-        public Color GetPixel(int x, int y) => _pixels[y * width + x];
-        public void SetPixels(Color[] colors) => Array.Copy(colors, _pixels, Math.Min(colors.Length, _pixels.Length));
-        public Color[] GetPixels() => (Color[])_pixels.Clone();
         public void LoadRawTextureData(byte[] data)
         {
             for (int i = 0; i < _pixels.Length && i * 4 + 3 < data.Length; i++)
                 _pixels[i] = new Color32(data[i * 4], data[i * 4 + 1], data[i * 4 + 2], data[i * 4 + 3]);
         }
         public void Apply() { }
-        public void Apply(bool updateMipmaps) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
     }
 
@@ -55,7 +51,6 @@ namespace UnityEngine
         public int antiAliasing { get; set; } = 1;
         public bool Create() => true;
         public void Release() { }
-        public bool IsCreated() => true;
     }
 
     public sealed class Sprite : Object
@@ -70,8 +65,6 @@ namespace UnityEngine
     public sealed class Font : Object
     {
         public string[] fontNames { get; private set; } = new string[0];
-        public static string[] GetOSInstalledFontNames() => new string[0];
-        public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new Font { name = fontname, fontNames = new[] { fontname } };
         public static Font CreateDynamicFontFromOSFont(string[] fontnames, int size) => new Font { name = string.Join(",", fontnames), fontNames = fontnames };
     }
 
@@ -88,16 +81,10 @@ namespace UnityEngine
         public Shader shader { get; set; }
         public Color color { get; set; } = Color.white;
         public int renderQueue { get; set; }
-        public Texture mainTexture { get; set; }
         public void SetColor(string name, Color c) => _properties[name] = c;
-        public Color GetColor(string name) => _properties.TryGetValue(name, out var v) ? (Color)v : Color.white;
-        public void SetFloat(string name, float f) => _properties[name] = f;
-        public float GetFloat(string name) => _properties.TryGetValue(name, out var v) ? (float)v : 0f;
-        public void SetInt(string name, int i) => _properties[name] = i;
         public void SetTexture(string name, Texture t) => _properties[name] = t;
         public bool HasProperty(string name) => _properties.ContainsKey(name);
         public void EnableKeyword(string k) { }
-        public void DisableKeyword(string k) { }
     }
 
     public class Renderer : Component
@@ -107,13 +94,11 @@ namespace UnityEngine
         public Material sharedMaterial { get => material; set => material = value; }
         public Material[] materials { get; set; } = new Material[0];
         public Material[] sharedMaterials { get => materials; set => materials = value; }
-        public Bounds bounds => new Bounds(transform.position, transform.lossyScale);
         public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
         public bool receiveShadows { get; set; }
     }
 
     public sealed class MeshRenderer : Renderer { }
-    public class SkinnedMeshRenderer : Renderer { }
     public sealed class Mesh : Object
     {
         public Vector3[] vertices { get; set; } = new Vector3[0];
@@ -138,18 +123,14 @@ namespace UnityEngine
         public int positionCount { get => _points.Length; set => Array.Resize(ref _points, value); }
         public bool useWorldSpace { get; set; } = true;
         public bool loop { get; set; }
-        public float startWidth { get; set; }
-        public float endWidth { get; set; }
         public float widthMultiplier { get; set; } = 1f;
         public Color startColor { get; set; }
         public Color endColor { get; set; }
-        public int numCapVertices { get; set; }
         public int numCornerVertices { get; set; }
         public LineAlignment alignment { get; set; }
         public LineTextureMode textureMode { get; set; }
         public void SetPosition(int index, Vector3 p) => _points[index] = p;
         public Vector3 GetPosition(int index) => _points[index];
-        public void SetPositions(Vector3[] points) { _points = (Vector3[])points.Clone(); }
     }
 
     public sealed class Camera : Behaviour
@@ -167,7 +148,6 @@ namespace UnityEngine
         public int renderCount { get; private set; }
         /// <summary>Counts the render; nothing is drawn.</summary>
         public void Render() => renderCount++;
-        public Vector3 WorldToScreenPoint(Vector3 p) => new Vector3(Screen.width / 2f, Screen.height / 2f, Vector3.Distance(p, transform.position));
     }
 
     public sealed class Light : Behaviour
