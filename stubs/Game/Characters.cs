@@ -565,8 +565,8 @@ public class MonsterAI : BaseAI
             if (!MoveTo(dt, m_lastKnownTargetPos, reach, true)) return true;
             Vector3 look = m_targetCreature.GetCenterPoint() - m_character.GetEyePoint();
             m_character.SetLookDir(look, 0f);
-            // A creature attacks at most once every two seconds.
-            if (humanoid != null && !humanoid.InAttack() && Time.time - m_lastAttack >= 2f && humanoid.StartAttack(m_targetCreature, false))
+            // A creature attacks at most once a second.
+            if (humanoid != null && !humanoid.InAttack() && Time.time - m_lastAttack >= 1f && humanoid.StartAttack(m_targetCreature, false))
                 m_lastAttack = Time.time;
             return true;
         }
