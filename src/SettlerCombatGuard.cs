@@ -30,10 +30,10 @@ namespace Hearthfolk
     [HarmonyPatch(typeof(Humanoid), nameof(Humanoid.BlockAttack))]
     internal static class SettlerBlockPatches
     {
-        private static void Postfix(Humanoid __instance)
+        private static void Postfix(Humanoid __instance, bool __result)
         {
-            // Vanilla humanoids that block are ignored.
-            if (!(__instance is SettlerBody)) return;
+            // Vanilla humanoids that block, and hits the block did not stop, are ignored.
+            if (!__result || !(__instance is SettlerBody)) return;
             __instance.GetComponent<SettlerController>()?.NoteBlockedHit();
         }
     }

@@ -20,6 +20,7 @@ namespace Hearthfolk
         private Rect _panelRect;
         private Rect _meleeRect;
         private Rect _rangedRect;
+        private int _dropFrame = -1;
 
         internal void Bind(InventoryGui gui)
         {
@@ -72,10 +73,10 @@ namespace Hearthfolk
             string prefab = controller.PreferredWeaponPrefab(slot);
             var item = FindPreferredItem(container, prefab);
             bool assigned = !string.IsNullOrEmpty(prefab);
-            // A click clears the slot only when nothing is being dragged, so releasing a drag over
-            // an assigned slot is treated as a drop, not a clear.
+            // A click clears the slot only when nothing is being dragged and no drop was handled
+            // this frame, so releasing a drag over an assigned slot is treated as a drop, not a clear.
             if (GUI.Button(rect, GUIContent.none, assigned ? HfGuiSkin.SelectedButton : GUI.skin.button) &&
-                _gui.m_dragItem == null && assigned)
+                _gui.m_dragItem == null && _dropFrame != Time.frameCount && assigned)
             {
                 controller.RequestClearPreferredWeapon(slot);
             }
@@ -119,6 +120,7 @@ namespace Hearthfolk
             else controller.RequestPreferredWeapon(item);
 
             CancelDrag();
+            _dropFrame = Time.frameCount;
             return true;
         }
 

@@ -41,7 +41,8 @@ public class InventoryTests : WorldTest
         Host.RunFrames(1, 0.1f);
     }
 
-    /// <summary>Picks the item up in the resident's grid and lets the mouse button go over the panel's melee slot.</summary>
+    /// <summary>Picks the item up in the resident's grid and lets the mouse button go over the panel's melee slot, which
+    /// IMGUI also takes as a click on that slot.</summary>
     private static void DropOnMeleeSlot(ItemDrop.ItemData item)
     {
         Gui.OnSelectedItem(Gui.m_containerGrid, item, item.m_gridPos, InventoryGrid.Modifier.Select);
@@ -50,13 +51,15 @@ public class InventoryTests : WorldTest
         Input.mousePosition = new Vector3(slot.center.x * HfGuiSkin.Scale, Screen.height - slot.center.y * HfGuiSkin.Scale, 0f);
         Host.Hold(KeyCode.Mouse0);
         Host.Release(KeyCode.Mouse0);
+        Host.Click("");
         Host.RunFrames(1, 0.1f);
     }
 
-    private static void Blow(Character target, Character attacker, float slash)
+    private static void Blow(Character target, Character attacker, float slash, Vector3 dir = default)
     {
         var hit = new HitData();
         hit.m_damage.m_slash = slash;
+        hit.m_dir = dir;
         hit.SetAttacker(attacker);
         target.Damage(hit);
     }
@@ -239,7 +242,15 @@ public class InventoryTests : WorldTest
             var enemy = Enemy(body.transform.position + new Vector3(4f, 0f, 0f));
             enemy.m_health = 400f;
             for (int i = 0; i < 50 && !body.IsBlocking(); i++) Host.RunFrames(1, 0.1f);
+            // Two blows from behind get past the shield and, with one from the front, do not break its guard.
             float health = body.GetHealth();
+            for (int i = 0; i < 2; i++) Blow(body, enemy, 10f, body.transform.forward);
+            Assert.Equal(health - 20f, body.GetHealth());
+            Blow(body, enemy, 10f);
+            bool guarding = false;
+            for (int i = 0; i < 15 && !guarding; i++) { Host.RunFrames(1, 0.1f); guarding = body.IsBlocking(); }
+            Assert.True(guarding);
+            health = body.GetHealth();
             for (int i = 0; i < 3; i++) Blow(body, enemy, 10f);
             Assert.Equal(health, body.GetHealth());
             bool blocked = false;

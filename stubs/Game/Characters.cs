@@ -312,8 +312,9 @@ public class Humanoid : Character
         if (m_currentAttack != null && Time.frameCount > m_attackFrame) m_currentAttack = null;
     }
 
+    // A shield stops only a hit that comes from the front: one whose direction runs along the body's facing came from behind.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool BlockAttack(HitData hit, Character attacker) => IsBlocking() && GetCurrentBlocker() != null;
+    public bool BlockAttack(HitData hit, Character attacker) => IsBlocking() && GetCurrentBlocker() != null && Vector3.Dot(hit.m_dir, transform.forward) <= 0f;
 }
 
 public class Player : Humanoid
