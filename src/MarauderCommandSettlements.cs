@@ -218,9 +218,9 @@ namespace Hearthfolk
         {
             if (crop == null)
                 return false;
-            // "*" enables every crop, including crops added to the catalog after the string was
-            // saved.
-            if (serialized == AllPermissionsToken)
+            // "*" (or null, as NormalizePermissions reads it) enables every crop, including crops
+            // added to the catalog after the string was saved.
+            if (serialized == null || serialized == AllPermissionsToken)
                 return true;
             string key = PermissionKey(crop);
             return ParsePermissions(serialized).Contains(key);
@@ -232,9 +232,9 @@ namespace Hearthfolk
             if (string.IsNullOrEmpty(key))
                 return NormalizePermissions(serialized);
             HashSet<string> known = new HashSet<string>(PermissionOptions().Select(PermissionKey), StringComparer.Ordinal);
-            // Toggling from "*" first expands it to the explicit set of known keys, so turning one
-            // crop off leaves all the others on.
-            HashSet<string> enabled = serialized == AllPermissionsToken
+            // Toggling from "*" (or null) first expands it to the explicit set of known keys, so
+            // turning one crop off leaves all the others on.
+            HashSet<string> enabled = serialized == null || serialized == AllPermissionsToken
                 ? new HashSet<string>(known, StringComparer.Ordinal)
                 : ParsePermissions(serialized);
             if (!enabled.Remove(key))

@@ -458,12 +458,13 @@ namespace Hearthfolk
                     // for the diagnostic line only.
                     treesSeen++;
                     if (!WorkArea.Contains(treeBase.transform.position, anchors) ||
-                        !MaterialFilters.Allowed(Flags, MaterialFilters.TreeFlag(treeBase.gameObject)))
+                        !MaterialFilters.Allowed(Flags, MaterialFilters.TreeFlag(treeBase.gameObject)) ||
+                        IsBlacklisted(treeBase.gameObject.GetInstanceID()))
                     {
                         continue;
                     }
                     inArea++;
-                    if (treeBase.m_minToolTier > axeTier || IsBlacklisted(treeBase.gameObject.GetInstanceID()))
+                    if (treeBase.m_minToolTier > axeTier)
                     {
                         continue;
                     }

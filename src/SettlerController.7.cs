@@ -50,7 +50,8 @@ namespace Hearthfolk
             // The buildup resets at full health, so stored partial healing does not carry into the
             // next injury.
             if (cur >= max) { _healedFraction = 0f; return; }
-            _healedFraction += rate * Time.deltaTime / AmmoRestockInterval;
+            // HealthRegen is health per minute.
+            _healedFraction += rate * Time.deltaTime / 60f;
             // Fractional healing builds up until at least one whole point is reached. Only whole
             // points are applied, and the remainder carries over.
             if (_healedFraction < 1f) return;

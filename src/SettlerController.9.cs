@@ -159,9 +159,10 @@ sealed partial class SettlerController:MonoBehaviour,Interactable,Hoverable{
 
     private bool MaintainSocialGroup(SettlerController.SocialGroup group) {
         // Members that vanished, respawn, stop ticking or face danger are pruned each tick before
-        // the group is judged.
+        // the group is judged; one pruned by another member's tick leaves on its own next tick.
         group.Members.RemoveAll(member=>member==null||!member.Valid||member.IsRespawning||Time.time>member._socialAvailableUntil||
             member.SettlementAlertActive||member._ai==null||member._ai.HasHostileTarget());
+        if(!group.Members.Contains(this))return false;
         // Fewer than two members ends the group without reward; only a group lasting its full time
         // gives happiness.
         if(group.Members.Count<2){this.EndSocialGroup(group,false);return false;}

@@ -750,7 +750,7 @@ namespace Hearthfolk.Jobs
                     continue;
                 }
                 // Splits camelCase into words. For example, "IronNails" becomes "Iron nails".
-                if (i > 0 && char.IsUpper(character) && raw[i - 1] != ' ')
+                if (i > 0 && char.IsUpper(character) && words[words.Length - 1] != ' ')
                     words.Append(' ');
                 words.Append(character);
             }

@@ -124,8 +124,14 @@ internal abstract class HarvestJob : ISettlerJob
 
         if (_sites.Count >= MaxSites)
         {
-            // Index 0 is the oldest, because sites are appended and refreshed in place.
-            _sites.RemoveAt(0);
+            // The site that expires first is the oldest, since a refresh in place moves its expiry
+            // on but not its index.
+            int oldest = 0;
+            for (int index = 1; index < _sites.Count; index++)
+            {
+                if (_sites[index].ExpiresAt < _sites[oldest].ExpiresAt) oldest = index;
+            }
+            _sites.RemoveAt(oldest);
         }
         _sites.Add(new HarvestSite
         {

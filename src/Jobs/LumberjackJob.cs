@@ -575,8 +575,8 @@ internal sealed class LumberjackJob : ISettlerJob
 
     /// <summary>
     /// Takes the first allowed seed type found in storage or a drawer, from whichever source is
-    /// closer, and moves at most 8 per trip. Returns false if none exists or the source is
-    /// unreachable, which also delays the next attempt by 5 seconds.
+    /// closer, and moves at most 8 per trip. Returns false if none exists, the source is
+    /// unreachable or nothing could be taken, which also delays the next attempt by 5 seconds.
     /// </summary>
     private bool FetchPlantingSeeds(SettlerController s)
     {
@@ -619,6 +619,11 @@ internal sealed class LumberjackJob : ISettlerJob
             if (moved > 0)
                 Diagnostics.Log($"Hearthfolk[lumber]: fetched {moved} x "
                                 + $"{option.SeedSharedName} for seed mode");
+            else
+            {
+                _nextSeedScan = Time.time + 5f;
+                return false;
+            }
             s.SetStatus("$hf_status_lumber_fetch_seeds");
             return true;
         }
