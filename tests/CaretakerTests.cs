@@ -252,4 +252,28 @@ public class CaretakerTests : WorldTest
             intake.GetInventory().GetAllItems().Select(i => i.m_shared.m_name + i.m_stack));
         Assert.Empty(Host.Errors);
     }
+
+    [Fact]
+    public void SortCargoThatCannotGoBackWaitsWhileOtherWorkGoesOn()
+    {
+        var (settler, intake, home) = Caretaker(3400f);
+        var stoneChest = Chest(home + new Vector3(6f, 0f, -4f));
+        Player.transform.position = stoneChest.transform.position;
+        ChestSortRules.RequestSet(stoneChest, new[] { "$item_stone" }, true);
+        Give(intake.GetInventory(), "Stone", 3);
+        Assert.True(RunUntil(() => settler.Inv.CountItems("$item_stone") == 3, 30f));
+        // Both chests fill up while the stones are on their way, and a fire burns low: it is fuelled from the intake chest.
+        for (int i = 0; i < 10; i++)
+        {
+            Give(stoneChest.GetInventory(), "Coal", 50);
+            Give(intake.GetInventory(), "Wood", 50);
+        }
+        var fire = Fueled<Fireplace>("fire_pit", home + new Vector3(0f, 0f, -8f), 1f);
+        Assert.True(RunUntil(() => Fuel(fire) >= 7f, 60f), Status(settler));
+        Assert.Equal(3, settler.Inv.CountItems("$item_stone"));
+        // Once the intake chest has room, the stones go back.
+        intake.GetInventory().RemoveItem(intake.GetInventory().GetAllItems().Last(), 50);
+        Assert.True(RunUntil(() => Count(intake, "$item_stone") == 3, 30f));
+        Assert.Empty(Host.Errors);
+    }
 }

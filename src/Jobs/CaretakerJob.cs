@@ -87,6 +87,7 @@ namespace Hearthfolk.Jobs
         private float _toolRepairReadyAt;
         private float _toolRepairGiveUpUntil;
         private float _sortReturnGiveUpUntil;
+        private float _sortReturnRetryAt;
 
         public void Enter(SettlerController s)
         {
@@ -140,7 +141,7 @@ namespace Hearthfolk.Jobs
             }
 
             string cargoName = s.FindSortingCargoName();
-            if (!string.IsNullOrEmpty(cargoName))
+            if (!string.IsNullOrEmpty(cargoName) && Time.time >= _sortReturnRetryAt)
             {
                 s.StopWaitingSit();
                 if (ReturnSortingCargo(s, storage)) return;
@@ -151,7 +152,7 @@ namespace Hearthfolk.Jobs
             {
                 return;
             }
-            if (storage != null && s.HasDepositableItems())
+            if (storage != null && string.IsNullOrEmpty(cargoName) && s.HasDepositableItems())
             {
                 s.StopWaitingSit();
                 if (s.HaulToStorage()) return;
@@ -375,8 +376,9 @@ namespace Hearthfolk.Jobs
 
         /// <summary>
         /// Called every tick while sorted goods are still in the inventory, so a failed sort
-        /// deposit never leaves items stranded on the settler. It returns true even while waiting,
-        /// which blocks all other work until the cargo is back.
+        /// deposit never leaves items stranded on the settler. It returns true while on the way or
+        /// waiting. A deposit that moves nothing, such as into a full chest, leaves the cargo
+        /// carried and Tick skips the return for 15 s, so other work goes on in between.
         /// </summary>
         private bool ReturnSortingCargo(SettlerController s, Container storage)
         {
@@ -427,7 +429,7 @@ namespace Hearthfolk.Jobs
             }
 
             // int.MaxValue deposits every carried unit of that item.
-            s.DepositInventoryItem(storage, cargoName, int.MaxValue);
+            if (s.DepositInventoryItem(storage, cargoName, int.MaxValue) <= 0) _sortReturnRetryAt = Time.time + 15f;
             s.SetStatus("$hf_status_caretaker_sort_return");
             return true;
         }
