@@ -142,16 +142,16 @@ namespace Hearthfolk
         }
 
         /// <summary>
-        /// Requires ZDO ownership, a sender matching the claimed player, and a hearth within 120
-        /// units that the requester may manage.
+        /// Requires ZDO ownership, a sender matching the claimed player, and a hearth that lists this
+        /// place (within 120 units) and that the requester may manage.
         /// </summary>
         private bool CanConfigure(long sender, long requesterId, string action)
         {
             if (!IsValid || !_nview.IsOwner() || !NetworkRequest.AuthenticatePlayer(sender, requesterId, action)) return false;
-            // The nearest hearth is found without an owner filter, so the permission is judged
-            // against whichever hearth is closest.
-            ExilesHearth hearth = ExilesHearth.NearestTo(Position, 0L);
-            return hearth != null && Vector3.Distance(hearth.transform.position, Position) <= MaxSettlementRange && hearth.CanManage(requesterId);
+            // The permission is judged against the hearths whose panel lists this place, as the
+            // registry assigns it, not against whichever hearth is closest.
+            return ExilesHearth.Instances.Any(hearth => hearth != null && hearth.CanManage(requesterId) &&
+                SettlementPlaceRegistry.ForHearth(hearth, _type).Any(record => record.Id == PersistentId));
         }
         private void EnsureIdentity()
         {

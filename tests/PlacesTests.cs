@@ -184,6 +184,20 @@ public class PlacesTests : WorldTest
         // No hearth within 120 m: the request is ignored.
         far.RequestRename("Outpost");
         Assert.Equal("", Zdo(far).GetString("hf_place_name"));
+
+        // A stranger's hearth a little nearer to the spot: the stranger's requests are refused, the owner's from the panel
+        // still apply.
+        var owner = Player;
+        GameHost.Build("piece_hf_exiles_hearth", Base + new Vector3(5f, 0f, 11f), GameHost.SpawnLocalPlayer(Base, 2L, "Stranger"));
+        Host.RunFrames(1, 0.1f);
+        spot.RequestRadius(6f);
+        Assert.Equal(30f, Zdo(spot).GetFloat("hf_place_radius"));
+        Player.m_localPlayer = owner;
+        Press(L("$hf_panel_tab_places"));
+        Host.TypeText("Square");
+        Press(L("$hf_places_rename"));
+        Press("−");
+        Assert.Equal(("Square", 29f), (Zdo(spot).GetString("hf_place_name"), Zdo(spot).GetFloat("hf_place_radius")));
     }
 
     [Fact]
