@@ -274,9 +274,9 @@ namespace Hearthfolk
             // The pivot is the fallback; a collider point is used only when it is strictly nearer
             // than the pivot.
             float bestDistance = Vector3.Distance(from, best);
-            foreach (Collider collider in target.GetComponentsInChildren<Collider>(true))
+            foreach (Collider collider in target.GetComponentsInChildren<Collider>())
             {
-                // Inactive children are included in the search, but disabled colliders and
+                // Inactive children are left out of the search, and disabled colliders and
                 // triggers are skipped.
                 if (collider == null || collider.isTrigger || !collider.enabled) continue;
                 Vector3 candidate = collider.ClosestPoint(from);

@@ -211,8 +211,8 @@ namespace Hearthfolk
             Vector3 targetPoint = target.Position + Vector3.up * 0.75f;
             float distance = Vector3.Distance(eye, targetPoint);
             // Distance is taken to the nearest solid collider, since a large drawer's pivot can be
-            // farther than its face; inactive children are included.
-            foreach (Collider collider in target.GameObject.GetComponentsInChildren<Collider>(true))
+            // farther than its face; inactive children are left out.
+            foreach (Collider collider in target.GameObject.GetComponentsInChildren<Collider>())
             {
                 if (collider == null || collider.isTrigger || !collider.enabled) continue;
                 Vector3 closest = collider.ClosestPoint(eye);

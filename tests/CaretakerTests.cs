@@ -184,6 +184,10 @@ public class CaretakerTests : WorldTest
             return pole;
         }
         var damaged = Pole(new Vector3(6f, 0f, -6f), 50f);
+        // Its worn variant is an inactive child with a collider: the caretaker must still walk to the pole itself.
+        var worn = new GameObject("worn", typeof(BoxCollider));
+        worn.transform.SetParent(damaged.transform, false);
+        worn.SetActive(false);
         Run(4f);
         Assert.Equal("$hf_status_caretaker_need_hammer", Status(settler));
 
@@ -209,6 +213,7 @@ public class CaretakerTests : WorldTest
         var seen = new HashSet<string>();
         Assert.True(RunUntil(() => Health(damaged) == 100f, 60f, () => seen.Add(Status(settler))));
         Assert.Contains("$hf_status_repair", seen);
+        Assert.InRange(Vector3.Distance(settler.transform.position, damaged.transform.position), 0f, 3f);
         Assert.Equal(99f, hammer.m_durability);
         Run(20f);
         Assert.Equal(new[] { 50f, 95f, 50f, 50f, 50f }, untouched.Select(Health));

@@ -57,7 +57,7 @@ namespace UnityEngine
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
         /// <summary>World-space box around the collider, from its centre and size scaled by the transform.</summary>
         public virtual Bounds bounds => new Bounds(transform.position, transform.lossyScale);
-        public Vector3 ClosestPoint(Vector3 p) => bounds.ClosestPoint(p);
+        public Vector3 ClosestPoint(Vector3 p) => enabled && gameObject.activeInHierarchy ? bounds.ClosestPoint(p) : p;
         public Vector3 ClosestPointOnBounds(Vector3 p) => bounds.ClosestPoint(p);
         public bool Raycast(Ray ray, out RaycastHit hit, float max) => Physics.Intersect(this, ray.origin, ray.direction, max, out hit);
 
