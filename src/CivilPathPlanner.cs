@@ -325,12 +325,14 @@ internal static class CivilPathPlanner
         // neighbours reach it from different heights.
         if (evaluated[node])
             return walkable[node] && Mathf.Abs(heights[node] - expectedHeight) <= MaxStepHeight;
-        evaluated[node] = true;
         Vector3 point = GridPoint(x, z, minX, minZ, cellSize, expectedHeight);
-        if (!TryGround(point, expectedHeight, out float height)) return false;
+        // Only a cell found within a step is cached: which ground a probe finds, and whether it is a step,
+        // depend on the neighbour probing.
+        if (!TryGround(point, expectedHeight, out float height)
+            || Mathf.Abs(height - expectedHeight) > MaxStepHeight) return false;
+        evaluated[node] = true;
         heights[node] = height;
-        walkable[node] = Mathf.Abs(height - expectedHeight) <= MaxStepHeight
-            && HasBodyClearance(new Vector3(point.x, height, point.z), mover);
+        walkable[node] = HasBodyClearance(new Vector3(point.x, height, point.z), mover);
         return walkable[node];
     }
 

@@ -243,6 +243,27 @@ public class PlacesTests : WorldTest
     }
 
     [Fact]
+    public void ARouteFromARaisedFloorGoesDownItsStepAndAlongItsSide()
+    {
+        void Box(Vector3 centre, Vector3 size)
+        {
+            var box = new GameObject("box", typeof(BoxCollider));
+            box.transform.position = Base + centre;
+            box.GetComponent<BoxCollider>().size = size;
+        }
+        // A deck 1.6 m high with a 0.8 m step at its west end; a wall 1.1 m off its long side leaves a lane between.
+        Box(new Vector3(4f, 0.8f, 0f), new Vector3(8f, 1.6f, 4f));
+        Box(new Vector3(-0.8f, 0.4f, 0f), new Vector3(1.6f, 0.8f, 4f));
+        Box(new Vector3(4f, 1.5f, 3.3f), new Vector3(14f, 3f, 0.4f));
+        Host.RunFrames(1, 0.1f);
+        // From the deck to the lane beside it: down the step, then back east along the lane, whose ground the search
+        // first meets from the deck above it.
+        Assert.True(CivilPathPlanner.TryBuildPath(Base + new Vector3(1f, 1.6f, 0f), Base + new Vector3(6f, 0f, 2.5f),
+            Player.transform, "settler", out var route));
+        Assert.Contains(route, p => p.x < Base.x && p.y < 1f);
+    }
+
+    [Fact]
     public void RoutesEncodeAndDecode()
     {
         ZDOID a = new ZDOID(5L, 1u), b = new ZDOID(5L, 2u);
