@@ -72,7 +72,7 @@ internal sealed class SettlerAI : MonsterAI
     /// </summary>
     private bool PhysicallyStalled =>
         _bodyTracked && _moveTarget.HasValue &&
-        Time.time - _bodyMovedAt > 6f &&
+        Time.time - _bodyMovedAt > PhysicalStallSeconds &&
         Utils.DistanceXZ(transform.position, _moveTarget.Value) > Mathf.Max(_stopDistance, 0.5f) + 0.35f;
 
     private string NavigationActor => _controller != null ? _controller.PanelName : gameObject.name;
