@@ -1025,11 +1025,11 @@ internal sealed class SettlerAI : MonsterAI
             Points = points,
             ExpiresAt = Time.time + Mathf.Clamp(
                 CivilPathPlanner.PathLength(points, transform.position) * 1.5f + 8f,
-                12f, AggressiveRetainRadius)
+                12f, 45f)
         };
         _moveTarget = points[0];
-        // The scan interval value of 0.45 m doubles here as the waypoint stop distance.
-        _stopDistance = FollowerTargetScanInterval;
+        // Recovery waypoints are steered to with a 0.45 m stop band.
+        _stopDistance = 0.45f;
         _run = _requestedRun;
         _pathFailing = false;
         ResetProgress(_moveTarget);
@@ -1074,7 +1074,7 @@ internal sealed class SettlerAI : MonsterAI
         if (!_moveTarget.HasValue || Utils.DistanceXZ(_moveTarget.Value, next) > 0.1f)
         {
             _moveTarget = next;
-            _stopDistance = FollowerTargetScanInterval;
+            _stopDistance = 0.45f;
             _pathFailing = false;
             ResetProgress(next);
         }
@@ -1201,7 +1201,7 @@ internal sealed class SettlerAI : MonsterAI
                     if (!_moveTarget.HasValue || Utils.DistanceXZ(_moveTarget.Value, waypoint) > 0.1f)
                     {
                         _moveTarget = waypoint;
-                        _stopDistance = FollowerTargetScanInterval;
+                        _stopDistance = 0.45f;
                         _pathFailing = false;
                         ResetProgress(waypoint);
                     }
@@ -1213,13 +1213,13 @@ internal sealed class SettlerAI : MonsterAI
                 if (route.ApproachIndex < route.Approach.Count)
                 {
                     _moveTarget = route.Approach[route.ApproachIndex];
-                    _stopDistance = FollowerTargetScanInterval;
+                    _stopDistance = 0.45f;
                     _pathFailing = false;
                     ResetProgress(_moveTarget.Value);
                     return;
                 }
                 _moveTarget = route.Entry;
-                _stopDistance = FollowerTargetScanInterval;
+                _stopDistance = 0.45f;
                 _pathFailing = false;
                 ResetProgress(route.Entry);
             }
@@ -1232,7 +1232,7 @@ internal sealed class SettlerAI : MonsterAI
             }
             route.Crossing = true;
             _moveTarget = route.Exit;
-            _stopDistance = FollowerTargetScanInterval;
+            _stopDistance = 0.45f;
             _pathFailing = false;
             ResetProgress(route.Exit);
             return;
