@@ -1467,13 +1467,13 @@ internal sealed class SettlerAI : MonsterAI
         }
         if (blocker == null) return false;
 
-        int shortenedId = _controller.PersistentId.GetHashCode();
+        int ownId = _controller.PersistentId.GetHashCode();
         int blockerId = blocker.PersistentId.GetHashCode();
         // Deterministic tie-break so only one of two mutually blocking settlers steps aside: the
         // one with the larger hash (or, on equal hashes, the larger instance id) yields, the other
         // keeps walking.
-        if (shortenedId < blockerId ||
-            (shortenedId == blockerId &&
+        if (ownId < blockerId ||
+            (ownId == blockerId &&
              GetInstanceID() < blocker.GetInstanceID())) return false;
 
         Vector3 direction = finalTarget - transform.position;
@@ -1482,7 +1482,7 @@ internal sealed class SettlerAI : MonsterAI
         Vector3 lateral = Vector3.Cross(Vector3.up, direction);
         // The low bit of the hash picks the sidestep side, so the same settler always steps to the
         // same side and two yielders are unlikely to dodge into each other.
-        if ((shortenedId & 1) == 0) lateral = -lateral;
+        if ((ownId & 1) == 0) lateral = -lateral;
         // The sidestep point is 1.65 m to the side and 0.25 m back from the current position,
         // clearing a blocker found within 1.45 m.
         _yieldPoint = transform.position + lateral * 1.65f - direction * 0.25f;
