@@ -148,18 +148,18 @@ namespace Hearthfolk
             float inventoryLeft = corners[0].x / scale;
             float inventoryRight = corners[2].x / scale;
             // corners[1] is the top-left, so flipping it gives the smaller GUI y, the top edge in
-            // GUI space; the names are used as they stand.
-            float inventoryBottom = (Screen.height - corners[1].y) / scale;
-            float inventoryTop = (Screen.height - corners[0].y) / scale;
-            float x = inventoryRight + Margin, y = inventoryBottom;
+            // GUI space.
+            float inventoryTop = (Screen.height - corners[1].y) / scale;
+            float inventoryBottom = (Screen.height - corners[0].y) / scale;
+            float x = inventoryRight + Margin, y = inventoryTop;
             if (x + PanelWidth > HfGuiSkin.ViewWidth - Margin)
             {
-                x = inventoryLeft; y = inventoryTop + Margin;
+                x = inventoryLeft; y = inventoryBottom + Margin;
             }
             if (y + PanelHeight > HfGuiSkin.ViewHeight - Margin)
             {
                 x = Mathf.Max(Margin, inventoryLeft - PanelWidth - Margin);
-                y = Mathf.Clamp(inventoryBottom, Margin, HfGuiSkin.ViewHeight - PanelHeight - Margin);
+                y = Mathf.Clamp(inventoryTop, Margin, HfGuiSkin.ViewHeight - PanelHeight - Margin);
             }
             _panelRect = new Rect(x, y, PanelWidth, PanelHeight);
         }
