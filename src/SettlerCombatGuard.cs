@@ -13,14 +13,14 @@ namespace Hearthfolk
             // untouched.
             if (hit == null || !(__instance is SettlerBody)) return;
             var settler = __instance.GetComponent<SettlerController>();
-            float guard = settler != null ? settler.EquippedArmor : 0f;
+            float armor = settler != null ? settler.EquippedArmor : 0f;
             float before = hit.GetTotalDamage();
             // A settler with no controller or no armour takes the hit unreduced, but it is still
             // logged.
-            if (guard > 0f) hit.ApplyArmor(guard);
+            if (armor > 0f) hit.ApplyArmor(armor);
 
             Diagnostics.Log("Hearthfolk[hit]: " + __instance.name + " " + before.ToString("0.0")  + " -> "
-                            + hit.GetTotalDamage().ToString("0.0") + " (ours " + guard.ToString("0") + ", "
+                            + hit.GetTotalDamage().ToString("0.0") + " (ours " + armor.ToString("0") + ", "
                             + "vanilla " + __instance.GetBodyArmor().ToString("0") + ", "
                             + "blocking " + __instance.IsBlocking() + ")");
         }
