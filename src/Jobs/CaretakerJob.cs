@@ -664,10 +664,10 @@ namespace Hearthfolk.Jobs
 
             if (!found && s.CaretakerTaskEnabled(CaretakerTasks.SortStorage))
             {
-                foreach (Container candidateAny in intakeStorages)
+                foreach (Container inbox in intakeStorages)
                 {
                     CaretakerJob.Candidate sortCandidate;
-                    if (TryFindSortCandidate(s, candidateAny, intakeStorages, storages, out sortCandidate))
+                    if (TryFindSortCandidate(s, inbox, intakeStorages, storages, out sortCandidate))
                         Consider(ref best, ref found, sortCandidate);
                 }
             }
@@ -983,12 +983,12 @@ namespace Hearthfolk.Jobs
                             Vector3.Distance(s.Position, drawer.Position) * 0.001f
                     });
                 }
-                foreach (Container chestAny in storages)
+                foreach (Container chest in storages)
                 {
                     // Intake chests are never sort targets, or items would circle between inboxes.
-                    if (intakeStorages.Contains(chestAny) || !CanReserve(chestAny.gameObject)) continue;
-                    Inventory receiver = chestAny.GetInventory();
-                    if (receiver == null || !ChestSortRules.Accepts(chestAny, item.m_shared.m_name)) continue;
+                    if (intakeStorages.Contains(chest) || !CanReserve(chest.gameObject)) continue;
+                    Inventory receiver = chest.GetInventory();
+                    if (receiver == null || !ChestSortRules.Accepts(chest, item.m_shared.m_name)) continue;
                     int free = receiver.FindFreeStackSpace(item.m_shared.m_name,
                         item.m_worldLevel);
                     // Capacity counts room in partial stacks plus whole empty slots. For example,
@@ -998,13 +998,13 @@ namespace Hearthfolk.Jobs
                     if (amount <= 0) continue;
                     Consider(ref candidate, ref found, new Candidate
                     {
-                        Target = chestAny.gameObject,
+                        Target = chest.gameObject,
                         SourceStorage = inbox,
                         Kind = ServiceKind.ChestSort,
                         ItemName = item.m_shared.m_name,
                         Amount = amount,
                         Score = (free > 0 ? 0f : 1f) +
-                            Vector3.Distance(s.Position, chestAny.transform.position) * 0.001f
+                            Vector3.Distance(s.Position, chest.transform.position) * 0.001f
                     });
                 }
             }
