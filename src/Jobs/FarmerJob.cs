@@ -191,7 +191,7 @@ namespace Hearthfolk.Jobs
             {
                 foreach (FarmCrop crop in PlantingCrops(marker))
                 {
-                    bool activeSibling = IsCyclePartner(marker, crop);
+                    bool cyclePartner = IsCyclePartner(marker, crop);
                     if (IsRecoveryPartner(marker, crop) && !NeedsCyclePartner(s, storage, marker, crop))
                     {
                         continue;
@@ -212,7 +212,7 @@ namespace Hearthfolk.Jobs
                     // reserve; with reserve 5 and 5 available, nothing is fetched.
                     if (s.InventoryItemCount(crop.SeedSharedName) <= 0 && available <= reserve)
                     {
-                        if ((!activeSibling || marker.CombinedCycle) && string.IsNullOrEmpty(missingSeed))
+                        if ((!cyclePartner || marker.CombinedCycle) && string.IsNullOrEmpty(missingSeed))
                         {
                             missingSeed = crop.SeedPrefabName;
                         }
@@ -343,11 +343,11 @@ namespace Hearthfolk.Jobs
                 int storageAvailable = s.StorageItemCount(storage, _plantCrop.SeedSharedName);
                 ItemDrawerBridge.Target drawer = ItemDrawerBridge.FindSupply(s, _plantCrop.SeedSharedName);
                 int drawerAvailable = drawer?.Amount ?? 0;
-                int drawerMenuAvailable = ItemDrawerBridge.SupplyCount(s, _plantCrop.SeedSharedName);
-                // Drawer menu supply counts toward availability, but a withdrawal takes from
+                int allDrawersAvailable = ItemDrawerBridge.SupplyCount(s, _plantCrop.SeedSharedName);
+                // Supply in all drawers counts toward availability, but a withdrawal takes from
                 // either the drawer or the storage, never both, so the amount moved can be lower
                 // than this sum.
-                int available = storageAvailable + drawerMenuAvailable - reserveTarget;
+                int available = storageAvailable + allDrawersAvailable - reserveTarget;
                 if (available <= 0)
                 {
                     s.Hold();
