@@ -610,13 +610,13 @@ namespace Hearthfolk.Jobs
                 Plant plant = collider.GetComponentInParent<Plant>();
                 if (plant != null && MatchesGrowingCrop(plant, crop))
                 {
-                    roots.Add(((Component)plant.transform.root).gameObject.GetInstanceID());
+                    roots.Add(plant.transform.root.gameObject.GetInstanceID());
                 }
 
                 Pickable pickable = collider.GetComponentInParent<Pickable>();
                 if (pickable != null && MatchesCrop(pickable, crop))
                 {
-                    roots.Add(((Component)pickable.transform.root).gameObject.GetInstanceID());
+                    roots.Add(pickable.transform.root.gameObject.GetInstanceID());
                 }
             }
 
@@ -648,7 +648,7 @@ namespace Hearthfolk.Jobs
             ZNetView view = go != null ? go.GetComponent<ZNetView>() : null;
             if (view == null && pickable != null)
             {
-                view = ((Component)pickable).GetComponent<ZNetView>();
+                view = pickable.GetComponent<ZNetView>();
             }
 
             // A wild renewable crop needs a Pickable, any other crop a Plant; without it, or
