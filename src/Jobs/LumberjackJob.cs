@@ -192,8 +192,8 @@ internal sealed class LumberjackJob : ISettlerJob
         if (_dropTarget == null)
             return false;
 
-        var dp = _dropTarget.transform.position;
-        if (s.DistanceTo3D(dp) <= 2.5f)
+        var position = _dropTarget.transform.position;
+        if (s.DistanceTo3D(position) <= 2.5f)
         {
             s.Hold();
             if (!s.TryPickup(_dropTarget))
@@ -206,7 +206,7 @@ internal sealed class LumberjackJob : ISettlerJob
             return true;
         }
         // Sprints only when the drop is more than 8 units away.
-        s.GoTo(dp, 1.2f, s.DistanceTo(dp) > 8f);
+        s.GoTo(position, 1.2f, s.DistanceTo(position) > 8f);
         if (s.Ai.PathBlocked)
         {
             Diagnostics.Log("Hearthfolk[lumber]: wood drop unreachable, skipping");

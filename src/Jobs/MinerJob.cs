@@ -107,8 +107,8 @@ internal sealed class MinerJob : ISettlerJob
         if (_dropTarget == null)
             return false;
 
-        var dp = _dropTarget.transform.position;
-        if (s.DistanceTo3D(dp) <= 2.5f)
+        var position = _dropTarget.transform.position;
+        if (s.DistanceTo3D(position) <= 2.5f)
         {
             s.Hold();
             if (!s.TryPickup(_dropTarget))
@@ -120,7 +120,7 @@ internal sealed class MinerJob : ISettlerJob
             s.ForceDropScan();
             return true;
         }
-        s.GoTo(dp, 1.2f, s.DistanceTo(dp) > 8f);
+        s.GoTo(position, 1.2f, s.DistanceTo(position) > 8f);
         if (s.Ai.PathBlocked)
         {
             Diagnostics.Log("Hearthfolk[mine]: ore drop unreachable, skipping");
