@@ -568,9 +568,9 @@ internal sealed class LumberjackJob : ISettlerJob
         int ringCount = Mathf.Max(1, Mathf.FloorToInt(usable / 8f));
         int offset = (ring - 1) % (ringCount * 16);
         int step = offset / 16 + 1;
-        float a = (offset % 16) * Mathf.PI * 2f / 16f;
+        float angle = (offset % 16) * Mathf.PI * 2f / 16f;
         float distance = Mathf.Min(usable, step * 8f);
-        return anchor.Position + new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a)) * distance;
+        return anchor.Position + new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * distance;
     }
 
     /// <summary>
@@ -611,11 +611,11 @@ internal sealed class LumberjackJob : ISettlerJob
             }
 
             s.Hold();
-            int missing = useDrawer ? Mathf.Min(8, drawer!.Amount)
+            int requested = useDrawer ? Mathf.Min(8, drawer!.Amount)
                 : Mathf.Min(8, s.StorageItemCount(local!, option.SeedSharedName));
             int moved = useDrawer
-                ? ItemDrawerBridge.Withdraw(s.Inv, drawer!, option.SeedSharedName, missing)
-                : s.WithdrawAvailableFromStorage(local!, option.SeedSharedName, missing);
+                ? ItemDrawerBridge.Withdraw(s.Inv, drawer!, option.SeedSharedName, requested)
+                : s.WithdrawAvailableFromStorage(local!, option.SeedSharedName, requested);
             if (moved > 0)
                 Diagnostics.Log($"Hearthfolk[lumber]: fetched {moved} x "
                                 + $"{option.SeedSharedName} for seed mode");
