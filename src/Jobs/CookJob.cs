@@ -129,8 +129,7 @@ namespace Hearthfolk.Jobs
                 return true;
             }
 
-            bool run = s.DistanceTo(drop) > 8f;
-            s.GoTo(drop, 1.2f, run);
+            s.GoTo(drop, 1.2f, s.DistanceTo(drop) > 8f);
             if (s.Ai.PathBlocked)
             {
                 // Unreachable drops are blacklisted as well, and this tick falls through to other

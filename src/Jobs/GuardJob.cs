@@ -111,8 +111,7 @@ internal sealed class GuardJob : ISettlerJob
                 // The index is taken modulo again because the route may have shrunk since the last
                 // tick.
                 _patrolIndex %= route.Count;
-                var patrolMarker = route[_patrolIndex];
-                ResolvePatrolPoint(s, patrolMarker);
+                ResolvePatrolPoint(s, route[_patrolIndex]);
                 var point = _resolvedPatrolPoint;
                 if (s.DistanceTo(point) > 1.8f)
                 {
