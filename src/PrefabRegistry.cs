@@ -518,7 +518,7 @@ namespace Hearthfolk
             PrefabManager.Instance.AddPrefab(prefab);
         }
 
-        private static void AddHearthModel(GameObject prefab)
+        private static void AddHearthModel(GameObject visualRoot)
         {
             // Two slightly leaning posts carry a horizontal crossbeam.
             Material poleMaterial = FindVanillaMaterial(
@@ -526,21 +526,21 @@ namespace Hearthfolk
 
             // The Y scale of 1.15 makes each post 2.3 tall, and the center at 1.15 puts its foot
             // at ground level. The posts tilt 2 degrees toward each other.
-            AddPrimitiveVisual(prefab, "hf_hearth_post_left", PrimitiveType.Cylinder,
+            AddPrimitiveVisual(visualRoot, "hf_hearth_post_left", PrimitiveType.Cylinder,
                 new Vector3(-1.38f, 1.15f, 0.12f), Quaternion.Euler(0f, 0f, -2f),
                 new Vector3(0.16f, 1.15f, 0.16f), poleMaterial, true);
-            AddPrimitiveVisual(prefab, "hf_hearth_post_right", PrimitiveType.Cylinder,
+            AddPrimitiveVisual(visualRoot, "hf_hearth_post_right", PrimitiveType.Cylinder,
                 new Vector3(1.38f, 1.15f, 0.12f), Quaternion.Euler(0f, 0f, 2f),
                 new Vector3(0.16f, 1.15f, 0.16f), poleMaterial, true);
             // A 90 degree roll lays the cylinder along x. A half-length of 1.58 spans x = -1.58 to
             // 1.58, past both posts at ±1.38.
-            AddPrimitiveVisual(prefab, "hf_hearth_crossbeam", PrimitiveType.Cylinder,
+            AddPrimitiveVisual(visualRoot, "hf_hearth_crossbeam", PrimitiveType.Cylinder,
                 new Vector3(0f, 2.28f, 0.12f), Quaternion.Euler(0f, 0f, 90f),
                 new Vector3(0.18f, 1.58f, 0.18f), poleMaterial, true);
 
             // Braces between the posts and the beam's underside.
-            AddBeamBetween(prefab, "hf_hearth_brace_left", new Vector3(-1.30f, 1.88f, 0.12f), new Vector3(-0.88f, 2.25f, 0.12f), 0.085f, poleMaterial);
-            AddBeamBetween(prefab, "hf_hearth_brace_right", new Vector3(1.30f, 1.88f, 0.12f), new Vector3(0.88f, 2.25f, 0.12f), 0.085f, poleMaterial);
+            AddBeamBetween(visualRoot, "hf_hearth_brace_left", new Vector3(-1.30f, 1.88f, 0.12f), new Vector3(-0.88f, 2.25f, 0.12f), 0.085f, poleMaterial);
+            AddBeamBetween(visualRoot, "hf_hearth_brace_right", new Vector3(1.30f, 1.88f, 0.12f), new Vector3(0.88f, 2.25f, 0.12f), 0.085f, poleMaterial);
         }
 
         private static void AddTentPanel(GameObject parent, string name,
