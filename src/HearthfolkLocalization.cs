@@ -238,8 +238,8 @@ namespace Hearthfolk
         /// <summary>"Auto" is not a language; it asks Valheim which one it is using.</summary>
         private static string SelectedLanguage()
         {
-            // A missing setting reads as 0, taken as Auto.
-            var choice = (HearthfolkLanguage)(HfConfig.Language != null ? (int)HfConfig.Language.Value : 0);
+            // A missing setting is taken as Auto.
+            var choice = HfConfig.Language != null ? HfConfig.Language.Value : HearthfolkLanguage.Auto;
             if (choice != HearthfolkLanguage.Auto)
             {
                 return choice.ToString();
