@@ -415,7 +415,7 @@ namespace Hearthfolk
             // representative and whose partner is also known, the combined pairing right after it;
             // a pair therefore appears once.
             var crops = FarmCropCatalog.AvailableTo(player).ToList();
-            var fullNames = new HashSet<string>(crops.Select(crop => crop.PlantPrefabName));
+            var knownNames = new HashSet<string>(crops.Select(crop => crop.PlantPrefabName));
             var selections = new List<CropSelection>();
             foreach (var crop in crops)
             {
@@ -425,7 +425,7 @@ namespace Hearthfolk
                 if (representative != null
                     && representative.PlantPrefabName == crop.PlantPrefabName
                     && partner != null
-                    && fullNames.Contains(partner.PlantPrefabName))
+                    && knownNames.Contains(partner.PlantPrefabName))
                 {
                     selections.Add(new CropSelection
                     {
