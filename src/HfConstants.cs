@@ -3,7 +3,7 @@ using System;
 namespace Hearthfolk;
 
 /// <summary>
-/// Role values are likely stored as integers under ZdoRole and sent through RpcSetRole, so append
+/// Role values are stored as integers under ZdoRole and sent through RpcSetRole, so append
 /// new roles at the end. Reordering or inserting would reassign saved and replicated settlers.
 /// </summary>
 internal enum SettlerRole
