@@ -62,9 +62,9 @@ namespace Hearthfolk
             float phase = (float)((uint)(Valid ? _nview.GetZDO().m_uid.GetHashCode() : GetInstanceID()) % 997u) / 997f;
             // Each offset is scaled to the interval it staggers: 0.3s think, 2s equip, 5s hearth
             // check, matching the periods set in Update and MaintainHearthMembership.
-            _nextThink = Time.time + phase * 0.3f;
-            _nextEquip = Time.time + phase * 2f;
-            _nextHearthCheck = Time.time + phase * 5f;
+            _nextThink = Time.time + phase * ThinkInterval;
+            _nextEquip = Time.time + phase * EquipInterval;
+            _nextHearthCheck = Time.time + phase * HearthCheckInterval;
             if (_ai != null) _ai.StaggerTargetScan(phase);
         }
 
@@ -203,13 +203,13 @@ namespace Hearthfolk
 
             if (Time.time >= _nextEquip)
             {
-                _nextEquip = Time.time + 2f;
+                _nextEquip = Time.time + EquipInterval;
                 SyncEquipment();
             }
 
             if (Time.time >= _nextThink)
             {
-                _nextThink = Time.time + 0.3f;
+                _nextThink = Time.time + ThinkInterval;
                 PruneBlacklist();
                 RunJob();
             }
@@ -286,7 +286,7 @@ namespace Hearthfolk
         private void MaintainHearthMembership()
         {
             if (!Valid || !_nview.IsOwner() || Time.time < _nextHearthCheck) return;
-            _nextHearthCheck = Time.time + 5f;
+            _nextHearthCheck = Time.time + HearthCheckInterval;
 
             Vector3 oldHome = Home;
             // A hearth still found at the old home means membership is intact. Adoption is only
