@@ -216,7 +216,7 @@ namespace Hearthfolk
             }
             _storagePostTarget = storage;
             _storagePostTargetPosition = storage.transform.position;
-            _storagePostExpires = Time.time + 4.0f;
+            _storagePostExpires = Time.time + StoragePostCacheSeconds;
             _storagePostValid = SearchStoragePost(storage, out _storagePost);
             post = _storagePost;
             return _storagePostValid;
@@ -513,12 +513,12 @@ namespace Hearthfolk
         {
             // The blow counter resets when more than 3 seconds pass between blocked hits. The
             // third blow within that chain breaks the guard for 1.6 seconds.
-            if (Time.time - _lastBlockedAt > 3.0f) _blocksTaken = 0;
+            if (Time.time - _lastBlockedAt > GuardRecoverySeconds) _blocksTaken = 0;
             _lastBlockedAt = Time.time;
-            if (++_blocksTaken < 3) return;
+            if (++_blocksTaken < MaxBlocksBeforeGuardBreaks) return;
             _blocksTaken = 0;
-            _guardBrokenUntil = Time.time + 1.6f;
-            Diagnostics.Log("Hearthfolk[block]: " + PanelName + " lost its guard after " + string.Format("{0} blows", 3));
+            _guardBrokenUntil = Time.time + GuardBreakSeconds;
+            Diagnostics.Log("Hearthfolk[block]: " + PanelName + " lost its guard after " + string.Format("{0} blows", MaxBlocksBeforeGuardBreaks));
         }
 
         internal void RaiseGuard()
@@ -585,7 +585,7 @@ namespace Hearthfolk
                 transform.rotation = Quaternion.RotateTowards(transform.rotation, Quaternion.LookRotation(flat), 40.0f);
 
             // The 1.6-second cooldown is set before StartAttack, so a failed start still waits.
-            _nextSwing = Time.time + 1.6f;
+            _nextSwing = Time.time + SwingInterval;
             ItemDrop.ItemData tool = _body.GetCurrentWeapon();
             Attack attack = tool?.m_shared.m_attack;
             bool terrainAllowed = attack != null && attack.m_hitTerrain;
