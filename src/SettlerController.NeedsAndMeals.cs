@@ -43,7 +43,7 @@ namespace Hearthfolk
             var rate = HfConfig.HealthRegen != null ? HfConfig.HealthRegen.Value : 0f;
             if (rate <= 0f || _body == null || IsRespawning || _body.IsDead()) return;
             // Regeneration waits 8 seconds after the last damage.
-            if (Time.time - _lastDamageTime < 8f) return;
+            if (Time.time - _lastDamageTime < RegenCombatDelay) return;
             if (SettlementAlertActive || (_ai != null && _ai.HasHostileTarget())) return;
             var max = _body.GetMaxHealth();
             var cur = _body.GetHealth();

@@ -433,7 +433,7 @@ namespace Hearthfolk
                         weapon = selected;
                     }
                 }
-                else if (CurrentWeaponMode == WeaponMode.Mixed && IsBow(weapon) && _ai.HostileTargetDistance <= 5f)
+                else if (CurrentWeaponMode == WeaponMode.Mixed && IsBow(weapon) && _ai.HostileTargetDistance <= MeleeSwapDistance)
                 {
                     // A bow held against a close target: re-equip the melee sidearm.
                     var sidearm = FindMeleeWeapon();
@@ -573,7 +573,7 @@ namespace Hearthfolk
                     // Within 5 m, or while a melee weapon is already engaged, melee wins. For
                     // example, a target at 12 m with a sword held and a target set keeps the
                     // sword.
-                    bool useMelee = targetDistance <= 5f || meleeEngaged;
+                    bool useMelee = targetDistance <= MeleeSwapDistance || meleeEngaged;
                     return useMelee ? melee ?? ranged : ranged ?? melee;
                 }
                 default: return melee ?? ranged;

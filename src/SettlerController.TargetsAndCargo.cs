@@ -386,7 +386,7 @@ namespace Hearthfolk
         private ChopTarget FindNearestChopTarget(ItemDrop.ItemData axe, out bool scanned)
         {
             scanned = false;
-            if (Time.time - _lastTreeScan < 1f)
+            if (Time.time - _lastTreeScan < TreeScanCooldown)
             {
                 return null;
             }
@@ -730,7 +730,7 @@ namespace Hearthfolk
             // looked up on the attached rigidbody first and on the collider itself only when there
             // is none.
             var mask = LayerMask.GetMask("item");
-            var hits = Physics.OverlapSphere(transform.position, 4f, mask);
+            var hits = Physics.OverlapSphere(transform.position, CollectRadius, mask);
             foreach (var hit in hits)
             {
                 var attachedBody = hit.attachedRigidbody;
