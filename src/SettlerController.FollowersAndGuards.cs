@@ -394,10 +394,9 @@ namespace Hearthfolk
             // second; a deadline already passed gives 0. Ticks are 100 ns, so 10,000,000 per
             // second. Example: 25,000,000 ticks left gives 3.
             int remaining = (int)Math.Ceiling(Math.Max(0L, deadline - DateTime.UtcNow.Ticks) / 10000000.0);
-            // Minutes and seconds are split by MinimumSleepSeconds rather than by a literal; the
-            // display reads as mm:ss only while that constant equals 60.
-            int minutes = remaining / MinimumSleepSeconds;
-            int seconds = remaining % MinimumSleepSeconds;
+            // The whole seconds are shown as mm:ss.
+            int minutes = remaining / 60;
+            int seconds = remaining % 60;
             return string.Format(Localization.instance.Localize("$hf_status_respawning"), $"{minutes:00}:{seconds:00}");
         }
 

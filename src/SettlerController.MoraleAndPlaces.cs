@@ -144,7 +144,7 @@ namespace Hearthfolk
 
         private void PlayEatAnimation()
         {
-            _nextEatAnimation = Time.time + GuardLeash;
+            _nextEatAnimation = Time.time + 12f;
             _body?.m_zanim?.SetTrigger("eat");
         }
 
@@ -351,7 +351,7 @@ namespace Hearthfolk
                 return false;
             return SceneObjectCache.Get<Fireplace>(1.5f).Any(fire =>
                 fire != null && fire.m_nview != null && fire.m_nview.IsValid() &&
-                Vector3.Distance(fire.transform.position, center) <= GuardLeash &&
+                Vector3.Distance(fire.transform.position, center) <= 12f &&
                 fire.m_nview.GetZDO().GetFloat(ZDOVars.s_fuel, 0f) > 0f);
         }
 
@@ -374,7 +374,7 @@ namespace Hearthfolk
 
         private void NotifyMorale(float happiness, int unhappyDays)
         {
-            if (happiness >= StationSearchRadius)
+            if (happiness >= 40f)
                 return;
             var owner = Player.GetPlayer(OwnerId);
             if (owner == null)

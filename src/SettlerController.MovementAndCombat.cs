@@ -226,8 +226,8 @@ namespace Hearthfolk
         {
             post = storage.transform.position;
             // Candidate rings are at least 1.2 from the crate centre. For example, with
-            // StorageReach 2 and MinimumVisualScale 0.5 the radius is max(1.2, 1.0) = 1.2.
-            float clearance = Mathf.Max(1.2f, StorageReach * MinimumVisualScale);
+            // StorageReach 1.2 the radius is max(1.2, 0.9) = 1.2.
+            float clearance = Mathf.Max(1.2f, StorageReach * 0.75f);
             List<Vector3> candidates = StoragePostCandidates(
                 new Vector3(storage.transform.position.x, transform.position.y, storage.transform.position.z), clearance);
             // Nearest-first order means the first candidate that is both walkable and in reach
@@ -340,7 +340,7 @@ namespace Hearthfolk
                     // An alert range of 0 for Passive keeps the game's AI from picking targets on
                     // its own.
                     case FollowerCombatMode.Passive: return 0f;
-                    default: return DiningRadius;
+                    default: return 15f;
                 }
             }
         }

@@ -250,7 +250,7 @@ namespace Hearthfolk
                 var gathering = ResolveGatheringPlace();
                 var target = gathering?.Position ?? Home;
                 var known = Mathf.Clamp(Vector3.Distance(Position, target) / 1.4f + 45f,
-                    AmmoRestockInterval, 180f);
+                    60f, 180f);
                 // Max keeps an earlier, longer search deadline from being shortened.
                 zdo.Set("hf_meal_search_until", Math.Max(zdo.GetLong("hf_meal_search_until", 0L),
                     WorldTimeMilliseconds + Mathf.CeilToInt(known) * 1000L));

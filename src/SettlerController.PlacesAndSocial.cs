@@ -154,7 +154,7 @@ sealed partial class SettlerController:MonoBehaviour,Interactable,Hoverable{
     private bool CanJoinSocialGroup(SettlerController initiator,int chance) {
         return this.Valid&&!this.IsRespawning&&this._nview.IsOwner()&&this._socialGroup==null&&
             Time.time<=this._socialAvailableUntil&&!this.SettlementAlertActive&&this._ai!=null&&!this._ai.HasHostileTarget()&&
-            Vector3.Distance(this.Home,initiator.Home)<=6f&&Vector3.Distance(this.Position,initiator.Position)<=SettlerController.GuardLeash&&Random.Range(0,100)<chance;
+            Vector3.Distance(this.Home,initiator.Home)<=6f&&Vector3.Distance(this.Position,initiator.Position)<=12f&&Random.Range(0,100)<chance;
     }
 
     private bool MaintainSocialGroup(SettlerController.SocialGroup group) {
