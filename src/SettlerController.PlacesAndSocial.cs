@@ -245,7 +245,7 @@ sealed partial class SettlerController:MonoBehaviour,Interactable,Hoverable{
 
     private int _lastAppearanceSignature=int.MinValue;
     private readonly Dictionary<SettlerRole,ISettlerJob> _jobs=new Dictionary<SettlerRole,ISettlerJob>();
-    private readonly Dictionary<int,float> _treeBlacklist=new Dictionary<int,float>();
+    private readonly Dictionary<int,float> _targetBlacklist=new Dictionary<int,float>();
     private int _alertFrame=-1;
     private readonly Dictionary<int,float> _seatRetryAfter=new Dictionary<int,float>();
     private static readonly AppearanceColor[] HairColors={new AppearanceColor("Black",.10f,.07f,.05f),new AppearanceColor("Dark brown",.24f,.12f,.06f),new AppearanceColor("Brown",.43f,.24f,.10f),new AppearanceColor("Auburn",.52f,.17f,.07f),new AppearanceColor("Red",.72f,.24f,.07f),new AppearanceColor("Blond",.74f,.57f,.29f),new AppearanceColor("Grey",.48f,.48f,.45f),new AppearanceColor("White",.82f,.80f,.72f)};

@@ -163,7 +163,7 @@ namespace Hearthfolk
                 // holding an absolute expiry time. A new entry for the same id replaces the expiry
                 // and does not extend it. Here the ban lasts 20 s, drops get 15 s, and prey and
                 // forage targets get 30 s.
-                _treeBlacklist[target.InstanceId] = Time.time + 20f;
+                _targetBlacklist[target.InstanceId] = Time.time + 20f;
             }
         }
 
@@ -171,7 +171,7 @@ namespace Hearthfolk
         {
             if (target != null && target.IsValid())
             {
-                _treeBlacklist[target.InstanceId] = Time.time + 20f;
+                _targetBlacklist[target.InstanceId] = Time.time + 20f;
             }
         }
 
@@ -179,7 +179,7 @@ namespace Hearthfolk
         {
             if (drop != null)
             {
-                _treeBlacklist[drop.gameObject.GetInstanceID()] = Time.time + 15f;
+                _targetBlacklist[drop.gameObject.GetInstanceID()] = Time.time + 15f;
             }
         }
 
@@ -339,7 +339,7 @@ namespace Hearthfolk
         {
             // An entry counts only until its expiry time, so stale entries left behind between
             // prunes have no effect.
-            return _treeBlacklist.TryGetValue(instanceId, out var until) &&
+            return _targetBlacklist.TryGetValue(instanceId, out var until) &&
                    Time.time < until;
         }
 
@@ -348,7 +348,7 @@ namespace Hearthfolk
             // The blacklist is a short TTL cache; never-found instance ids
             // must not accumulate over a long session. Expired entries are
             // irrelevant (IsBlacklisted already ignores them), so prune rarely.
-            if (Time.time < _nextBlacklistPrune || _treeBlacklist.Count == 0)
+            if (Time.time < _nextBlacklistPrune || _targetBlacklist.Count == 0)
             {
                 return;
             }
@@ -356,7 +356,7 @@ namespace Hearthfolk
             // afterwards, because the dictionary cannot be changed while it is being enumerated.
             _nextBlacklistPrune = Time.time + 30f;
             List<int> expired = null;
-            foreach (var entry in _treeBlacklist)
+            foreach (var entry in _targetBlacklist)
             {
                 if (Time.time >= entry.Value)
                 {
@@ -369,7 +369,7 @@ namespace Hearthfolk
             }
             foreach (var instanceId in expired)
             {
-                _treeBlacklist.Remove(instanceId);
+                _targetBlacklist.Remove(instanceId);
             }
         }
 
@@ -687,7 +687,7 @@ namespace Hearthfolk
         {
             if (prey != null)
             {
-                _treeBlacklist[prey.gameObject.GetInstanceID()] = Time.time + 30f;
+                _targetBlacklist[prey.gameObject.GetInstanceID()] = Time.time + 30f;
             }
         }
 
@@ -695,7 +695,7 @@ namespace Hearthfolk
         {
             if (pickable != null)
             {
-                _treeBlacklist[pickable.gameObject.GetInstanceID()] = Time.time + 30f;
+                _targetBlacklist[pickable.gameObject.GetInstanceID()] = Time.time + 30f;
             }
         }
 
