@@ -293,7 +293,7 @@ namespace Hearthfolk
             // Drops count when inside the work area or within the guard leash
             // of the settler.
             if (Time.time - _lastDropScan < 1f || _inv == null || accept == null ||
-                !HasSpaceForWood())
+                !HasFreeSlot())
             {
                 return null;
             }
@@ -721,7 +721,7 @@ namespace Hearthfolk
 
         internal void CollectNearbyWhere(Func<ItemDrop, bool> accept)
         {
-            if (_inv == null || accept == null || !HasSpaceForWood())
+            if (_inv == null || accept == null || !HasFreeSlot())
             {
                 return;
             }
@@ -753,7 +753,7 @@ namespace Hearthfolk
             }
         }
 
-        internal bool HasSpaceForWood()
+        internal bool HasFreeSlot()
         {
             // This counts occupied slots against grid size. It answers "is a slot free", not "can
             // this item stack in". A full grid of partial stacks reads as no space, and a single

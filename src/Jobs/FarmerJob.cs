@@ -78,7 +78,7 @@ namespace Hearthfolk.Jobs
             // tick go on.
             if (cargo > 0
                 && (markers.Count == 0 || cargo >= Mathf.Max(1, HfConfig.DepositThreshold.Value)
-                    || !s.HasSpaceForWood()))
+                    || !s.HasFreeSlot()))
             {
                 ResumeWork(s);
                 ClearTargets();
@@ -102,7 +102,7 @@ namespace Hearthfolk.Jobs
 
             // Same haul rule as above, run again after the field check.
             if (cargo >= Mathf.Max(1, HfConfig.DepositThreshold.Value)
-                || (cargo > 0 && !s.HasSpaceForWood()))
+                || (cargo > 0 && !s.HasFreeSlot()))
             {
                 ResumeWork(s);
                 ClearTargets();

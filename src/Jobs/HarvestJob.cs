@@ -73,7 +73,7 @@ internal abstract class HarvestJob : ISettlerJob
         // Haul home once the pack holds enough stock or is full.
         if (s.DepositableCount() >=
                 Mathf.Max(1, HfConfig.DepositThreshold.Value) ||
-            !s.HasSpaceForWood())
+            !s.HasFreeSlot())
         {
             // Hauling takes priority, so any drop being chased is abandoned; it is reacquired
             // later if still valid.

@@ -119,7 +119,7 @@ internal sealed class LumberjackJob : ISettlerJob
         // Haul once DepositThreshold is reached, or earlier when there is
         // no more room for wood.
         if (s.DepositableCount() >= Mathf.Max(1, HfConfig.DepositThreshold.Value)
-            || !s.HasSpaceForWood())
+            || !s.HasFreeSlot())
         {
             _dropTarget = null;
             if (s.HaulToStorage())

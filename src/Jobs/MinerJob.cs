@@ -53,7 +53,7 @@ internal sealed class MinerJob : ISettlerJob
 
         // Reuses the wood-space check as the general inventory-room test for ore too.
         if (s.DepositableCount() >= Mathf.Max(1, HfConfig.DepositThreshold.Value)
-            || !s.HasSpaceForWood())
+            || !s.HasFreeSlot())
         {
             _dropTarget = null;
             if (s.HaulToStorage()) return;
