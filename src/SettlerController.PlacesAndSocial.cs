@@ -276,7 +276,7 @@ sealed partial class SettlerController:MonoBehaviour,Interactable,Hoverable{
         "Did you hear that, or was it just the wind?", "Tomorrow will be busy.",
         "The guards have been doing good work.", "I am glad we are not out in the rain."};
 
-    private bool em(ItemDrop.ItemData item) { return item!=null&&item.m_equipped&&IsUsableWeapon(item); }
+    private bool IsEquippedUsableWeapon(ItemDrop.ItemData item) { return item!=null&&item.m_equipped&&IsUsableWeapon(item); }
 
     private sealed class AppearanceColor {
         internal readonly string Name;internal readonly Vector3 Value;
