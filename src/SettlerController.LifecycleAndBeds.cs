@@ -625,11 +625,11 @@ namespace Hearthfolk
                 // This is the ray distance from the centre to the box edge along each axis; the
                 // nearer one is where the ray leaves the footprint. At 45 degrees with extents 0.9
                 // x 1.1 this gives min(1.27, 1.56) = 1.27, plus the 0.72m clearance.
-                float footprintDistance = Mathf.Abs(direction.x) > 0.001f
+                float xDistance = Mathf.Abs(direction.x) > 0.001f
                     ? bedBody.extents.x / Mathf.Abs(direction.x) : float.MaxValue;
                 float zDistance = Mathf.Abs(direction.z) > 0.001f
                     ? bedBody.extents.z / Mathf.Abs(direction.z) : float.MaxValue;
-                float boundaryDistance = Mathf.Min(footprintDistance, zDistance);
+                float boundaryDistance = Mathf.Min(xDistance, zDistance);
                 Vector3 candidate = bedBody.center + direction * (boundaryDistance + 0.72f);
                 // Candidates are placed at the bed's base height so that walk-point projection
                 // starts from floor level, not from the collider centre.
