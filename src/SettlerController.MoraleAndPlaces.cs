@@ -228,8 +228,7 @@ namespace Hearthfolk
                 StopSleep();
                 return;
             }
-            var yawData = "hf_sleep_started_day";
-            var started = zdo.GetInt(yawData, -1) == day;
+            var started = zdo.GetInt("hf_sleep_started_day", -1) == day;
             var startedAt = zdo.GetLong("hf_sleep_started_at", 0L);
             // Sleep counts only after 60000 ms of world time since it started on this same day.
             // For example, starting at 1 000 000 ms means it counts from 1 060 000 ms on.

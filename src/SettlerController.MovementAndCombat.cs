@@ -46,8 +46,7 @@ namespace Hearthfolk
         }
         private ItemDrop.ItemData EquippedWeapon()
         {
-            Inventory inventory = _inv;
-            return inventory?.GetAllItems().FirstOrDefault(item => item != null && item.m_equipped && IsUsableWeapon(item));
+            return _inv?.GetAllItems().FirstOrDefault(item => item != null && item.m_equipped && IsUsableWeapon(item));
         }
         private void ReportEmptyHands(ItemDrop.ItemData intended)
         {

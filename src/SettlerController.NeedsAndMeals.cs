@@ -405,8 +405,7 @@ namespace Hearthfolk
 
         private ItemDrop.ItemData FindBow()
         {
-            var inv = _inv;
-            return inv?.GetAllItems().FirstOrDefault(item =>
+            return _inv?.GetAllItems().FirstOrDefault(item =>
                 item != null && item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Bow
                 && (!item.m_shared.m_useDurability || item.m_durability > 0f));
         }
