@@ -611,7 +611,7 @@ namespace Hearthfolk
             var hearth = ExilesHearth.FindFor(Home, OwnerId);
             // The bed must be within 120 m of Home, and its nearest hearth for this owner must be
             // this settler's hearth.
-            return hearth != null && Vector3.Distance(bed.transform.position, Home) <= 120f &&
+            return hearth != null && Vector3.Distance(bed.transform.position, Home) <= SettlementPlaceMarker.MaxSettlementRange &&
                 ExilesHearth.NearestTo(bed.transform.position, OwnerId) == hearth;
         }
 
