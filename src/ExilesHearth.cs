@@ -20,7 +20,7 @@ namespace Hearthfolk
         private Piece _piece;
         private float _nextDormantSettlerCheck;
         private List<Door> _availableGatewayCache;
-        private float _availableGatewayCacheAt;
+        private float _availableGatewayCacheUntil;
         private List<Container> _intakeStorageCache;
         private float _intakeStorageCacheUntil;
         private bool _intakeReported;
@@ -221,10 +221,10 @@ namespace Hearthfolk
         {
             get
             {
-                if (_availableGatewayCache == null || Time.time >= _availableGatewayCacheAt)
+                if (_availableGatewayCache == null || Time.time >= _availableGatewayCacheUntil)
                 {
                     _availableGatewayCache = FindAvailableGatewayDoors();
-                    _availableGatewayCacheAt = Time.time + 1f;
+                    _availableGatewayCacheUntil = Time.time + 1f;
                 }
                 return _availableGatewayCache;
             }
