@@ -563,7 +563,7 @@ namespace Hearthfolk
 
             // Editing sections are disabled while respawning. Because of the early return above
             // this is always enabled here, but the restore keeps GUI.enabled balanced.
-            bool mutable = GUI.enabled;
+            bool wasEnabled = GUI.enabled;
             GUI.enabled = !settler.IsRespawning;
             DrawRoleSection(settler);
             DrawResidentPlaces(settler);
@@ -581,7 +581,7 @@ namespace Hearthfolk
             {
                 DrawGuardSchedule(settler);
             }
-            GUI.enabled = mutable;
+            GUI.enabled = wasEnabled;
 
             // Transfer and dismiss sit outside the disabled block and manage GUI.enabled
             // themselves.
