@@ -620,7 +620,7 @@ namespace Hearthfolk
         private static void DrawHealthBar(SettlerController settler)
         {
             Rect rect = GUILayoutUtility.GetRect(100f, 22f, GUILayout.ExpandWidth(true));
-            Color background = GUI.color;
+            Color oldColor = GUI.color;
             GUI.color = new Color(0.12f, 0.1f, 0.08f, 0.9f);
             GUI.DrawTexture(rect, Texture2D.whiteTexture);
             float fraction = Mathf.Clamp01(settler.HealthFraction);
@@ -630,7 +630,7 @@ namespace Hearthfolk
                 : fraction >= 0.3f ? new Color(0.85f, 0.45f, 0.2f)
                 : new Color(0.95f, 0.75f, 0.2f);
             GUI.DrawTexture(fill, Texture2D.whiteTexture);
-            GUI.color = background;
+            GUI.color = oldColor;
             GUI.Label(rect, settler.HealthText, HfGuiSkin.CenteredSmall);
         }
 
@@ -641,7 +641,7 @@ namespace Hearthfolk
         private static void DrawHappinessBar(SettlerController settler)
         {
             Rect rect = GUILayoutUtility.GetRect(100f, 22f, GUILayout.ExpandWidth(true));
-            Color background = GUI.color;
+            Color oldColor = GUI.color;
             GUI.color = new Color(0.12f, 0.1f, 0.08f, 0.9f);
             GUI.DrawTexture(rect, Texture2D.whiteTexture);
             float fraction = Mathf.Clamp01(settler.Happiness / 100f);
@@ -650,7 +650,7 @@ namespace Hearthfolk
             GUI.color = fraction >= 0.7f ? new Color(0.42f, 0.72f, 0.28f)
                 : fraction >= 0.4f ? new Color(0.88f, 0.65f, 0.2f) : new Color(0.78f, 0.25f, 0.18f);
             GUI.DrawTexture(fill, Texture2D.whiteTexture);
-            GUI.color = background;
+            GUI.color = oldColor;
             GUI.Label(rect, string.Format("{0}/100 — {1}", settler.Happiness, settler.MoodLabel), HfGuiSkin.CenteredSmall);
         }
 
@@ -1598,10 +1598,10 @@ namespace Hearthfolk
             // and every later drawing and hit test uses group-local coordinates.
             GUI.BeginGroup(mapRect);
             mapRect = new Rect(0f, 0f, mapRect.width, mapRect.height);
-            Color background = GUI.color;
+            Color oldColor = GUI.color;
             GUI.color = new Color(0.12f, 0.1f, 0.075f, 1f);
             GUI.DrawTexture(mapRect, Texture2D.whiteTexture);
-            GUI.color = background;
+            GUI.color = oldColor;
             // The radius is never under 20 m, so the map stays usable with a very small work
             // radius.
             float radius = Mathf.Max(20f, HfConfig.WorkRadius.Value + 10f);
@@ -1671,10 +1671,10 @@ namespace Hearthfolk
         {
             GUI.BeginGroup(mapRect);
             mapRect = new Rect(0f, 0f, mapRect.width, mapRect.height);
-            Color background = GUI.color;
+            Color oldColor = GUI.color;
             GUI.color = new Color(0.12f, 0.1f, 0.075f, 1f);
             GUI.DrawTexture(mapRect, Texture2D.whiteTexture);
-            GUI.color = background;
+            GUI.color = oldColor;
 
             float defendedRadius = Mathf.Max(MaxUseDistance, HfConfig.PatrolPointRadius.Value);
             float halfSpan = defendedRadius * 1.15f / Mathf.Max(0.1f, _patrolMapZoom);
@@ -1870,12 +1870,12 @@ namespace Hearthfolk
                 return;
             }
             Matrix4x4 matrix = GUI.matrix;
-            Color backgroundColor = GUI.color;
+            Color oldColor = GUI.color;
             GUI.color = color;
             GUIUtility.RotateAroundPivot(Mathf.Atan2(delta.y, delta.x) * Mathf.Rad2Deg, from);
             GUI.DrawTexture(new Rect(from.x, from.y - thickness * 0.5f, delta.magnitude, thickness), Texture2D.whiteTexture);
             GUI.matrix = matrix;
-            GUI.color = backgroundColor;
+            GUI.color = oldColor;
         }
 
         private void DrawFooter()
