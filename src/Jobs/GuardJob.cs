@@ -160,7 +160,7 @@ internal sealed class GuardJob : ISettlerJob
         }
         // Within 12 m of the post the guard stays where it is, so a guard pulled aside in combat
         // does not immediately walk back.
-        if (s.DistanceTo(guardPost) > 12f)
+        if (s.DistanceTo(guardPost) > SettlerController.GuardLeash)
         {
             s.GoTo(guardPost, 2f, run: true);
             if (s.Ai.PathBlocked)

@@ -237,7 +237,7 @@ internal sealed class LumberjackJob : ISettlerJob
         _targetLastPosition = _target!.Center;
         Vector3 aim = _target.ClosestPoint(s.Position);
         float dist = s.DistanceTo(aim);
-        bool inRange = dist <= 3.5f;
+        bool inRange = dist <= SettlerController.ChopReach;
         s.GoTo(ApproachAim(inRange, aim), stopDistance: 2.3f,
                run: !inRange);
         if (!inRange)
